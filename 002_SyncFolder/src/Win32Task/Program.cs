@@ -99,6 +99,10 @@ namespace SyncFolder.Win32Task
 
                 ConditionalFileLogger.Log("Context created");
 
+                // Application.Run installs this context on .NET Framework but not on Mono; with
+                // it, the awaits of the context resume on the UI thread, where ExitThread works.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
                 // Subscribe before Application.Run so the first idle tick of the new loop starts
                 // initialization.
                 Application.Idle += caller.OnApplicationIdle;

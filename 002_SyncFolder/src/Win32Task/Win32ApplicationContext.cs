@@ -440,7 +440,7 @@ namespace SyncFolder.Win32Task
 
                                         // Only an explicit OK starts the shutdown. A timeout or
                                         // Cancel just exits the process.
-                                        if (btn == MessageBoxResult.OK)
+                                        if (btn == Win32MessageBox.Win32MessageBoxResult.SecondaryBttn)
                                         {
                                             // Initiate shutdown with delay of 20 seconds
                                             Process.Start("shutdown", "/s /t 20");

@@ -77,7 +77,7 @@ namespace SyncFolder.StorageDevices.OneDrive
             // The token is stored even when sign-in failed. The client and drive id are replaced
             // only on success, so a failed attempt keeps the previous ones.
             _accessToken = result.AccessToken;
-            if (result.AuthState == AuthenticateRequestResult.SignInState.SignedIn)
+            if (result.AuthState == AuthenticateRequestResult.SignInState.Success)
             {
                 _graphClient = OneDriveAuthenticationService.Instance.GraphClient;
                 var drives = _graphClient.Me.Drive.GetAsync().GetAwaiter().GetResult();
@@ -92,7 +92,7 @@ namespace SyncFolder.StorageDevices.OneDrive
             AuthenticateRequestResult res = OneDriveAuthenticationService.Instance.AuthenticateSilentAsync(AccountName).GetAwaiter().GetResult();
 
             _accessToken = res.AccessToken;
-            if (res.AuthState == AuthenticateRequestResult.SignInState.SignedIn)
+            if (res.AuthState == AuthenticateRequestResult.SignInState.Success)
             {
                 _graphClient = OneDriveAuthenticationService.Instance.GraphClient;
                 var drives = _graphClient.Me.Drive.GetAsync().GetAwaiter().GetResult();
@@ -588,7 +588,7 @@ namespace SyncFolder.StorageDevices.OneDrive
                     return StorageDeviceErrorCode.NameAlreadyExists;
                 case (int)HttpStatusCode.ServiceUnavailable:
                     return StorageDeviceErrorCode.ServiceNotAvailable;
-                case (int)HttpStatusCode.InsufficientStorage:
+                case 507: // Insufficient Storage
                     return StorageDeviceErrorCode.DeviceIsFull;
                 default:
                     return StorageDeviceErrorCode.UnhandledException;

@@ -487,5 +487,14 @@ namespace SyncFolder.StorageDevices.OneDrive
                 return StorageDeviceErrorCode.UnhandledException;
             }
         }
+
+        /// <summary>
+        /// Moving is not available on OneDrive; callers get NotSupported and nothing happens.
+        /// </summary>
+        public StorageDeviceErrorCode Move(string destinationPathName, out string errorMessage)
+        {
+            errorMessage = "";
+            return StorageDeviceErrorCode.NotSupported;
+        }
     }
 }

@@ -161,7 +161,7 @@ namespace SyncFolder.Win32Task.Helpers
         }
 
         /// <summary>
-        /// Only files with status Success or Irrelevant are written, so other files are absent from
+        /// Only files with status Success or NotCopied (no copy was needed) are written, so other files are absent from
         /// the next load. Failures are only logged; the caller is not told.
         /// </summary>
         public static void CreateFilesCacheFile(Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> filesDict, string cacheFilePathName)
@@ -177,7 +177,7 @@ namespace SyncFolder.Win32Task.Helpers
                 foreach (var file in filesDict.OrderBy(f => f.Key))
                 {
                     if (file.Value.Status == Win32FilesAndFoldersCollector.FileBackupProperties.CopyStatus.Success ||
-                        file.Value.Status == Win32FilesAndFoldersCollector.FileBackupProperties.CopyStatus.Irrelevant)
+                        file.Value.Status == Win32FilesAndFoldersCollector.FileBackupProperties.CopyStatus.NotCopied)
                     {
                         // Field order must match the reader: 0 path, 1 text time, 2 length, 3
                         // binary time.
@@ -193,7 +193,7 @@ namespace SyncFolder.Win32Task.Helpers
             }
         }
 
-        public static void CreateFoldersCacheFile(Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> foldersDict, string cacheFilePathName, bool ignoreSyncFailed)
+        public static void CreateFoldersCacheFile(Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> foldersDict, string cacheFilePathName, bool ignoreSyncFailed = false)
         {
             try
             {

@@ -132,7 +132,7 @@ namespace SyncFolder.Win32Task.Helpers
                     AuthenticateRequestResult googleAuthenticateResult = googleDriveDevice.Open();
                     // Any Google Drive state other than LoggedIn is reported as
                     // CouldNotAuthenticate.
-                    if (googleAuthenticateResult.AuthState == SignInState.LoggedIn)
+                    if (googleAuthenticateResult.AuthState == SignInState.Success)
                     {
                         result = googleDriveDevice;
                     }
@@ -147,7 +147,7 @@ namespace SyncFolder.Win32Task.Helpers
                 case MirrorCopyOptions.LocationDriveType.FTPServer:
                     FTPStorageDevice ftpStorageDevice = new FTPStorageDevice("FTP");
                     AuthenticateRequestResult ftpAuthResult = ftpStorageDevice.Initialize(serverName, serverPort, accountName, password, ftpConnectionMode, sslProtocol);
-                    if (ftpAuthResult.AuthState == SignInState.LoggedIn)
+                    if (ftpAuthResult.AuthState == SignInState.Success)
                     {
                         result = ftpStorageDevice;
                         // FTP and SFTP sessions stay open after login, so the caller must log out.
@@ -186,7 +186,7 @@ namespace SyncFolder.Win32Task.Helpers
                 case MirrorCopyOptions.LocationDriveType.SFTPServer:
                     SFTPStorageDevice sFTPStorageDevice = new SFTPStorageDevice("SFTP");
                     AuthenticateRequestResult sftpAuthResult = sFTPStorageDevice.Initialize(serverName, serverPort, accountName, password, privKeyFilePathName, privKeyPassphrase);
-                    if (sftpAuthResult.AuthState == SignInState.LoggedIn)
+                    if (sftpAuthResult.AuthState == SignInState.Success)
                     {
                         result = sFTPStorageDevice;
                         logoutFromDevice = true;

@@ -8,7 +8,7 @@ namespace SyncFolder.Win32Task.Helpers
         /// Only the low 16 bits are compared, so a plain Win32 code and an HRESULT wrapping it map
         /// to the same result.
         /// </summary>
-        public static StorageDeviceErrorCode HResultToErrorCode(int hResult)
+        public static StorageDeviceErrorCode HResultToErrorCode(this int hResult)
         {
             switch (hResult & 0xffff)
             {

@@ -1,4 +1,3 @@
-using CwwUtilities.PortableDevices;
 using SyncFolder.Model;
 using SyncFolder.Win32Task.Helpers;
 using System;

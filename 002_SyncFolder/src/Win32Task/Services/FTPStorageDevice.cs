@@ -1,5 +1,4 @@
 using FluentFTP;
-using CwwUtilities.PortableDevices;
 using SyncFolder.Model;
 using SyncFolder.Win32Task.Helpers;
 using System;
@@ -99,7 +98,7 @@ namespace SyncFolder.Win32Task.Services
                     _ftpClient.EncryptionMode = FTPConnectionMode == 0 ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Implicit;
                     // SslProtocols.None lets the operating system pick the highest version it
                     // supports; otherwise TLS 1.2 is forced.
-                    _ftpClient.SslProtocols = sslProtocol == StorageDevice.TlsProtocol.OnlyHighest ? SslProtocols.None : SslProtocols.Tls12;
+                    _ftpClient.SslProtocols = sslProtocol == StorageDevice.TlsProtocol.LetOsDecide ? SslProtocols.None : SslProtocols.Tls12;
                     _ftpClient.ValidateCertificate += _ftpClient_ValidateCertificate;
                 }
                 _ftpClient.DataConnectionType = FtpDataConnectionType.PASV;
@@ -129,7 +128,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 // A 421 reply during login is reported as a lockout rather than as bad
                 // credentials.
-                requestResult.AuthState = e.CompletionCode.Equals("421") ? AuthenticateRequestResult.SignInState.UserLockedOut : AuthenticateRequestResult.SignInState.AuthError;
+                requestResult.AuthState = e.CompletionCode.Equals("421") ? AuthenticateRequestResult.SignInState.ServiceNotAvailable : AuthenticateRequestResult.SignInState.CouldNotAuthenticate;
                 requestResult.ErrorCode = e.HResult;
                 requestResult.ErrorMessage = e.Message;
                 ConditionalFileLogger.Log($"FTPStorageDevice.Initialize - FAIL-2, ErrorCode: {e.HResult}, {e.Message}");
@@ -137,9 +136,9 @@ namespace SyncFolder.Win32Task.Services
             catch (AuthenticationException e)
             {
                 // When the validation handler marked the certificate untrusted, the TLS failure is
-                // reported as TLSCertNotTrusted so the UI can show CertDetails and offer to trust
+                // reported as CertificateError so the UI can show CertDetails and offer to trust
                 // it.
-                requestResult.AuthState = _certTrusted ? AuthenticateRequestResult.SignInState.AuthError : AuthenticateRequestResult.SignInState.TLSCertNotTrusted;
+                requestResult.AuthState = _certTrusted ? AuthenticateRequestResult.SignInState.CouldNotAuthenticate : AuthenticateRequestResult.SignInState.CertificateError;
                 requestResult.ErrorCode = e.HResult;
                 requestResult.ErrorMessage = e.Message;
                 ConditionalFileLogger.Log($"FTPStorageDevice.Initialize - FAIL-3, ErrorCode: {e.HResult}, {e.Message}");
@@ -150,7 +149,7 @@ namespace SyncFolder.Win32Task.Services
                 // 0x..1315xx matches on a TLS connection.
                 if (FTPConnectionMode != 2 && (e.HResult & 0xFFFF00) == 0x131500)
                 {
-                    requestResult.AuthState = _certTrusted ? AuthenticateRequestResult.SignInState.TLSSecurityNotSupported : AuthenticateRequestResult.SignInState.TLSCertNotTrusted;
+                    requestResult.AuthState = _certTrusted ? AuthenticateRequestResult.SignInState.TLSSecurityNotSupported : AuthenticateRequestResult.SignInState.CertificateError;
                 }
                 else
                 {
@@ -356,6 +355,25 @@ namespace SyncFolder.Win32Task.Services
             return null;
         }
 
+        /// <summary>
+        /// Not supported: MaxReadStreamLimit is 0, so callers read a file whole with OpenRead.
+        /// </summary>
+        public Stream OpenRead(string sourceFilePathName, long startIndex, long maxNumberOfOctets)
+        {
+            LastError = "Partial reads are not supported";
+            return null;
+        }
+
+        /// <summary>
+        /// Not supported: CanCopyToStream is false.
+        /// </summary>
+        public StorageDeviceErrorCode CopyFile(string sourceFilePathName, Stream dstStream, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult)
+        {
+            errMsg = null;
+            hResult = 0;
+            return StorageDeviceErrorCode.NotSupported;
+        }
+
         public StorageDeviceErrorCode CopyFile(IStorageDevice srcDevice, string sourceFilePathName, string destinationFilePathName, long fileSize
             , Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult
             , bool allowOverwrite, DateTime createdDateTime, DateTime modifiedDateTime)
@@ -406,7 +424,7 @@ namespace SyncFolder.Win32Task.Services
             }
             else
             {
-                return CwwUtilities.PortableDevices.StorageDeviceErrorCode.None;
+                return StorageDeviceErrorCode.None;
             }
         }
 
@@ -565,7 +583,7 @@ namespace SyncFolder.Win32Task.Services
                 string safePathName = pathName.Replace('\\', '/');
                 string safeNewPathName = newPathName.Replace('\\', '/');
                 _ftpClient.Rename(safePathName, safeNewPathName);
-                return CwwUtilities.PortableDevices.StorageDeviceErrorCode.None;
+                return StorageDeviceErrorCode.None;
             }
             catch (Exception e)
             {
@@ -581,7 +599,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 string safePathName = pathName.Replace('\\', '/');
                 _ftpClient.DeleteFile(safePathName);
-                return CwwUtilities.PortableDevices.StorageDeviceErrorCode.None;
+                return StorageDeviceErrorCode.None;
             }
             catch (Exception e)
             {
@@ -597,7 +615,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 string safePathName = pathName.Replace('\\', '/');
                 _ftpClient.DeleteDirectory(safePathName);
-                return CwwUtilities.PortableDevices.StorageDeviceErrorCode.None;
+                return StorageDeviceErrorCode.None;
             }
             catch (Exception e)
             {

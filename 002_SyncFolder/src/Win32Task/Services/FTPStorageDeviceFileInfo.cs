@@ -210,7 +210,7 @@ namespace SyncFolder.Win32Task.Services
             }
         }
 
-        public FTPStorageDeviceFileInfo(FTPStorageDevice ftpStorageDevice, FluentFTP.FtpListItem fileItem, string pathName)
+        public FTPStorageDeviceFileInfo(FTPStorageDevice ftpStorageDevice, FluentFTP.FtpListItem fileItem, string pathName = null)
         {
             _ftpStorageDevice = ftpStorageDevice;
             _fileItem = fileItem;

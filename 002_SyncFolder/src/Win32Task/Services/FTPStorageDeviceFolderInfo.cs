@@ -1,5 +1,4 @@
 using FluentFTP;
-using CwwUtilities.PortableDevices;
 using SyncFolder.Win32Task.Extensions;
 using SyncFolder.Win32Task.Helpers;
 using System;
@@ -215,8 +214,17 @@ namespace SyncFolder.Win32Task.Services
             catch (Exception e)
             {
                 errorMessage = e.Message;
-                return CwwUtilities.PortableDevices.StorageDeviceErrorCode.UnhandledException;
+                return StorageDeviceErrorCode.UnhandledException;
             }
+        }
+
+        /// <summary>
+        /// Moving is not available on FTP servers; callers get NotSupported and nothing happens.
+        /// </summary>
+        public StorageDeviceErrorCode Move(string destinationPathName, out string errorMessage)
+        {
+            errorMessage = "";
+            return StorageDeviceErrorCode.NotSupported;
         }
 
         private string ToFriendlyPathName(string pathName)

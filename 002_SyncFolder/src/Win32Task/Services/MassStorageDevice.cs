@@ -148,6 +148,25 @@ namespace SyncFolder.Win32Task.Services
             return null;
         }
 
+        /// <summary>
+        /// Not supported: MaxReadStreamLimit is 0, so callers read a file whole with OpenRead.
+        /// </summary>
+        public Stream OpenRead(string sourceFilePathName, long startIndex, long maxNumberOfOctets)
+        {
+            LastError = "Partial reads are not supported";
+            return null;
+        }
+
+        /// <summary>
+        /// Not supported: CanCopyToStream is false.
+        /// </summary>
+        public StorageDeviceErrorCode CopyFile(string sourceFilePathName, Stream dstStream, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult)
+        {
+            errMsg = null;
+            hResult = 0;
+            return StorageDeviceErrorCode.NotSupported;
+        }
+
         public StorageDeviceErrorCode CopyFile(IStorageDevice srcDevice, String sourceFilePathName, String destinationFilePathName, long fileSize, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult, bool allowOverwrite, DateTime createdDateTime, DateTime modifiedDateTime)
         {
             // Between two mass storage devices, the native copy with progress is used, and it can

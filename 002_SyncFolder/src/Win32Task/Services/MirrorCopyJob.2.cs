@@ -182,10 +182,10 @@ namespace SyncFolder.Win32Task.Services
                             ConditionalFileLogger.Log(String.Format("Deleting {0} folders", nrOfFoldersToBeDeleted));
 
                             if (foldersAllowedToDeleteAtA.Count() != 0)
-                                DeleteFolders(foldersAllowedToDeleteAtA, _sourceStorageDevice, _sourceDOSDevicePath);
+                                DeleteFolders(foldersAllowedToDeleteAtA, _sourceStorageDevice, _sourceDOSDevicePath, false);
 
                             if (foldersAllowedToDeleteAtB.Count() != 0)
-                                DeleteFolders(foldersAllowedToDeleteAtB, _destinationStorageDevice, _destinationDOSDevicePath);
+                                DeleteFolders(foldersAllowedToDeleteAtB, _destinationStorageDevice, _destinationDOSDevicePath, false);
 
                             // Stores the count after the deletions ran, so the number shown in the
                             // report matches the sets that were passed to DeleteFolders.
@@ -254,9 +254,9 @@ namespace SyncFolder.Win32Task.Services
                                     filesDeletedOnLocB.Add(conflictFile.RelativePathName);
                             }
 
-                            // In Ignore mode, the deleted-file lists are assigned to these "not to
+                            // In report mode, the deleted-file lists are assigned to these "not to
                             // copy" lists by reference, so both names refer to the same list.
-                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.Ignore)
+                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                             {
                                 filesNotToCopyBecauseDeletedAtA = filesDeletedOnLocA;
                                 filesNotToCopyBecauseDeletedAtB = filesDeletedOnLocB;
@@ -309,13 +309,13 @@ namespace SyncFolder.Win32Task.Services
                                 // target or a disconnect, the B to A copy and the conflict copies
                                 // are skipped.
                                 if (filesAllowedToCopyAtA.Count() != 0)
-                                    copyResult = CopyFiles(filesAllowedToCopyAtA, _taskReq.Task.HistoryFileTypes);
+                                    copyResult = CopyFiles(filesAllowedToCopyAtA, _taskReq.Task.HistoryFileTypes, filesNotToCopyBecauseDeletedAtB);
                                 if ((copyResult != CopyResult.CancelledByUser) &&
                                     (copyResult != CopyResult.NotEnoughSpaceOnTarget) &&
                                     (copyResult != CopyResult.DeviceHasDisconnected))
                                 {
                                     if (filesAllowedToCopyAtB.Count() != 0)
-                                        copyResult = CopyFiles(filesAllowedToCopyAtB, _taskReq.Task.HistoryFileTypes);
+                                        copyResult = CopyFiles(filesAllowedToCopyAtB, _taskReq.Task.HistoryFileTypes, filesNotToCopyBecauseDeletedAtA);
                                 }
 
                                 // Delayed processing, so we give priority to the latest files we want to copy
@@ -336,7 +336,7 @@ namespace SyncFolder.Win32Task.Services
                                     }
 
                                     if (copyResult == CopyResult.Success)
-                                        copyResult = CopyFiles(newestFilesFromConflictFiles, _taskReq.Task.HistoryFileTypes);
+                                        copyResult = CopyFiles(newestFilesFromConflictFiles, _taskReq.Task.HistoryFileTypes, null);
                                 }
                             }
                             else
@@ -406,7 +406,7 @@ namespace SyncFolder.Win32Task.Services
                                 _foldersRestoredAtA = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
                                 _foldersRestoredAtB = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
 
-                                if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.Ignore)
+                                if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                 {
                                     foreach (var singleFolder in singleFoldersAtA)
                                         taskExecutionConflict2.ConflictFolders.Add(new TaskExecutionConflict.FolderConflict { RelativePathName = singleFolder, IsSingle = true, InLocA = true });
@@ -471,10 +471,10 @@ namespace SyncFolder.Win32Task.Services
                                         ConditionalFileLogger.Log(String.Format("Deleting {0} files", nrOfFilesToBeDeleted));
 
                                         if (deleteTheseFilesAtA.Count() != 0)
-                                            DeleteFiles(deleteTheseFilesAtA, _sourceStorageDevice, _sourceDOSDevicePath);
+                                            DeleteFiles(deleteTheseFilesAtA, _sourceStorageDevice, _sourceDOSDevicePath, true);
 
                                         if (deleteTheseFilesAtB.Count() != 0)
-                                            DeleteFiles(deleteTheseFilesAtB, _destinationStorageDevice, _destinationDOSDevicePath);
+                                            DeleteFiles(deleteTheseFilesAtB, _destinationStorageDevice, _destinationDOSDevicePath, false);
 
                                     }
                                     else
@@ -487,7 +487,7 @@ namespace SyncFolder.Win32Task.Services
                                     var uncopiedFilesAtB = locB2AFilesToProcess.Where(f => (!f.Value.MustBeCopied));
 
 
-                                    if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.Ignore)
+                                    if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                     {
                                         foreach (var singleFile in uncopiedFilesAtA)
                                             taskExecutionConflict2.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = singleFile.Key, IsSingle = true, InLocA = true });
@@ -609,11 +609,11 @@ namespace SyncFolder.Win32Task.Services
                                                 locAFolders.Add(folder.Key, folder.Value);
 
 
-                                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.Ignore)
+                                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                             {
                                                 foreach (var singleFolder in singleFoldersAtA)
                                                 {
-                                                    // In Ignore mode, single-sided folders keep their
+                                                    // In report mode, single-sided folders keep their
                                                     // previous entry, marked IsSingle, so the next run
                                                     // still knows they exist at one location only.
                                                     var foldersKept = _prevFoldersAtLocA.FirstOrDefault(k => k.Key == singleFolder);
@@ -657,7 +657,7 @@ namespace SyncFolder.Win32Task.Services
                                                 locBFolders.Add(folder.Key, folder.Value);
 
 
-                                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.Ignore)
+                                            if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                             {
                                                 foreach (var singleFolder in singleFoldersAtB)
                                                 {
@@ -724,15 +724,15 @@ namespace SyncFolder.Win32Task.Services
                                     CreateResultFiles(_taskReq.Task, filesCopiedToB, filesCopiedToA, foldersToCopyAtA, foldersToCopyAtB, filesAllowedToDeleteAtA, foldersAllowedToDeleteAtA, filesAllowedToDeleteAtB, foldersAllowedToDeleteAtB, filesNotToCopyBecauseFolderDeletedAtB, filesNotToCopyBecauseFolderDeletedAtA, keptFilesAtA, keptFilesAtB, lastModFilesActionSelected == FileCopyMode.CopyNewerWithRenameOlder ? newestFilesFromConflictFiles : null, taskExecutionConflict2.ConflictFiles.Where(conflict => conflict.IsModified), lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtA : null, lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtB : null);
 
                                     // The conflict set is saved only when it holds files.
-                                    // Folder-only conflicts from Ignore mode are not written on
+                                    // Folder-only conflicts from report mode are not written on
                                     // their own.
                                     if (taskExecutionConflict2.ConflictFiles.Count != 0)
                                         taskExecutionConflict2.Save();
 
                                     // A clean run with no failed files, no delete error and no
-                                    // folder sync error gets cMaxSyncFolderHist cast to a status.
-                                    // Any error gives PartialBackupWithErrors.
-                                    var taskStatus = (TaskBackupStatus)((_nrOfFilesFailed == 0) && (!_mirrorDeleteError) && (!_syncFoldersError) ? cMaxSyncFolderHist : (Int32)TaskBackupStatus.PartialBackupWithErrors);
+                                    // folder sync error is a Success. Any error gives
+                                    // PartialBackupWithErrors.
+                                    var taskStatus = (TaskBackupStatus)((_nrOfFilesFailed == 0) && (!_mirrorDeleteError) && (!_syncFoldersError) ? (Int32)TaskBackupStatus.Success : (Int32)TaskBackupStatus.PartialBackupWithErrors);
                                     result = new SyncFolder.Model.TaskBackupResult(_taskReq.Task.ID)
                                     {
                                         Status = taskStatus

@@ -1,7 +1,5 @@
-using CwwUtilities.PortableDevices;
 using Newtonsoft.Json;
 using SyncFolder.Model;
-using SyncFolder.Win32Task.Arguments;
 using SyncFolder.Win32Task.Helpers;
 using System;
 using System.Collections.Generic;
@@ -89,7 +87,7 @@ namespace SyncFolder.Win32Task.Services
             string deviceName = _taskReq.Task.SourceDevice == null ? null : _taskReq.Task.SourceDevice.Name;
             int deviceNrPort = _taskReq.Task.SourceDevice == null ? 0 : _taskReq.Task.SourceDevice.Port;
             string deviceAuthorizedUser = _taskReq.Task.SourceDevice == null ? null : _taskReq.Task.SourceDevice.AuthorizedUser;
-            _sourceStorageDevice = StorageDeviceHelper.OpenStorageDevice(_taskReq.Task.SourcePath, _taskReq.SourceDriveLetter, _taskReq.Task.SourceDriveType, sourceDeviceId, deviceName, deviceNrPort, _taskReq.SourceAccountName, _taskReq.SourcePassword, deviceAuthorizedUser, _taskReq.Task.SourceDevice == null ? 0 : _taskReq.Task.SourceDevice.FTPConnectionMode, _taskReq.Task.SourceDevice == null ? StorageDevice.TlsProtocol.Auto : _taskReq.Task.SourceDevice.TLSProtocol, _taskReq.Task.SourceDevice == null ? null : _taskReq.Task.SourceDevice.PrivKeyFilePathName, _taskReq.PrivKeyPassphraseA, out _logoutFromSourceDrive, _taskReq.Task.NrOfFileCopyRetries, out error, out nrOfFTPDeviceErrorsEncountered, out internalErrorMessage);
+            _sourceStorageDevice = StorageDeviceHelper.OpenStorageDevice(_taskReq.Task.SourcePath, _taskReq.SourceDriveLetter, _taskReq.Task.SourceDriveType, sourceDeviceId, deviceName, deviceNrPort, _taskReq.SourceAccountName, _taskReq.SourcePassword, deviceAuthorizedUser, _taskReq.Task.SourceDevice == null ? 0 : _taskReq.Task.SourceDevice.FTPConnectionMode, _taskReq.Task.SourceDevice == null ? StorageDevice.TlsProtocol.LetOsDecide : _taskReq.Task.SourceDevice.TLSProtocol, _taskReq.Task.SourceDevice == null ? null : _taskReq.Task.SourceDevice.PrivKeyFilePathName, _taskReq.PrivKeyPassphraseA, out _logoutFromSourceDrive, _taskReq.Task.NrOfFileCopyRetries, out error, out nrOfFTPDeviceErrorsEncountered, out internalErrorMessage);
 
             if (_sourceStorageDevice == null)
             {
@@ -130,7 +128,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 ConditionalFileLogger.Log(string.Format("Can't get directory {0}, errorCode: {1}", _sourceDOSDevicePath, _sourceStorageDeviceFolderInfo.ErrorCode));
                 if (OnCopyError != null)
-                    OnCopyError(this, new CopyErrorEventArgs() { Error = _sourceStorageDeviceFolderInfo.Error ? BackupError.DeviceNotAccessible : BackupError.SourceFolderDoesNotExist, SourcePath = FriendlyDosDevicePathNameWithIStorageDevice(_sourceDOSDevicePath, _taskReq.SourceAccountName, _sourceStorageDevice, _taskReq.Task.SourceDriveType), TriggeredBy = CopyErrorEventArgs.ErrorTrigger.LocA, Message = _sourceStorageDeviceFolderInfo.ErrorMessage });
+                    OnCopyError(this, new CopyErrorEventArgs() { Error = _sourceStorageDeviceFolderInfo.Error ? BackupError.DeviceNotAccessible : BackupError.SourcePathNotAvailable, SourcePath = FriendlyDosDevicePathNameWithIStorageDevice(_sourceDOSDevicePath, _taskReq.SourceAccountName, _sourceStorageDevice, _taskReq.Task.SourceDriveType), TriggeredBy = CopyErrorEventArgs.ErrorTrigger.LocA, Message = _sourceStorageDeviceFolderInfo.ErrorMessage });
                 return new TaskBackupResult(_taskReq.Task.ID) { Status =_sourceStorageDeviceFolderInfo.Error ? TaskBackupStatus.DeviceNotAccessible : TaskBackupStatus.SourceFolderDoesNotExist };
             }
 
@@ -164,7 +162,7 @@ namespace SyncFolder.Win32Task.Services
             string deviceName = _taskReq.Task.DestinationDevice == null ? null : _taskReq.Task.DestinationDevice.Name;
             int deviceNrPort = _taskReq.Task.DestinationDevice == null ? 0 : _taskReq.Task.DestinationDevice.Port;
             string deviceAuthorizedUser = _taskReq.Task.DestinationDevice == null ? null : _taskReq.Task.DestinationDevice.AuthorizedUser;
-            _destinationStorageDevice = StorageDeviceHelper.OpenStorageDevice(_taskReq.Task.DestinationPath, _taskReq.DestinationDriveLetter, destDriveType, destinationDeviceId, deviceName, deviceNrPort, _taskReq.DestinationAccountName, _taskReq.DestinationPassword, deviceAuthorizedUser, _taskReq.Task.DestinationDevice == null ? 0 : _taskReq.Task.DestinationDevice.FTPConnectionMode, _taskReq.Task.DestinationDevice == null ? StorageDevice.TlsProtocol.Auto : _taskReq.Task.DestinationDevice.TLSProtocol, _taskReq.Task.DestinationDevice == null ? null : _taskReq.Task.DestinationDevice.PrivKeyFilePathName, _taskReq.PrivKeyPassphraseB, out _logoutFromDestinationDrive, _taskReq.Task.NrOfFileCopyRetries, out error, out nrOfFTPDeviceErrorsEncountered, out internalErrorMessage);
+            _destinationStorageDevice = StorageDeviceHelper.OpenStorageDevice(_taskReq.Task.DestinationPath, _taskReq.DestinationDriveLetter, destDriveType, destinationDeviceId, deviceName, deviceNrPort, _taskReq.DestinationAccountName, _taskReq.DestinationPassword, deviceAuthorizedUser, _taskReq.Task.DestinationDevice == null ? 0 : _taskReq.Task.DestinationDevice.FTPConnectionMode, _taskReq.Task.DestinationDevice == null ? StorageDevice.TlsProtocol.LetOsDecide : _taskReq.Task.DestinationDevice.TLSProtocol, _taskReq.Task.DestinationDevice == null ? null : _taskReq.Task.DestinationDevice.PrivKeyFilePathName, _taskReq.PrivKeyPassphraseB, out _logoutFromDestinationDrive, _taskReq.Task.NrOfFileCopyRetries, out error, out nrOfFTPDeviceErrorsEncountered, out internalErrorMessage);
 
             if (_destinationStorageDevice == null)
             {
@@ -204,7 +202,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 ConditionalFileLogger.Log(string.Format("Can't get directory {0}, step: 1, errorCode: {1}", _destinationDOSDevicePath, folderInfo.ErrorCode));
                 if (OnCopyError != null)
-                    OnCopyError(this, new CopyErrorEventArgs() { Error = folderInfo.Error ? BackupError.DeviceNotAccessible : BackupError.DestinationFolderDoesNotExist, DestinationPath = destinationPath, TriggeredBy = CopyErrorEventArgs.ErrorTrigger.LocB });
+                    OnCopyError(this, new CopyErrorEventArgs() { Error = folderInfo.Error ? BackupError.DeviceNotAccessible : BackupError.DestinationPathNotAvailable, DestinationPath = destinationPath, TriggeredBy = CopyErrorEventArgs.ErrorTrigger.LocB });
                 return new TaskBackupResult(_taskReq.Task.ID) { Status = folderInfo.Error ? TaskBackupStatus.DeviceNotAccessible : TaskBackupStatus.DestinationFolderDoesNotExist };
             }
 

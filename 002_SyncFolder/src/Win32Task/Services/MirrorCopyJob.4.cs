@@ -6,7 +6,6 @@ using System.Linq;
 using SyncFolder.Model;
 using SyncFolder.Win32Task.Extensions;
 using SyncFolder.Win32Task.Helpers;
-using SyncFolder.Win32Task.Model;
 using IOPath = System.IO.Path;
 
 namespace SyncFolder.Win32Task.Services
@@ -596,7 +595,7 @@ namespace SyncFolder.Win32Task.Services
 
                 OnCopyError?.Invoke(this, new CopyErrorEventArgs()
                 {
-                  Error = file.MustBeRenamed ? BackupError.RenameFileFailed : BackupError.CopyFileFailed,
+                  Error = file.MustBeRenamed ? BackupError.RenameError : BackupError.CopyError,
                   SourcePath = sourceFilePathNamePrint,
                   DestinationPath = destinationFilePathNamePrint,
                   Message = !String.IsNullOrEmpty(errMessage) ? errMessage.Split('\n')[0].TrimEnd() : "",
@@ -619,8 +618,8 @@ namespace SyncFolder.Win32Task.Services
                     //
                     parentFolderCreationFailed = true;
                     result = intOpError == StorageDeviceErrorCode.DeviceIsFull 
-                      ? CopyResult.DestinationMediumIsFull 
-                      : CopyResult.DestinationDriveNotAvailable;
+                      ? CopyResult.NotEnoughSpaceOnTarget 
+                      : CopyResult.DeviceHasDisconnected;
                     break;
 
                   default:

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SyncFolder.Model;
-using SyncFolder.Storage.Web;
 using SyncFolder.Win32Task.Helpers;
 
 namespace SyncFolder.Win32Task.Services
@@ -118,10 +117,9 @@ namespace SyncFolder.Win32Task.Services
                                     savedFileError == StorageDeviceErrorCode.DeviceHasDisconnected)
                                 {
                                     giveUp = true;
-                                    // A disconnected device is reported as
-                                    // SourceIsMissingTheRestCancelled, and this result replaces
-                                    // any OneOrMoreErrors set earlier.
-                                    copyResult = savedFileError == StorageDeviceErrorCode.DeviceIsFull ? CopyResult.DeviceIsFullTheRestCancelled : CopyResult.SourceIsMissingTheRestCancelled;
+                                    // A disconnected device is reported as DeviceHasDisconnected,
+                                    // and this result replaces any OneOrMoreErrors set earlier.
+                                    copyResult = savedFileError == StorageDeviceErrorCode.DeviceIsFull ? CopyResult.NotEnoughSpaceOnTarget : CopyResult.DeviceHasDisconnected;
                                 }
                                 else
                                 {
@@ -174,7 +172,7 @@ namespace SyncFolder.Win32Task.Services
                                                                                 _taskReq.Task.ExcludeHiddenFolders,
                                                                                 _taskReq.Task.ExcludeSystemFolders,
                                                                                 _taskReq.Task.DontCopyEmptyFolders,
-                                                                                _taskReq.Task.FilesFilterMode == MirrorCopyOptions.FilesFilter.IncludeFileTypesOnly ? _taskReq.Task.IncludedFileTypes : null,
+                                                                                _taskReq.Task.FilesFilterMode == SyncFilterModes.INCLUSIVE ? _taskReq.Task.IncludedFileTypes : null,
                                                                                 _taskReq.Task.ExcludedFileTypes,
                                                                                 _taskReq.Task.ExcludedSubFolderNames,
                                                                                 rfilesToCopyDict,

@@ -526,7 +526,7 @@ namespace SyncFolder.Win32Task.Services
                 case MirrorCopyOptions.LocationDriveType.FTPServer:
                     // Explicit mode gives "ftp" and any other mode gives "ftps", the same mapping
                     // used in FriendlyDosDevicePathNameWithIStorageDevice.
-                    string ftpAccess1 = task.SourceDevice.FTPConnectionMode == FtpEncryptionMode.Explicit ? "ftp" : "ftps";
+                    string ftpAccess1 = task.SourceDevice.FTPConnectionMode == (int)FtpEncryptionMode.Explicit ? "ftp" : "ftps";
                     return ftpAccess1 + "://" + accountName + "@" + task.SourceDevice.Name + task.SourcePath.Replace('\\', '/');
                 case MirrorCopyOptions.LocationDriveType.SFTPServer:
                     return "sftp://" + accountName + "@" + task.SourceDevice.Name + task.SourcePath.Replace('\\', '/');
@@ -547,7 +547,7 @@ namespace SyncFolder.Win32Task.Services
                 case MirrorCopyOptions.LocationDriveType.OneDrive:
                     return @"OneDrive\" + task.DestinationPath;
                 case MirrorCopyOptions.LocationDriveType.FTPServer:
-                    string ftpAccess = task.DestinationDevice.FTPConnectionMode == FtpEncryptionMode.Explicit ? "ftp" : "ftps";
+                    string ftpAccess = task.DestinationDevice.FTPConnectionMode == (int)FtpEncryptionMode.Explicit ? "ftp" : "ftps";
                     // A trailing slash is trimmed on the destination path only. The source variant
                     // keeps it.
                     return ftpAccess + "://" + accountName + "@" + task.DestinationDevice.Name + task.DestinationPath.Replace('\\', '/').TrimEnd(new char[] { '/' });
@@ -596,7 +596,7 @@ namespace SyncFolder.Win32Task.Services
                 FTPStorageDevice ftpDevice = device as FTPStorageDevice;
                 // A device that is not an FTPStorageDevice, or an Explicit connection mode, gives
                 // "ftp". Any other mode gives "ftps".
-                string ftpAccess = (ftpDevice != null && ftpDevice.FTPConnectionMode != FtpEncryptionMode.Explicit) ? "ftps" : "ftp";
+                string ftpAccess = (ftpDevice != null && ftpDevice.FTPConnectionMode != (int)FtpEncryptionMode.Explicit) ? "ftps" : "ftp";
                 return ftpAccess + "://" + accountName + "@" + device.Name + @"/" + pathName.Replace('\\', '/');
             }
 

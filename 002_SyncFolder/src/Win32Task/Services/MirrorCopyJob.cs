@@ -1,8 +1,5 @@
 using Microsoft.WindowsAPICodePack.Shell;
 using SyncFolder.Model;
-using SyncFolder.Model.RemoteStorage;
-using SyncFolder.Model.RemoteStorage.OneDrive.V2;
-using SyncFolder.Win32.Tasks;
 using SyncFolder.Win32Task.Helpers;
 using System;
 using System.Collections.Generic;
@@ -375,7 +372,7 @@ namespace SyncFolder.Win32Task.Services
                             {
                                 // On a first real run, destination deletions are not performed.
                                 // The job only flags that confirmation is needed. That flag later
-                                // makes the result ConfirmationRequired and keeps the restore
+                                // makes the result DeleteItemsConfirmationRequired and keeps the restore
                                 // cache from being written. A simulated run never raises the flag.
                                 if (_notExecutedBefore == true && !_runSimulated)
                                 {
@@ -400,7 +397,7 @@ namespace SyncFolder.Win32Task.Services
 
                                     // Deletions target the destination device, using its DOS
                                     // device path.
-                                    DeleteFiles(filesToDelete, _destinationStorageDevice, _destinationDOSDevicePath);
+                                    DeleteFiles(filesToDelete, _destinationStorageDevice, _destinationDOSDevicePath, false);
                                 }
                             }
                             else
@@ -446,7 +443,7 @@ namespace SyncFolder.Win32Task.Services
 
                                     ConditionalFileLogger.Log(string.Format("Deleting {0} folders", foldersToDelete.Count));
 
-                                    DeleteFolders(foldersToDelete, _destinationStorageDevice, _destinationDOSDevicePath);
+                                    DeleteFolders(foldersToDelete, _destinationStorageDevice, _destinationDOSDevicePath, true);
                                 }
                             }
                             else
@@ -466,7 +463,7 @@ namespace SyncFolder.Win32Task.Services
 
                             ConditionalFileLogger.Log(string.Format("Copying {0} files", _nrOfFilesToBeCopied));
 
-                            cr = CopyFiles(filesToBeCopied, _taskReq.Task.HistoryFileTypes);
+                            cr = CopyFiles(filesToBeCopied, _taskReq.Task.HistoryFileTypes, null);
                         }
                         else
                         {
@@ -664,7 +661,7 @@ namespace SyncFolder.Win32Task.Services
                                             // failures when the status is chosen.
                                             if (_requireConfirmationToDeleteItems == true)
                                             {
-                                                r = TaskBackupStatus.ConfirmationRequired;
+                                                r = TaskBackupStatus.DeleteItemsConfirmationRequired;
                                             }
                                             else
                                             {
@@ -675,11 +672,11 @@ namespace SyncFolder.Win32Task.Services
                                                 if ((_nrOfFilesFailed == 0 && !_mirrorDeleteError && !_syncFoldersError &&
                                                      _invalidFilesAtLocA.Count == 0 && _invalidFilesAtLocB.Count == 0))
                                                 {
-                                                    r = TaskBackupStatus.BackupOperationFinishedWithSuccess;
+                                                    r = TaskBackupStatus.Success;
                                                 }
                                                 else
                                                 {
-                                                    r = TaskBackupStatus.BackupOperationFinishedWithFailures;
+                                                    r = TaskBackupStatus.PartialBackupWithErrors;
                                                 }
                                             }
 

@@ -96,7 +96,7 @@ namespace SyncFolder.Win32Task.Services
                 // A connection exception after the key was rejected is reported as
                 // UntrustedHostKey. The caller can then show HostKeyAlgorithm and HostFingerprints
                 // and let the user decide whether to trust the host.
-                requestResult.AuthState = _hostKeyTrusted ? AuthenticateRequestResult.SignInState.Error : AuthenticateRequestResult.SignInState.UntrustedHostKey;
+                requestResult.AuthState = _hostKeyTrusted ? AuthenticateRequestResult.SignInState.Error : AuthenticateRequestResult.SignInState.HostKeyError;
                 requestResult.ErrorCode = e.HResult;
                 requestResult.ErrorMessage = e.Message;
             }

@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Timers;
-using SyncFolder.Model.Win32TaskModel.Crypto;
 using System.Threading;
-using SyncFolder.Win32Task.Models;
 using System.Security;
 
 namespace SyncFolder.Win32Task.Services
@@ -29,6 +27,11 @@ namespace SyncFolder.Win32Task.Services
             public bool IsLocA { get; set; }
             public bool RenamedByOtherLocation { get; set; }
             public bool IsOlderThanFolderInOtherLoc { get; set; }
+            /// <summary>
+            /// A folder that exists at one location only (IsSingle) is not copied to the other.
+            /// </summary>
+            public bool MustBeCopied => !IsSingle;
+            public string PathName { get; set; }
         }
 
         public class FileBackupProperties
@@ -539,7 +542,7 @@ namespace SyncFolder.Win32Task.Services
                                                                 Dictionary<string, FolderBackupProperties> foldersDict,
                                                                 bool ignoreFileModifiedDateTime,
                                                                 bool ignoreFolderModifiedDateTime,
-                                                                bool ignoreIfOlderOrOnlyCaseChange)
+                                                                bool ignoreIfOlderOrOnlyCaseChange = false)
         {
             foreach (var item in sourceFilesDict.Except(matchFilesDict, new FilesDictionaryComparer(ignoreFileModifiedDateTime, ignoreIfOlderOrOnlyCaseChange)))
             {

@@ -1,0 +1,12 @@
+namespace SyncFolder.Win32Task.Services
+{
+    /// <summary>
+    /// Outcome of FileExt.CopyFileWithProgress.
+    /// </summary>
+    public enum TransferResult
+    {
+        Success,
+        Failed,
+        Cancelled
+    }
+}
