@@ -1060,7 +1060,8 @@ namespace SyncFolder.Win32Task
                             try
                             {
                                 X509Certificate2 cert = new X509Certificate2(data);
-                                store.Open(OpenFlags.MaxAllowed);
+                                // ReadWrite as well: Mono opens a MaxAllowed store read-only.
+                                store.Open(OpenFlags.MaxAllowed | OpenFlags.ReadWrite);
                                 store.Add(cert);
                                 store.Close();
                                 success = true;
