@@ -19,10 +19,13 @@ namespace SyncFolder.Tests
     {
         private readonly Process _process;
         private readonly List<JObject> _lines = new List<JObject>();
+        private readonly bool _keepDataFolder;
 
-        public HelperSession(string statusReply = null, string mode = "/enableLogging", IDictionary<string, string> environment = null)
+        /// <param name="dataFolder">The package data folder of an earlier session, to go on from its state.</param>
+        public HelperSession(string statusReply = null, string mode = "/enableLogging", IDictionary<string, string> environment = null, string dataFolder = null)
         {
-            DataFolder = Path.Combine(Path.GetTempPath(), "syncfolder-test-" + Guid.NewGuid().ToString("N"));
+            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "syncfolder-test-" + Guid.NewGuid().ToString("N"));
+            _keepDataFolder = dataFolder != null;
             Directory.CreateDirectory(DataFolder);
             var storeApp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StoreApp.exe");
             var arguments = "\"" + storeApp + "\" " + (statusReply == null ? "" : "--status-reply \"" + statusReply.Replace("\"", "\\\"") + "\" ") + "7 " + mode;
@@ -91,6 +94,13 @@ namespace SyncFolder.Tests
                 return _lines.ToList();
         }
 
+        /// <summary>Sends the request and waits for the helper to end, as the last step of a session.</summary>
+        public void Finish(object request, int timeoutSeconds = 120)
+        {
+            Send(request);
+            WaitForExit(timeoutSeconds);
+        }
+
         public int WaitForExit(int timeoutSeconds = 60)
         {
             Assert.True(_process.WaitForExit(timeoutSeconds * 1000), "The helper did not exit");
@@ -115,13 +125,8 @@ namespace SyncFolder.Tests
                     helper.Kill();
                 _process.Kill();
             }
-            try
-            {
-                Directory.Delete(DataFolder, true);
-            }
-            catch (IOException)
-            {
-            }
+            if (!_keepDataFolder)
+                TestFolder.Delete(DataFolder);
         }
     }
 }

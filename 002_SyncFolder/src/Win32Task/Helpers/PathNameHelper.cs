@@ -47,7 +47,8 @@ namespace SyncFolder.Win32Task.Helpers
             {
                 case MirrorCopyOptions.LocationDriveType.Unspecified:
                 case MirrorCopyOptions.LocationDriveType.LocalOrNetwork:
-                    return @"\\?\" + pathName;
+                    // Mono has no \\?\ namespace and takes long paths as they are.
+                    return System.IO.Path.DirectorySeparatorChar == '\\' ? @"\\?\" + pathName : pathName;
 
                 case MirrorCopyOptions.LocationDriveType.MTPDevice:
                 case MirrorCopyOptions.LocationDriveType.OneDrive:

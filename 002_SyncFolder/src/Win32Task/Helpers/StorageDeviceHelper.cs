@@ -53,9 +53,9 @@ namespace SyncFolder.Win32Task.Helpers
                     }
                     else
                     {
-                        // "E:\" for a drive letter, which Directory.Exists can probe. A path
-                        // starting with \\ is checked by logging into its share instead.
-                        string root = storageDevicePathName.Substring(0, 3);
+                        // "E:\" for a drive letter ("/" on Mono), which Directory.Exists can probe.
+                        // A path starting with \\ is checked by logging into its share instead.
+                        string root = Path.GetPathRoot(storageDevicePathName);
 
                         if (!root.StartsWith(@"\\") && !Directory.Exists(root))
                         {
@@ -276,7 +276,8 @@ namespace SyncFolder.Win32Task.Helpers
                     return pathName;
 
                 default:
-                    return @"\\?\" + pathName;
+                    // Mono has no \\?\ namespace and takes long paths as they are.
+                    return Path.DirectorySeparatorChar == '\\' ? @"\\?\" + pathName : pathName;
             }
         }
     }

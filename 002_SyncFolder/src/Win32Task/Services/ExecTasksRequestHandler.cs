@@ -127,9 +127,10 @@ namespace SyncFolder.Win32Task.Services
          {
             // A state change cancels any pending throttled per-file progress message and resets
             // the tray icon, so a late copy-progress message or animation frame does not follow
-            // the new state.
+            // the new state. The job's events come on the worker thread, so the icon is set on
+            // the UI thread, where Mono's NotifyIcon paints it.
             throttler.Kill();
-            systrayNotifyIcon.Icon = Resources.SyncFolderSysTrayIcon16x16;
+            MainThreadDispatcher.Instance.Run(icon => systrayNotifyIcon.Icon = (Icon)icon, Resources.SyncFolderSysTrayIcon16x16);
 
             _result.Status = e.Status;
             _result.ScanProgress = 0;
@@ -272,7 +273,7 @@ namespace SyncFolder.Win32Task.Services
             {
                _currentScanProgressIconNr = 0;
             }
-            systrayNotifyIcon.Icon = _scanProgressIcons[_currentScanProgressIconNr];
+            MainThreadDispatcher.Instance.Run(icon => systrayNotifyIcon.Icon = (Icon)icon, _scanProgressIcons[_currentScanProgressIconNr]);
 
             _result.ScanProgress = e.NrOfFilesLocated;
 
@@ -357,7 +358,7 @@ namespace SyncFolder.Win32Task.Services
             // tray icon alone.
             if (iconNr != _currentCopyProgressIconNr)
             {
-               systrayNotifyIcon.Icon = _copyProgressIcons[iconNr];
+               MainThreadDispatcher.Instance.Run(icon => systrayNotifyIcon.Icon = (Icon)icon, _copyProgressIcons[iconNr]);
                _currentCopyProgressIconNr = iconNr;
             }
          };
