@@ -126,5 +126,128 @@ namespace SyncFolder.Tests
                 }
             }
         }
+
+        [Fact]
+        public void Simulate_ChangesNothingButCountsScansAndReports()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                string src = tree.Sub("src"), dst = tree.Sub("dst");
+                TestFolder.Write(src, 10, "a.txt=one", "b.txt=two");
+                // Enough folders for the scan to outlast the one-second progress timer.
+                for (var i = 0; i < 20000; i++)
+                    Directory.CreateDirectory(Path.Combine(src, "d" + i / 100, "e" + i % 100));
+                helper.Finish(ExecJob(Task("sim", src, dst, simulate: true)));
+
+                Assert.Contains(helper.Messages(), m => (string)m["MsgType"] == "TaskScanProgressIndication");
+                var finished = Finished(helper, "sim");
+                Assert.Equal(Success, (int)finished["Status"]);
+                Assert.Equal(2, (int)finished["NrOfFilesToCopy"]);
+                Assert.Empty(Directory.GetFileSystemEntries(dst));
+                Assert.StartsWith("Simulation", File.ReadAllText(Path.Combine(helper.LocalFolder, "sim-run.txt")));
+            }
+        }
+
+        [Fact]
+        public void TwoTasksRunOneAfterTheOther()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                TestFolder.Write(tree.Sub("src1"), 10, "one.txt=1");
+                TestFolder.Write(tree.Sub("src2"), 10, "two.txt=2");
+                helper.Finish(ExecJob(Task("first", tree["src1"], tree.Sub("dst1")), Task("second", tree["src2"], tree.Sub("dst2"))));
+
+                var finished = helper.Messages().Where(m => (string)m["MsgType"] == "TaskFinishedIndication").Select(m => (string)m["TaskId"]);
+                Assert.Equal(new[] { "first", "second" }, finished);
+                Assert.Equal(new[] { "one.txt=1" }, TestFolder.Read(tree["dst1"]));
+                Assert.Equal(new[] { "two.txt=2" }, TestFolder.Read(tree["dst2"]));
+            }
+        }
+
+        [Fact]
+        public void MissingSourceFolder_EndsTheTaskWithItsStatusAndAToast()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                string dst = tree.Sub("dst");
+                TestFolder.Write(dst, 10, "kept.txt=kept");
+                helper.Finish(ExecJob(Task("miss", tree["nothing-here"], dst)));
+
+                Assert.Equal(SourceFolderDoesNotExist, (int)Finished(helper, "miss")["Status"]);
+                Assert.Equal(new[] { "kept.txt=kept" }, TestFolder.Read(dst));
+                Assert.Contains("Source folder not available", File.ReadAllText(Path.Combine(helper.LocalFolder, "miss.log")));
+                Assert.Contains("[toast] Task 'Task miss' failed", helper.StandardError.ToString());
+            }
+        }
+
+        /// <summary>Enough files for the copy to last a while.</summary>
+        private static void WriteManyFiles(string folder)
+        {
+            for (var i = 0; i < 6000; i++)
+                File.WriteAllText(Path.Combine(folder, "f" + i + ".txt"), "file " + i);
+        }
+
+        [Fact]
+        public void SecondExecJobWhileOneRuns_IsRefused()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                WriteManyFiles(tree.Sub("src"));
+                helper.Send(ExecJob(Task("busy", tree["src"], tree.Sub("dst"))));
+                helper.WaitFor("TaskFileCopyStartedIndication");
+                helper.Send(ExecJob(Task("other", tree["src"], tree.Sub("dst2"))));
+                helper.WaitForExit(120);
+
+                var answers = helper.Messages().Where(m => (string)m["MsgType"] == "ExecJobResponse").Select(m => (bool)m["Success"]);
+                Assert.Equal(new[] { true, false }, answers);
+                Assert.DoesNotContain(helper.Messages(), m => (string)m["TaskId"] == "other");
+                Assert.Empty(Directory.GetFileSystemEntries(tree["dst2"]));
+            }
+        }
+
+        [Fact]
+        public void StopJob_CancelsTheCopyingJob()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                WriteManyFiles(tree.Sub("src"));
+                helper.Send(ExecJob(Task("stop", tree["src"], tree.Sub("dst"))));
+                helper.WaitFor("TaskFileCopyStartedIndication");
+                helper.Send(new { Request = "StopJob", TaskId = "stop" });
+                Assert.True((bool)helper.WaitFor("StopJobResponse")["IsStopped"]);
+                helper.WaitForExit(120);
+
+                var finished = Finished(helper, "stop");
+                Assert.Equal(BackupOperationCanceled, (int)finished["Status"]);
+                Assert.True((int)finished["NrOfFilesCopied"] < 6000);
+            }
+        }
+
+        [Fact]
+        public void StopJobWithoutAJob_EndsTheHelper()
+        {
+            using (var helper = new HelperSession())
+            {
+                helper.Finish(new { Request = "StopJob", TaskId = "none" });
+                Assert.False((bool)helper.WaitFor("StopJobResponse")["IsStopped"]);
+                Assert.Contains("Reason: JobFinished", helper.Log);
+            }
+        }
+
+        [Fact]
+        public void QueueJob_IsAnswered()
+        {
+            using (var helper = new HelperSession())
+            {
+                helper.Send(new { Request = "QueueJob", Task = Newtonsoft.Json.JsonConvert.SerializeObject(Task("later", "/tmp/a", "/tmp/b")) });
+                helper.WaitFor("QueueJobResponse");
+                helper.Finish(new { Request = "Exit" });
+            }
+        }
     }
 }

@@ -275,6 +275,7 @@ namespace SyncFolder.Win32Task.Services
                               OnFileCopyProgress?.Invoke(this,
                                 new FileCopyProgressEventArgs()
                                 {
+                                  FilePathName = sourceFilePathName,
                                   PercentageCompleted =
                                   (int) ((double) progress.BytesCopied / (double) file.Length * 100)
                                 });
@@ -493,6 +494,7 @@ namespace SyncFolder.Win32Task.Services
                           OnFileCopyProgress?.Invoke(this,
                             new FileCopyProgressEventArgs()
                             {
+                              FilePathName = sourceFilePathName,
                               PercentageCompleted = (int) ((double) progress.BytesCopied / (double) file.Length * 100)
                             });
                         }, _cancelToken, out errMessage, out lastHResult, true, 
@@ -520,6 +522,7 @@ namespace SyncFolder.Win32Task.Services
                                     OnFileCopyProgress?.Invoke(this,
                                       new FileCopyProgressEventArgs()
                                       {
+                                        FilePathName = sourceFilePathName,
                                         PercentageCompleted =
                                 (int) ((double) progress.BytesCopied / (double) file.Length * 100)
                                       });

@@ -84,6 +84,7 @@ namespace SyncFolder.Win32Task.Services
                                                                         // truncation.
                                                                         OnFileCopyProgress?.Invoke(this, new FileCopyProgressEventArgs()
                                                                         {
+                                                                            FilePathName = absArchiveFileName,
                                                                             PercentageCompleted = (int)((double)progress.BytesCopied / file.Value.Length * 100)
                                                                         });
                                                                     },
