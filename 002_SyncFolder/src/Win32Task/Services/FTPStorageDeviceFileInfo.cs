@@ -239,11 +239,12 @@ namespace SyncFolder.Win32Task.Services
         }
 
         /// <summary>
-        /// isCapitalizationRename is not used; every rename goes straight to the FTP device.
+        /// isCapitalizationRename is not used; every rename goes straight to the FTP device, within
+        /// the file's folder.
         /// </summary>
         public StorageDeviceErrorCode Rename(string newName, bool isCapitalizationRename, out string errorMessage)
         {
-            return _ftpStorageDevice.Rename(PathName, newName, out errorMessage);
+            return _ftpStorageDevice.Rename(PathName, global::System.IO.Path.Combine(global::System.IO.Path.GetDirectoryName(PathName), newName), out errorMessage);
         }
     }
 }

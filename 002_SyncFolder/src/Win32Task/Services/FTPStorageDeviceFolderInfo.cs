@@ -206,16 +206,8 @@ namespace SyncFolder.Win32Task.Services
 
         public StorageDeviceErrorCode Rename(string newName, out string errorMessage)
         {
-            try
-            {
-                errorMessage = null;
-                return StorageDeviceErrorCode.None;
-            }
-            catch (Exception e)
-            {
-                errorMessage = e.Message;
-                return StorageDeviceErrorCode.UnhandledException;
-            }
+            // The new name stays in the same parent folder.
+            return _ftpStorageDevice.Rename(PathName, Path.Combine(Path.GetDirectoryName(PathName), newName), out errorMessage);
         }
 
         /// <summary>
