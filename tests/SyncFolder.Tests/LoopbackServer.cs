@@ -7,8 +7,7 @@ using System.Net.Sockets;
 namespace SyncFolder.Tests
 {
     /// <summary>
-    /// A real server from Debian's packages, started for the tests on a free loopback port; it
-    /// prints "ready" once it listens.
+    /// A real server from Debian's packages, started for the tests on a free loopback port.
     /// </summary>
     public class LoopbackServer : IDisposable
     {
@@ -23,11 +22,27 @@ namespace SyncFolder.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
-            _process.ErrorDataReceived += (s, e) => { };
+            var output = new System.Text.StringBuilder();
+            _process.OutputDataReceived += (s, e) => output.AppendLine(e.Data);
+            _process.ErrorDataReceived += (s, e) => output.AppendLine(e.Data);
+            _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            var line = _process.StandardOutput.ReadLine();
-            if (line != "ready")
-                throw new InvalidOperationException($"{fileName} did not start: {line}");
+            for (var tries = 0; ; tries++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", Port))
+                        return;
+                }
+                catch (SocketException) when (tries < 100 && !_process.HasExited)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                catch (SocketException)
+                {
+                    throw new InvalidOperationException($"{fileName} did not start: {output}");
+                }
+            }
         }
 
         public int Port { get; }

@@ -13,5 +13,4 @@ if len(sys.argv) > 5:
     handler.certfile = sys.argv[5]
 handler.authorizer = authorizer
 server = FTPServer(("127.0.0.1", port), handler)
-print("ready", flush=True)
 server.serve_forever()
