@@ -880,10 +880,9 @@ namespace SyncFolder.Win32Task
                         ValueSet response = new ValueSet();
                         response.Add("MsgType", "GoogleDriveConnectResponse");
                         response.Add("Success", success);
-                        // This literal differs from the name given to the device. Hosts that read
-                        // DeviceID from this reply and send it back may not match device.Name in
-                        // HandleGetFoldersRequestAsync.
-                        response.Add("DeviceID", "Gooogle Drive");
+                        // The device's name, which HandleGetFoldersRequestAsync matches against the
+                        // DeviceID the host sends back.
+                        response.Add("DeviceID", "Google Drive");
                         response.Add("AccountEmailAddress", _googleDriveDevice.AccountEmailAddress);
                         response.Add("ErrorCode", result.ErrorCode);
                         response.Add("ErrorMessage", result.ErrorMessage);

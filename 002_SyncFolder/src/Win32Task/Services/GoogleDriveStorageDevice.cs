@@ -35,7 +35,7 @@ namespace SyncFolder.Win32Task.Services
         public string AccountEmailAddress { get; private set; }
         public bool CanCopyToStream { get; } = true;
         /// <summary>
-        /// Cache from backslash-separated relative paths to resolved folder items. It is filled
+        /// Cache from relative paths (with the platform's separator) to resolved folder items. It is filled
         /// only by GetDirectory and is never invalidated, so a folder deleted or renamed remotely
         /// stays cached for the lifetime of this instance.
         /// </summary>
@@ -70,7 +70,9 @@ namespace SyncFolder.Win32Task.Services
                 _driveService = new DriveService(new Google.Apis.Services.BaseClientService.Initializer()
                 {
                     HttpClientInitializer = _credential,
-                    ApplicationName = "SyncFolder"
+                    ApplicationName = "SyncFolder",
+                    // Google's own address unless the setting names another Drive v3 service.
+                    BaseUri = Environment.GetEnvironmentVariable("SYNCFOLDER_GOOGLEDRIVE_URI")
                 });
 
                 // Only the user field is requested. The About call both fills AccountEmailAddress
@@ -114,7 +116,9 @@ namespace SyncFolder.Win32Task.Services
         /// </summary>
         public IStorageDeviceFolderInfo DirectoryCreate(string path, DateTime createdDateTime, DateTime modifiedDateTime)
         {
-            string[] splitPath = path.Split('\\');
+            // Callers join with "\\" and with Path.Combine, which uses "/" on Mono.
+            path = path.Replace('\\', Path.DirectorySeparatorChar);
+            string[] splitPath = path.Split(Path.DirectorySeparatorChar);
             string parentId = "root";
             Google.Apis.Drive.v3.Data.File result = null;
             StorageDeviceErrorCode errCode;
@@ -172,6 +176,7 @@ namespace SyncFolder.Win32Task.Services
         /// </summary>
         public IStorageDeviceFolderInfo GetDirectory(string path)
         {
+            path = path.Replace('\\', Path.DirectorySeparatorChar);
             Google.Apis.Drive.v3.Data.File result = null;
             if (_knownFolders.ContainsKey(path))
             {
@@ -180,7 +185,7 @@ namespace SyncFolder.Win32Task.Services
             else
             {
                 string parentId = "root";
-                string[] splitPath = path.Split('\\');
+                string[] splitPath = path.Split(Path.DirectorySeparatorChar);
                 // Starting at the last segment assumes the immediate parent is cached. Each
                 // uncached ancestor level decrements j by one.
                 int j = splitPath.Length - 1;
@@ -219,7 +224,7 @@ namespace SyncFolder.Win32Task.Services
                     }
                     else
                     {
-                        tmpPath += @"\" + splitPath[i];
+                        tmpPath += Path.DirectorySeparatorChar + splitPath[i];
                     }
 
                     // Add throws on a duplicate key. This relies on the deepest cached ancestor
