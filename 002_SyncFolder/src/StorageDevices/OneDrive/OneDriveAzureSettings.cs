@@ -16,6 +16,9 @@ namespace SyncFolder.StorageDevices.OneDrive
         /// value unchanged.
         /// </summary>
         public static string cAuthority = $"https://login.microsoftonline.com/{cTenant}";
-        public static string cMSGraphURL = "https://graph.microsoft.com/v1.0/";
+        /// <summary>
+        /// Microsoft Graph, unless the setting SYNCFOLDER_MSGRAPH_URL names another service.
+        /// </summary>
+        public static string cMSGraphURL = System.Environment.GetEnvironmentVariable("SYNCFOLDER_MSGRAPH_URL") ?? "https://graph.microsoft.com/v1.0/";
     }
 }

@@ -81,7 +81,7 @@ namespace SyncFolder.StorageDevices.OneDrive
             var authProvider = new BaseBearerTokenAuthenticationProvider(tokenProvider);
 
             // Create Graph Service Client auth
-            GraphClient = new GraphServiceClient(authProvider);
+            GraphClient = new GraphServiceClient(authProvider, OneDriveAzureSettings.cMSGraphURL);
 
             return signInResult;
         }
@@ -102,7 +102,7 @@ namespace SyncFolder.StorageDevices.OneDrive
             var authProvider = new BaseBearerTokenAuthenticationProvider(tokenProvider);
 
             // Create Graph Service Client auth
-            GraphClient = new GraphServiceClient(authProvider);
+            GraphClient = new GraphServiceClient(authProvider, OneDriveAzureSettings.cMSGraphURL);
 
             return signInResult;
         }
@@ -227,6 +227,12 @@ namespace SyncFolder.StorageDevices.OneDrive
         /// </summary>
         public async Task<bool> RemoveAccountAsync(string accountName)
         {
+            if (_clientApp == null)
+            {
+                // Create MSAL PublicClient app
+                CreateMSALAppClient();
+            }
+
             var account = (await _clientApp.GetAccountsAsync()
                             .ConfigureAwait(false)).
                             FirstOrDefault(a => a.Username == accountName);

@@ -336,7 +336,12 @@ namespace SyncFolder.StorageDevices.OneDrive
         public Stream OpenRead(string sourceFilePathName)
         {
             var stream = _graphClient.Drives[_driveId].Root.ItemWithPath(sourceFilePathName).Content.GetAsync().GetAwaiter().GetResult();
-            return stream;
+            // The response stream can't seek, and the copy seeks the source, so the file (below
+            // MaxReadStreamLimit) is read into memory first.
+            var buffered = new MemoryStream();
+            stream.CopyTo(buffered);
+            buffered.Position = 0;
+            return buffered;
         }
 
         public Stream OpenRead(string sourceFilePathName, long startIndex, long maxNumberOfOctets)
@@ -497,6 +502,7 @@ namespace SyncFolder.StorageDevices.OneDrive
                             // server.
                             IProgress<long> progress = new Progress<long>(prog =>
                             {
+                                progressDelegate?.Invoke(new CopyProgress() { BytesCopied = prog });
                                 if (cancellationToken.IsCancellationRequested)
                                 {
                                     fileUploadTask.DeleteSessionAsync().GetAwaiter().GetResult();
