@@ -22,7 +22,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
+using LoopbackHttp;
 using Newtonsoft.Json.Linq;
 
 namespace GoogleDriveServer
@@ -59,30 +59,12 @@ namespace GoogleDriveServer
             sRoot = Path.GetFullPath(args[1]);
             Directory.CreateDirectory(sRoot);
             sPrefix = $"http://127.0.0.1:{args[0]}/";
-            var listener = new HttpListener();
-            listener.Prefixes.Add(sPrefix);
-            listener.Start();
             Console.WriteLine("Google Drive replacement on " + sPrefix + " serving " + sRoot);
-            while (true)
+            FolderServer.Serve(sPrefix, Handle, (response, e) =>
             {
-                var context = listener.GetContext();
-                try
-                {
-                    Handle(context.Request, context.Response);
-                }
-                catch (Exception e)
-                {
-                    var error = e as HttpError ?? new HttpError(500, "backendError", e.Message);
-                    try
-                    {
-                        Reply(context.Response, error.Code, new JObject { ["error"] = new JObject { ["code"] = error.Code, ["message"] = error.Message, ["errors"] = new JArray(new JObject { ["domain"] = "global", ["reason"] = error.Reason, ["message"] = error.Message }) } });
-                    }
-                    catch (Exception)
-                    {
-                        // The client has gone.
-                    }
-                }
-            }
+                var error = e as HttpError ?? new HttpError(500, "backendError", e.Message);
+                Reply(response, error.Code, new JObject { ["error"] = new JObject { ["code"] = error.Code, ["message"] = error.Message, ["errors"] = new JArray(new JObject { ["domain"] = "global", ["reason"] = error.Reason, ["message"] = error.Message }) } });
+            });
         }
 
         private static void Handle(HttpListenerRequest request, HttpListenerResponse response)
@@ -232,22 +214,7 @@ namespace GoogleDriveServer
         {
             if (!(info is FileInfo file))
                 throw new HttpError(403, "fileNotDownloadable", "Only files have content");
-            var content = File.ReadAllBytes(file.FullName);
-            long first = 0, last = content.Length - 1;
-            var range = Regex.Match(request.Headers["Range"] ?? "", @"bytes=(\d+)-(\d*)");
-            if (range.Success)
-            {
-                first = long.Parse(range.Groups[1].Value);
-                if (range.Groups[2].Value.Length != 0)
-                    last = Math.Min(last, long.Parse(range.Groups[2].Value));
-                response.StatusCode = 206;
-                response.Headers["Content-Range"] = $"bytes {first}-{last}/{content.Length}";
-            }
-            var length = (int)Math.Max(0, last - first + 1);
-            response.ContentType = "application/octet-stream";
-            response.ContentLength64 = length;
-            response.OutputStream.Write(content, (int)Math.Min(first, content.Length), length);
-            response.Close();
+            FolderServer.SendContent(request, response, file);
         }
 
         private static FileSystemInfo Update(FileSystemInfo info, JObject changes)
@@ -280,28 +247,11 @@ namespace GoogleDriveServer
         }
 
         /// <summary>Ids are "root" or the item's path below the root, in base64url.</summary>
-        private static string IdOf(FileSystemInfo info)
-        {
-            var relative = info.FullName.Substring(sRoot.Length).Trim('/');
-            return relative.Length == 0 ? "root" : Convert.ToBase64String(Encoding.UTF8.GetBytes(relative)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
+        private static string IdOf(FileSystemInfo info) => FolderServer.IdOf(sRoot, info);
 
         private static FileSystemInfo Find(string id)
         {
-            var relative = "";
-            if (id != "root")
-            {
-                var base64 = id.Replace('-', '+').Replace('_', '/');
-                try
-                {
-                    relative = Encoding.UTF8.GetString(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=')));
-                }
-                catch (FormatException)
-                {
-                    throw new HttpError(404, "notFound", "File not found: " + id);
-                }
-            }
-            var path = Path.Combine(sRoot, relative);
+            var path = Path.Combine(sRoot, FolderServer.PathOf(id) ?? throw new HttpError(404, "notFound", "File not found: " + id));
             if (Directory.Exists(path))
                 return new DirectoryInfo(path);
             if (File.Exists(path))
@@ -342,14 +292,6 @@ namespace GoogleDriveServer
                 return reader.ReadToEnd();
         }
 
-        private static void Reply(HttpListenerResponse response, int status, JToken body)
-        {
-            var bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
-            response.StatusCode = status;
-            response.ContentType = "application/json; charset=UTF-8";
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
+        private static void Reply(HttpListenerResponse response, int status, JToken body) => FolderServer.Reply(response, status, body, "application/json; charset=UTF-8");
     }
 }

@@ -23,7 +23,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
+using LoopbackHttp;
 using Newtonsoft.Json.Linq;
 
 namespace GraphServer
@@ -60,30 +60,12 @@ namespace GraphServer
             Directory.CreateDirectory(sRoot);
             sPrefix = $"http://127.0.0.1:{args[0]}/";
             sSliceDelay = args.Length > 2 ? int.Parse(args[2]) : 0;
-            var listener = new HttpListener();
-            listener.Prefixes.Add(sPrefix);
-            listener.Start();
             Console.WriteLine("Microsoft Graph replacement on " + sPrefix + "v1.0 serving " + sRoot);
-            while (true)
+            FolderServer.Serve(sPrefix, Handle, (response, e) =>
             {
-                var context = listener.GetContext();
-                try
-                {
-                    Handle(context.Request, context.Response);
-                }
-                catch (Exception e)
-                {
-                    var error = e as GraphError ?? new GraphError(500, "generalException", e.Message);
-                    try
-                    {
-                        Reply(context.Response, error.Status, new JObject { ["error"] = new JObject { ["code"] = error.Code, ["message"] = error.Message } });
-                    }
-                    catch (Exception)
-                    {
-                        // The client has gone.
-                    }
-                }
-            }
+                var error = e as GraphError ?? new GraphError(500, "generalException", e.Message);
+                Reply(response, error.Status, new JObject { ["error"] = new JObject { ["code"] = error.Code, ["message"] = error.Message } });
+            });
         }
 
         private static void Handle(HttpListenerRequest request, HttpListenerResponse response)
@@ -101,7 +83,7 @@ namespace GraphServer
             var download = Regex.Match(rawPath, "^/download/([\\w-]+)$");
             if (download.Success && method == "GET")
             {
-                SendContent(request, response, Find(download.Groups[1].Value) as FileInfo ?? throw new GraphError(404, "itemNotFound", "Not a file"));
+                FolderServer.SendContent(request, response, Find(download.Groups[1].Value) as FileInfo ?? throw new GraphError(404, "itemNotFound", "Not a file"));
                 return;
             }
 
@@ -140,7 +122,7 @@ namespace GraphServer
                     Reply(response, 200, Describe(Existing(path)));
                     break;
                 case "GET content":
-                    SendContent(request, response, Existing(path) as FileInfo ?? throw new GraphError(404, "itemNotFound", "Not a file"));
+                    FolderServer.SendContent(request, response, Existing(path) as FileInfo ?? throw new GraphError(404, "itemNotFound", "Not a file"));
                     break;
                 case "GET children":
                     Children(request, response, Existing(path) as DirectoryInfo ?? throw new GraphError(404, "itemNotFound", "Not a folder"));
@@ -276,26 +258,6 @@ namespace GraphServer
             Reply(response, 201, Describe(new FileInfo(upload.Path)));
         }
 
-        private static void SendContent(HttpListenerRequest request, HttpListenerResponse response, FileInfo file)
-        {
-            var content = File.ReadAllBytes(file.FullName);
-            long first = 0, last = content.Length - 1;
-            var range = Regex.Match(request.Headers["Range"] ?? "", "bytes=(\\d+)-(\\d*)");
-            if (range.Success)
-            {
-                first = long.Parse(range.Groups[1].Value);
-                if (range.Groups[2].Value.Length != 0)
-                    last = Math.Min(last, long.Parse(range.Groups[2].Value));
-                response.StatusCode = 206;
-                response.Headers["Content-Range"] = $"bytes {first}-{last}/{content.Length}";
-            }
-            var length = (int)Math.Max(0, last - first + 1);
-            response.ContentType = "application/octet-stream";
-            response.ContentLength64 = length;
-            response.OutputStream.Write(content, (int)Math.Min(first, content.Length), length);
-            response.Close();
-        }
-
         private static void SetTimes(FileSystemInfo info, JToken fileSystemInfo)
         {
             if (fileSystemInfo?["lastModifiedDateTime"] != null)
@@ -313,27 +275,9 @@ namespace GraphServer
 
         private static string RelativeOf(FileSystemInfo info) => info.FullName.TrimEnd('/').Substring(sRoot.Length).Trim('/');
 
-        /// <summary>Ids are "root" or the item's path below the root, in base64url.</summary>
-        private static string IdOf(FileSystemInfo info)
-        {
-            var relative = RelativeOf(info);
-            return relative.Length == 0 ? "root" : Convert.ToBase64String(Encoding.UTF8.GetBytes(relative)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        }
+        private static string IdOf(FileSystemInfo info) => FolderServer.IdOf(sRoot, info);
 
-        private static FileSystemInfo Find(string id)
-        {
-            if (id == "root")
-                return new DirectoryInfo(sRoot);
-            var base64 = id.Replace('-', '+').Replace('_', '/');
-            try
-            {
-                return Existing(Path.Combine(sRoot, Encoding.UTF8.GetString(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=')))));
-            }
-            catch (FormatException)
-            {
-                throw new GraphError(404, "itemNotFound", "Item does not exist");
-            }
-        }
+        private static FileSystemInfo Find(string id) => Existing(Path.Combine(sRoot, FolderServer.PathOf(id) ?? throw new GraphError(404, "itemNotFound", "Item does not exist")));
 
         private static JObject Describe(FileSystemInfo info)
         {
@@ -368,14 +312,6 @@ namespace GraphServer
                 return reader.ReadToEnd();
         }
 
-        private static void Reply(HttpListenerResponse response, int status, JToken body)
-        {
-            var bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
-            response.StatusCode = status;
-            response.ContentType = "application/json";
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
+        private static void Reply(HttpListenerResponse response, int status, JToken body) => FolderServer.Reply(response, status, body, "application/json");
     }
 }
