@@ -6,9 +6,12 @@
  *     \\server\share|user|password;\\server\other|user2|pw2
  * and the remembered drive mappings (what Explorer lists as mapped drives) in SYNCFOLDER_MAPPED:
  *     Z:=\\server\share;Y:=\\server\other
- * Connections made with WNetAddConnection2 live as long as the process.
+ * Connections made with WNetAddConnection2 live as long as the process. Each log-on and log-off is
+ * written to standard error as "[mpr] <call> <share> <user>: <result>". The folder behind a share
+ * is the one Mono's MONO_IOMAP=all makes of its path: \\srv\share is /srv/share.
  */
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
@@ -54,7 +57,7 @@ static int connected(const char *name)
     return -1;
 }
 
-int WNetAddConnection2(NETRESOURCE *resource, const char *password, const char *user, uint32_t flags)
+static int add_connection(NETRESOURCE *resource, const char *password, const char *user, uint32_t flags)
 {
     char entry[1024];
     (void)flags;
@@ -77,11 +80,19 @@ int WNetAddConnection2(NETRESOURCE *resource, const char *password, const char *
     return ERROR_ALREADY_ASSIGNED;
 }
 
+int WNetAddConnection2(NETRESOURCE *resource, const char *password, const char *user, uint32_t flags)
+{
+    int ret = add_connection(resource, password, user, flags);
+    fprintf(stderr, "[mpr] WNetAddConnection2 %s %s: %d\n", resource && resource->lpRemoteName ? resource->lpRemoteName : "(null)", user ? user : "(null)", ret);
+    return ret;
+}
+
 int WNetCancelConnection2(const char *name, uint32_t flags, int force)
 {
     (void)flags;
     (void)force;
     int i = name ? connected(name) : -1;
+    fprintf(stderr, "[mpr] WNetCancelConnection2 %s: %d\n", name ? name : "(null)", i < 0 ? ERROR_NOT_CONNECTED : NO_ERROR);
     if (i < 0)
         return ERROR_NOT_CONNECTED;
     free(connections[i]);

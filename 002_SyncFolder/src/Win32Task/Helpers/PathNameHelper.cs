@@ -39,8 +39,9 @@ namespace SyncFolder.Win32Task.Helpers
         {
             if (pathName.StartsWith(@"\\"))
             {
-                // Network UNC path
-                return @"\\?\UNC\" + pathName.Substring(2);
+                // Network UNC path; Mono has no \\?\ namespace and takes the path that
+                // MONO_IOMAP makes of it (\\srv\share is /srv/share).
+                return System.IO.Path.DirectorySeparatorChar == '\\' ? @"\\?\UNC\" + pathName.Substring(2) : System.IO.Path.GetFullPath(pathName);
             }
 
             switch (driveType)

@@ -57,14 +57,14 @@ namespace SyncFolder.Win32Task.Helpers
                         // A path starting with \\ is checked by logging into its share instead.
                         string root = Path.GetPathRoot(storageDevicePathName);
 
-                        if (!root.StartsWith(@"\\") && !Directory.Exists(root))
+                        if (!storageDevicePathName.StartsWith(@"\\") && !Directory.Exists(root))
                         {
                             error = OpenError.DriveNotAvailable;
                         }
                         else
                         {
                             bool proceed = true;
-                            if (root.StartsWith(@"\\"))
+                            if (storageDevicePathName.StartsWith(@"\\"))
                             {
                                 // ErrorObtainingResource stops the open. UseTemporaryResource
                                 // means this login created the connection, so the caller must log
@@ -265,8 +265,9 @@ namespace SyncFolder.Win32Task.Helpers
         {
             if (pathName.StartsWith(@"\\"))
             {
-                // Network UNC path
-                return @"\\?\UNC\" + pathName.Substring(2);
+                // Network UNC path; Mono has no \\?\ namespace and takes the path that
+                // MONO_IOMAP makes of it (\\srv\share is /srv/share).
+                return Path.DirectorySeparatorChar == '\\' ? @"\\?\UNC\" + pathName.Substring(2) : Path.GetFullPath(pathName);
             }
 
             switch (driveType)

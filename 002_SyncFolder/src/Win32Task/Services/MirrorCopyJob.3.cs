@@ -120,6 +120,7 @@ namespace SyncFolder.Win32Task.Services
             ConditionalFileLogger.Log("Source storage device successfully opened");
 
             string sourcePathNameOnDevice = PathNameHelper.PathNameToStorageDevicePathName(_taskReq.Task.SourcePath, _taskReq.SourceDriveLetter);
+            _sourceNetwShare = sourcePathNameOnDevice.StartsWith(@"\\") ? PathNameHelper.GetNetworkShare(sourcePathNameOnDevice) : null;
             _sourceDOSDevicePath = PathNameHelper.PathNameToDOSDevicePathName(sourcePathNameOnDevice, _taskReq.Task.SourceDriveType);
             _sourceStorageDeviceFolderInfo = _sourceStorageDevice.GetDirectory(_sourceDOSDevicePath);
             // A read error on the directory is reported as DeviceNotAccessible. A folder that
@@ -194,6 +195,7 @@ namespace SyncFolder.Win32Task.Services
             ConditionalFileLogger.Log("Destination storage device successfully opened");
 
             string destinationPathNameOnDevice = PathNameHelper.PathNameToStorageDevicePathName(_taskReq.Task.DestinationPath, _taskReq.DestinationDriveLetter);
+            _destinationNetwShare = destinationPathNameOnDevice.StartsWith(@"\\") ? PathNameHelper.GetNetworkShare(destinationPathNameOnDevice) : null;
             _destinationDOSDevicePath = PathNameHelper.PathNameToDOSDevicePathName(destinationPathNameOnDevice, destDriveType);
             IStorageDeviceFolderInfo folderInfo = _destinationStorageDevice.GetDirectory(_destinationDOSDevicePath);
             // The base destination folder must already exist. Only the target subfolder below it
