@@ -6,6 +6,7 @@
 //   StatusIndication, which is the request given with --status-reply (if any);
 // - sends each line of its own standard input (one ValueSet JSON object) to the helper as a
 //   request, and prints the helper's answer when it comes;
+// - says on standard error which process it started ("[storeapp] helper process <id>");
 // - ends with the helper and gives its exit code.
 // Usage: StoreApp.exe [--status-reply <json>] [<task id> [/enableLogging|/busyCheck]]
 using System;
@@ -43,6 +44,7 @@ namespace StoreApp
                 StandardOutputEncoding = new UTF8Encoding(false)
             };
             var process = Process.Start(start);
+            Console.Error.WriteLine("[storeapp] helper process " + process.Id);
             var toHelper = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
             var statusAnswered = false;
 

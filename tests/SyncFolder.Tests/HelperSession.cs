@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -40,6 +41,7 @@ namespace SyncFolder.Tests
             start.EnvironmentVariables["SYNCFOLDER_APPDATA"] = DataFolder;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(DataFolder, "config");
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["PATH"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Shutdown") + ":" + start.EnvironmentVariables["PATH"];
             foreach (var pair in environment ?? new Dictionary<string, string>())
                 start.EnvironmentVariables[pair.Key] = pair.Value;
             _process = Process.Start(start);
@@ -120,9 +122,16 @@ namespace SyncFolder.Tests
         {
             if (!_process.HasExited)
             {
-                // Tests run one at a time, so any helper still running is this session's.
-                foreach (var helper in Process.GetProcessesByName("SyncFolder.Win32Task"))
-                    helper.Kill();
+                var helper = Regex.Match(StandardError.ToString(), @"\[storeapp\] helper process (\d+)");
+                try
+                {
+                    if (helper.Success)
+                        Process.GetProcessById(int.Parse(helper.Groups[1].Value)).Kill();
+                }
+                catch (ArgumentException)
+                {
+                    // It ended meanwhile.
+                }
                 _process.Kill();
             }
             if (!_keepDataFolder)

@@ -19,6 +19,31 @@ namespace SyncFolder.Tests
         }
 
         [Fact]
+        public void QueueJob_TheQueuedTaskRunsAfterTheJobsTasksBeforeExecJobFinished()
+        {
+            using (var tree = new TestFolder())
+            {
+                string src = tree.Sub("src"), dst = tree.Sub("dst"), queuedSrc = tree.Sub("qsrc"), queuedDst = tree.Sub("qdst");
+                File.WriteAllBytes(Path.Combine(src, "big.bin"), new byte[64 << 20]);
+                TestFolder.Write(queuedSrc, 10, "q.txt=queued", "sub/r.txt=too");
+                using (var helper = new HelperSession())
+                {
+                    helper.Send(ExecJob(Task("j1", src, dst)));
+                    helper.WaitFor("ExecJobResponse");
+                    helper.Send(new { Request = "QueueJob", Task = Newtonsoft.Json.JsonConvert.SerializeObject(Task("j2", queuedSrc, queuedDst)) });
+                    helper.WaitFor("ExecJobFinished");
+                    helper.WaitForExit();
+
+                    var ends = helper.Messages().Select(m => (string)m["MsgType"] == "TaskFinishedIndication" ? (string)m["TaskId"] : (string)m["MsgType"])
+                        .Where(t => t == "j1" || t == "j2" || t == "ExecJobFinished");
+                    Assert.Equal(new[] { "j1", "j2", "ExecJobFinished" }, ends);
+                    Assert.Equal(Success, (int)Finished(helper, "j2")["Status"]);
+                    Assert.Equal(new[] { "q.txt=queued", "sub/r.txt=too" }, TestFolder.Read(queuedDst));
+                }
+            }
+        }
+
+        [Fact]
         public void OneWayMirror_CopiesAndOnTheNextRunDeletesWhatTheSourceLost()
         {
             using (var tree = new TestFolder())

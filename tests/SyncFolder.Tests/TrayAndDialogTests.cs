@@ -62,6 +62,22 @@ namespace SyncFolder.Tests
                 // The dialog would close by itself only after 60 seconds.
                 helper.WaitForExit(30);
                 Assert.Contains("Reason: BackupFinished", helper.Log);
+                Assert.DoesNotContain("[shutdown]", helper.StandardError.ToString());
+            }
+        }
+
+        [Fact]
+        public void ShutDown_DialogClosingItself_StartsTheShutdown()
+        {
+            using (var tree = new TestFolder())
+            using (var helper = new HelperSession())
+            {
+                TestFolder.Write(tree.Sub("src"), 10, "a.txt=a");
+                helper.Send(ExecJob(true, Task("down", tree["src"], tree.Sub("dst"))));
+                Desktop.WaitForWindow("Shutting down");
+                // The dialog closes itself after 60 seconds; the shutdown stand-in records its arguments.
+                helper.WaitForExit(120);
+                Assert.Contains("[shutdown] /s /t 20", helper.StandardError.ToString());
             }
         }
     }

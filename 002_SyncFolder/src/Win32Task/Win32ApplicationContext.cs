@@ -383,7 +383,7 @@ namespace SyncFolder.Win32Task
                             // Set up background job that triggers on Host launch
                             ExecTasksBackgroundWorker.DoWork += new DoWorkEventHandler(async (object sender, DoWorkEventArgs e) =>
                             {
-                                await _execTasksHandler.RunAsync(_taskRequestsList, isBackgroundTaskRequest, isFirstRunFromSchedular,
+                                await _execTasksHandler.RunAsync(_taskRequestsList, _postExecTaskRequestsList, isBackgroundTaskRequest, isFirstRunFromSchedular,
                                                                  _execTasksCancelTokenSource.Token,  _notifyIcon);
 
                                 ConditionalFileLogger.Log("SyncCopy thread stopped");
@@ -438,9 +438,9 @@ namespace SyncFolder.Win32Task
 
                                         var btn = dlg.ShowMessageBox();
 
-                                        // Only an explicit OK starts the shutdown. A timeout or
-                                        // Cancel just exits the process.
-                                        if (btn == Win32MessageBox.Win32MessageBoxResult.SecondaryBttn)
+                                        // Only Cancel stops the shutdown. When the dialog closes
+                                        // itself, the shutdown starts.
+                                        if (btn != Win32MessageBox.Win32MessageBoxResult.PrimaryBttn)
                                         {
                                             // Initiate shutdown with delay of 20 seconds
                                             Process.Start("shutdown", "/s /t 20");
@@ -472,7 +472,8 @@ namespace SyncFolder.Win32Task
                             Model.TaskRequest taskRequest = (Model.TaskRequest)s.ReadObject(stream);
                             // Duplicates are not checked, so queuing the same task twice adds it
                             // twice.
-                            _postExecTaskRequestsList.Add(taskRequest);  // Add to backup request list
+                            lock (_postExecTaskRequestsList)
+                                _postExecTaskRequestsList.Add(taskRequest);  // Add to backup request list
                         }
 
                         ValueSet response = new ValueSet();

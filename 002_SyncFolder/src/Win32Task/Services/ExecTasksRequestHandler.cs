@@ -64,7 +64,7 @@ namespace SyncFolder.Win32Task.Services
       /// Tasks run one after another; an exception in one ends the loop, and the job finished
       /// message is sent to the host in either case.
       /// </summary>
-      public async Task RunAsync(List<TaskRequest> taskRequestsList, 
+      public async Task RunAsync(List<TaskRequest> taskRequestsList, List<TaskRequest> postExecTaskRequestsList,
          bool isBackgroundRequest, bool isFirstRunFromSchedular, 
          CancellationToken cancelToken, NotifyIcon systrayNotifyIcon)
       {
@@ -74,6 +74,18 @@ namespace SyncFolder.Win32Task.Services
          {
             foreach (TaskRequest taskReq in taskRequestsList)
             {
+               await DoBackupJobAsync(taskReq, isBackgroundRequest, isFirstRunFromSchedular, cancelToken, systrayNotifyIcon);
+            }
+            // Tasks queued with QueueJob while this job runs (they are added on the UI thread).
+            for (int i = 0; ; i++)
+            {
+               TaskRequest taskReq;
+               lock (postExecTaskRequestsList)
+               {
+                  if (i >= postExecTaskRequestsList.Count)
+                     break;
+                  taskReq = postExecTaskRequestsList[i];
+               }
                await DoBackupJobAsync(taskReq, isBackgroundRequest, isFirstRunFromSchedular, cancelToken, systrayNotifyIcon);
             }
             ExitReason = "BackupFinished";
