@@ -12,7 +12,8 @@ namespace SyncFolder.Tests
     /// </summary>
     public class ConflictTests
     {
-        private const int CopyNewerWithRenameOlder = 1, CopyToB = 0, ModifiedInBothLocations = 0;
+        private const int DontCopyAndReport = 0, CopyNewerWithRenameOlder = 1, CopyToB = 0, ModifiedInBothLocations = 0, SingleInA = 1, SingleInB = 2;
+        private const int KeepWhenModifiedAndReport = 0, KeepWhenModifiedAndRestore = 1, Success = 11;
 
         /// <summary>Runs a two-way sync of a and b in which "both.txt" was changed at both, B's newer.</summary>
         private static object SyncWithConflict(TestFolder tree, string dataFolder)
@@ -25,16 +26,112 @@ namespace SyncFolder.Tests
             return ((JObject)JObject.FromObject(task))["Task"];
         }
 
+        /// <summary>
+        /// Syncs a and b both ways, then changes "both.txt" at both (B's newer), changes "delB.txt"
+        /// at A and deletes it at B and the other way round for "delA.txt", and syncs again.
+        /// </summary>
+        private static object SyncAfterChangesAtBothSides(TestFolder tree, string dataFolder, int filesModifiedAction, int filesDeletedAction)
+        {
+            string a = tree.Sub("a"), b = tree.Sub("b");
+            TestFolder.Write(a, 30, "both.txt=original", "delA.txt=original", "delB.txt=original");
+            var task = Task("tw", a, b, MirrorBiDirectional, extra: new { FilesModified2WaySyncAction = filesModifiedAction, FilesFoldersDeleted2WaySyncAction = filesDeletedAction });
+            using (var helper = new HelperSession(dataFolder: dataFolder))
+                helper.Finish(ExecJob(task));
+            TestFolder.Write(a, 10, "both.txt=A's change", "delB.txt=changed at A");
+            TestFolder.Write(b, 5, "both.txt=B's newer change", "delA.txt=changed at B");
+            File.Delete(Path.Combine(b, "delB.txt"));
+            File.Delete(Path.Combine(a, "delA.txt"));
+            using (var helper = new HelperSession(dataFolder: dataFolder))
+            {
+                helper.Finish(ExecJob(task));
+                Assert.Equal(Success, (int)helper.WaitFor("TaskFinishedIndication")["Status"]);
+            }
+            return ((JObject)JObject.FromObject(task))["Task"];
+        }
+
+        private static string[] ConflictItems(string dataFolder, object task)
+        {
+            using (var helper = new HelperSession(dataFolder: dataFolder))
+            {
+                var request = new { Task = task, DriveLetterA = "?:", DriveTypeA = LocalOrNetwork, DriveLetterB = "?:", DriveTypeB = LocalOrNetwork };
+                helper.Send(new { Request = "GetConflictFiles", ConflictFilesRequest = JsonConvert.SerializeObject(request) });
+                var answer = helper.WaitFor("GetConflictFilesResponse");
+                helper.Finish(new { Request = "Exit" });
+                return JObject.Parse((string)answer["ConflictInfo"])["Items"].Select(i => (string)i["RelativePathName"] + "=" + (int)i["Status"]).OrderBy(i => i).ToArray();
+            }
+        }
+
         [Fact]
         public void TwoWaySync_CopiesTheNewerVersionAndKeepsTheOlderUnderANewName()
         {
             using (var tree = new TestFolder())
             {
-                SyncWithConflict(tree, tree.Sub("appdata"));
+                var dataFolder = tree.Sub("appdata");
+                SyncWithConflict(tree, dataFolder);
                 var a = TestFolder.Read(tree["a"]);
                 Assert.Equal("both.txt=B's longer version", a[0]);
                 Assert.Matches(@"^both\.txt - SFConflict - \d{8}-\d{6}\.txt=A's version$", a[1]);
                 Assert.Equal("both.txt=B's longer version", TestFolder.Read(tree["b"])[0]);
+                // B's version went to A, and the run report says so.
+                var report = File.ReadAllText(Path.Combine(dataFolder, "LocalState", "cf-run.txt"));
+                Assert.Matches(@"copied from \S+/b to \S+/a\r?\n  both\.txt", report);
+                Assert.DoesNotContain("to ?:\\" + tree["b"], report);
+            }
+        }
+
+        [Fact]
+        public void DontCopyAndReport_KeepsBothVersionsAndListsThemUntilTheUserChooses()
+        {
+            using (var tree = new TestFolder())
+            {
+                var dataFolder = tree.Sub("appdata");
+                var task = SyncAfterChangesAtBothSides(tree, dataFolder, DontCopyAndReport, KeepWhenModifiedAndRestore);
+                Assert.Contains("both.txt=A's change", TestFolder.Read(tree["a"]));
+                Assert.Contains("both.txt=B's newer change", TestFolder.Read(tree["b"]));
+                Assert.Equal(new[] { "both.txt=" + ModifiedInBothLocations }, ConflictItems(dataFolder, task));
+
+                using (var helper = new HelperSession(dataFolder: dataFolder))
+                {
+                    var request = new
+                    {
+                        TaskId = "tw", DriveLetterA = "?:", PathA = tree["a"], DriveLetterB = "?:", PathB = tree["b"],
+                        Items = new[] { new { IsFolder = false, RelativePathName = "both.txt", Direction = CopyToB, Status = ModifiedInBothLocations } }
+                    };
+                    helper.Finish(new { Request = "SyncConflictFiles", SyncConflictsRequest = JsonConvert.SerializeObject(request) });
+                }
+                using (var helper = new HelperSession(dataFolder: dataFolder))
+                {
+                    helper.Finish(ExecJob(Task("tw", tree["a"], tree["b"], MirrorBiDirectional, extra: new { FilesModified2WaySyncAction = DontCopyAndReport })));
+                    Assert.Equal(Success, (int)helper.WaitFor("TaskFinishedIndication")["Status"]);
+                }
+                Assert.Equal(TestFolder.Read(tree["a"]), TestFolder.Read(tree["b"]));
+                Assert.Contains("both.txt=A's change", TestFolder.Read(tree["b"]));
+                Assert.Empty(ConflictItems(dataFolder, task));
+            }
+        }
+
+        [Theory]
+        [InlineData(KeepWhenModifiedAndReport)]
+        [InlineData(KeepWhenModifiedAndRestore)]
+        public void AFileChangedAtOneLocationAndDeletedAtTheOther_IsKept(int filesDeletedAction)
+        {
+            using (var tree = new TestFolder())
+            {
+                var dataFolder = tree.Sub("appdata");
+                var task = SyncAfterChangesAtBothSides(tree, dataFolder, CopyNewerWithRenameOlder, filesDeletedAction);
+                var a = TestFolder.Read(tree["a"]).Where(f => !f.StartsWith("both")).ToArray();
+                var b = TestFolder.Read(tree["b"]).Where(f => !f.StartsWith("both")).ToArray();
+                if (filesDeletedAction == KeepWhenModifiedAndReport)
+                {
+                    Assert.Equal(new[] { "delB.txt=changed at A" }, a);
+                    Assert.Equal(new[] { "delA.txt=changed at B" }, b);
+                    Assert.Equal(new[] { "both.txt=" + ModifiedInBothLocations, "delA.txt=" + SingleInB, "delB.txt=" + SingleInA }, ConflictItems(dataFolder, task));
+                }
+                else
+                {
+                    Assert.Equal(new[] { "delA.txt=changed at B", "delB.txt=changed at A" }, a);
+                    Assert.Equal(a, b);
+                }
             }
         }
 

@@ -272,10 +272,10 @@ namespace SyncFolder.Win32Task.Services
 
                         if (result == null)
                         {
-                            // With CopyNewerWithRenameOlder, each both-modified file is recorded
-                            // again as a 'modified' conflict, so it appears in the saved conflicts
-                            // and in the report.
-                            if (lastModFilesActionSelected == FileCopyMode.CopyNewerWithRenameOlder)
+                            // With CopyNewerWithRenameOlder and DontCopyAndReport, each
+                            // both-modified file is recorded again as a 'modified' conflict, so it
+                            // appears in the saved conflicts and in the report.
+                            if (lastModFilesActionSelected == FileCopyMode.CopyNewerWithRenameOlder || lastModFilesActionSelected == FileCopyMode.DontCopyAndReport)
                             {
                                 foreach (var bothModifiedFile in bothModifiedFiles)
                                 {
@@ -336,7 +336,7 @@ namespace SyncFolder.Win32Task.Services
                                     }
 
                                     if (copyResult == CopyResult.Success)
-                                        copyResult = CopyFiles(newestFilesFromConflictFiles, _taskReq.Task.HistoryFileTypes, null);
+                                        copyResult = CopyFiles(newestFilesFromConflictFiles, _taskReq.Task.HistoryFileTypes, null, true);
                                 }
                             }
                             else
@@ -453,9 +453,9 @@ namespace SyncFolder.Win32Task.Services
                                     }
 
                                     // A file deleted at B is deleted at A unless it was restored
-                                    // to B during this run.
-                                    var filesAllowedToDeleteAtA = filesDeletedOnLocB.Where(f => (_filesRestoredAtB.Keys.All(k => k != f)));
-                                    var filesAllowedToDeleteAtB = filesDeletedOnLocA.Where(f => (_filesRestoredAtA.Keys.All(k => k != f)));
+                                    // to B during this run or modified at A, so the change is not lost.
+                                    var filesAllowedToDeleteAtA = filesDeletedOnLocB.Where(f => (_filesRestoredAtB.Keys.All(k => k != f)) && !locA2BFilesToProcess.ContainsKey(f));
+                                    var filesAllowedToDeleteAtB = filesDeletedOnLocA.Where(f => (_filesRestoredAtA.Keys.All(k => k != f)) && !locB2AFilesToProcess.ContainsKey(f));
 
                                     // Files inside a folder that is being deleted as a whole are
                                     // removed from this list, because the folder delete already
@@ -482,9 +482,10 @@ namespace SyncFolder.Win32Task.Services
                                         ConditionalFileLogger.Log("No files to be deleted");
                                     }
 
-                                    // Files that are not to be copied remain at their location only
-                                    var uncopiedFilesAtA = locA2BFilesToProcess.Where(f => (!f.Value.MustBeCopied));
-                                    var uncopiedFilesAtB = locB2AFilesToProcess.Where(f => (!f.Value.MustBeCopied));
+                                    // Files that are not to be copied (in report mode also those deleted at
+                                    // the other location) remain at their location only
+                                    var uncopiedFilesAtA = locA2BFilesToProcess.Where(f => (!f.Value.MustBeCopied) || filesNotToCopyBecauseDeletedAtB.Contains(f.Key));
+                                    var uncopiedFilesAtB = locB2AFilesToProcess.Where(f => (!f.Value.MustBeCopied) || filesNotToCopyBecauseDeletedAtA.Contains(f.Key));
 
 
                                     if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)

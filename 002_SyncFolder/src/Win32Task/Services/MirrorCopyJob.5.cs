@@ -26,7 +26,8 @@ namespace SyncFolder.Win32Task.Services
             {
                 bool giveUp = false;
 
-                foreach (var file in filesToProcessDict.Where(f => f.Value.MustBeCopied))
+                // Every winner's other version is saved, whichever way the winner goes (IsLocA).
+                foreach (var file in filesToProcessDict)
                 {
                     // Cancellation returns CancelledByUser, replacing any error result gathered so
                     // far.

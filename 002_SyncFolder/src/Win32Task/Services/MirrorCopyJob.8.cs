@@ -8,8 +8,9 @@ namespace SyncFolder.Win32Task.Services
         /// <summary>
         /// Picks, for each file modified at both locations (index 0 is A, index 1 is B), the
         /// version copied over the other: the newer one, or A's with CopyToOtherLocation. The
-        /// chosen version is marked MustBeCopied and names the other version in OldName, which is
-        /// the file saved by SaveConflictingFilesByRenaming. DontCopyAndReport copies nothing.
+        /// chosen version's MustBeCopied gives the direction (true: A's goes to B, false: B's goes
+        /// to A), and its OldName names the other version, which is the file saved by
+        /// SaveConflictingFilesByRenaming. DontCopyAndReport copies nothing.
         /// </summary>
         private Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> ExtractNewestFilesFromConflictFiles(
             List<KeyValuePair<string, Win32FilesAndFoldersCollector.FileBackupProperties>[]> bothModifiedFiles, FileCopyMode copyMode)
@@ -24,7 +25,7 @@ namespace SyncFolder.Win32Task.Services
             {
                 bool aIsNewest = copyMode == FileCopyMode.CopyToOtherLocation || pair[0].Value.ModifiedDateTimeUtc >= pair[1].Value.ModifiedDateTimeUtc;
                 var newest = aIsNewest ? pair[0] : pair[1];
-                newest.Value.MustBeCopied = true;
+                newest.Value.MustBeCopied = aIsNewest;
                 newest.Value.OldName = Path.GetFileName(aIsNewest ? pair[1].Key : pair[0].Key);
                 newestFiles.Add(newest.Key, newest.Value);
             }
@@ -34,7 +35,7 @@ namespace SyncFolder.Win32Task.Services
 
         /// <summary>
         /// Picks, for each folder modified at both locations (index 0 is A, index 1 is B), the
-        /// newer version.
+        /// newer version; its MustBeCopied gives the direction as for files.
         /// </summary>
         private Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> ExtractNewestFoldersFromConflictFiles(
             List<KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties>[]> bothModifiedFolders)
@@ -42,7 +43,9 @@ namespace SyncFolder.Win32Task.Services
             var newestFolders = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
             foreach (var pair in bothModifiedFolders)
             {
-                var newest = pair[0].Value.ModifiedDateTimeUtc >= pair[1].Value.ModifiedDateTimeUtc ? pair[0] : pair[1];
+                bool aIsNewest = pair[0].Value.ModifiedDateTimeUtc >= pair[1].Value.ModifiedDateTimeUtc;
+                var newest = aIsNewest ? pair[0] : pair[1];
+                newest.Value.MustBeCopied = aIsNewest;
                 newestFolders.Add(newest.Key, newest.Value);
             }
 

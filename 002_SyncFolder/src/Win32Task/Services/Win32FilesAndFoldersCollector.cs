@@ -28,9 +28,11 @@ namespace SyncFolder.Win32Task.Services
             public bool RenamedByOtherLocation { get; set; }
             public bool IsOlderThanFolderInOtherLoc { get; set; }
             /// <summary>
-            /// A folder that exists at one location only (IsSingle) is not copied to the other.
+            /// A folder that exists at one location only (IsSingle) is not copied to the other,
+            /// unless set otherwise (a conflict winner: true for A's version, false for B's).
             /// </summary>
-            public bool MustBeCopied => !IsSingle;
+            public bool MustBeCopied { get { return _mustBeCopied ?? !IsSingle; } set { _mustBeCopied = value; } }
+            private bool? _mustBeCopied;
             public string PathName { get; set; }
         }
 
