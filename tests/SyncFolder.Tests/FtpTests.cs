@@ -9,7 +9,7 @@ using static SyncFolder.Tests.Requests;
 
 namespace SyncFolder.Tests
 {
-    /// <summary>A plain FTP and an FTPS (explicit TLS) server on loopback, sharing one home folder.</summary>
+    /// <summary>A plain FTP and two FTPS (explicit TLS) servers, one taking TLS 1.3 only, on loopback, sharing one home folder.</summary>
     public sealed class FtpServers : IDisposable
     {
         public const string User = "syncuser", Password = "secret";
@@ -24,17 +24,20 @@ namespace SyncFolder.Tests
             var script = LoopbackServer.TestData("ftp_server.py");
             Plain = new LoopbackServer("/usr/bin/python3", port => $"\"{script}\" {port} \"{Home}\" {User} {Password}");
             Tls = new LoopbackServer("/usr/bin/python3", port => $"\"{script}\" {port} \"{Home}\" {User} {Password} \"{pem}\"");
+            Tls13Only = new LoopbackServer("/usr/bin/python3", port => $"\"{script}\" {port} \"{Home}\" {User} {Password} \"{pem}\" tls1.3");
         }
 
         public string Home { get; }
         public X509Certificate2 Certificate { get; }
         public LoopbackServer Plain { get; }
         public LoopbackServer Tls { get; }
+        public LoopbackServer Tls13Only { get; }
 
         public void Dispose()
         {
             Plain.Dispose();
             Tls.Dispose();
+            Tls13Only.Dispose();
             TestFolder.Delete(Home);
         }
     }
@@ -160,9 +163,17 @@ namespace SyncFolder.Tests
             {
                 helper.Send(new { Request = "GetTLSVersionsReq", Host = "127.0.0.1", Port = _servers.Tls.Port, ConnectionMode = ExplicitTls });
                 var versions = (string)helper.WaitFor("GetTLSVersionsResponse")["Versions"];
-                // No Exit: the TLS 1.3 probe, which Mono can't make, leaves a connection that
-                // holds up the helper's end until FluentFTP gives up (see README).
+                // No Exit: the probes that failed at the login leave connections that hold up the
+                // helper's end until FluentFTP gives up (see README).
                 Assert.Contains("Tls12", versions.Split(','));
+            }
+            using (var helper = new HelperSession())
+            {
+                helper.Send(new { Request = "GetTLSVersionsReq", Host = "127.0.0.1", Port = _servers.Tls13Only.Port, ConnectionMode = ExplicitTls });
+                var versions = (string)helper.WaitFor("GetTLSVersionsResponse")["Versions"];
+                helper.Finish(new { Request = "Exit" });
+                // A failed handshake does not name the version (Mono can't make TLS 1.3 either).
+                Assert.DoesNotContain("Tls12", versions.Split(','));
             }
         }
 

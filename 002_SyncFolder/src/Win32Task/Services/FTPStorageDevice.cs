@@ -178,9 +178,9 @@ namespace SyncFolder.Win32Task.Services
         }
 
         /// <summary>
-        /// A protocol counts as supported when the handshake got far enough to fail at login or
-        /// authentication; security-unavailable and other errors leave it out. This replaces
-        /// _ftpClient, so Initialize must be called again before file operations.
+        /// A protocol counts as supported when its probe connects or gets through the handshake and
+        /// fails at login; a failed handshake, security-unavailable and other errors leave it out.
+        /// This replaces _ftpClient, so Initialize must be called again before file operations.
         /// </summary>
         public List<string> GetTLSVersions(string host, int port, int connectionMode)
         {
@@ -204,6 +204,7 @@ namespace SyncFolder.Win32Task.Services
                     _ftpClient.DataConnectionType = FtpDataConnectionType.PASV;
 
                     _ftpClient.Connect();
+                    supportedProtocols.Add(protocol.ToString());
                 }
                 catch (FtpSecurityNotAvailableException e)
                 {
@@ -216,7 +217,6 @@ namespace SyncFolder.Win32Task.Services
                 }
                 catch (AuthenticationException e)
                 {
-                    supportedProtocols.Add(protocol.ToString());
                     ConditionalFileLogger.Log($"FTPStorageDevice.Initialize - FAIL-3, ErrorCode: {e.HResult}, {e.Message}");
                 }
                 catch (Exception e)
