@@ -49,7 +49,8 @@ namespace SyncFolder.Tests
             return ((JObject)JObject.FromObject(task))["Task"];
         }
 
-        private static string[] ConflictItems(string dataFolder, object task)
+        /// <summary>Asks a new helper on dataFolder for the task's conflict files and ends it; gives the answer.</summary>
+        private static JObject GetConflictFiles(string dataFolder, object task)
         {
             using (var helper = new HelperSession(dataFolder: dataFolder))
             {
@@ -57,8 +58,25 @@ namespace SyncFolder.Tests
                 helper.Send(new { Request = "GetConflictFiles", ConflictFilesRequest = JsonConvert.SerializeObject(request) });
                 var answer = helper.WaitFor("GetConflictFilesResponse");
                 helper.Finish(new { Request = "Exit" });
-                return JObject.Parse((string)answer["ConflictInfo"])["Items"].Select(i => (string)i["RelativePathName"] + "=" + (int)i["Status"]).OrderBy(i => i).ToArray();
+                return answer;
             }
+        }
+
+        private static string[] ConflictItems(string dataFolder, object task)
+        {
+            var answer = GetConflictFiles(dataFolder, task);
+            return JObject.Parse((string)answer["ConflictInfo"])["Items"].Select(i => (string)i["RelativePathName"] + "=" + (int)i["Status"]).OrderBy(i => i).ToArray();
+        }
+
+        /// <summary>The SyncConflictFiles request that copies A's "both.txt" to B.</summary>
+        private static object CopyBothTxtToB(TestFolder tree, string taskId)
+        {
+            var request = new
+            {
+                TaskId = taskId, DriveLetterA = "?:", PathA = tree["a"], DriveLetterB = "?:", PathB = tree["b"],
+                Items = new[] { new { IsFolder = false, RelativePathName = "both.txt", Direction = CopyToB, Status = ModifiedInBothLocations } }
+            };
+            return new { Request = "SyncConflictFiles", SyncConflictsRequest = JsonConvert.SerializeObject(request) };
         }
 
         [Fact]
@@ -92,12 +110,7 @@ namespace SyncFolder.Tests
 
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
-                    var request = new
-                    {
-                        TaskId = "tw", DriveLetterA = "?:", PathA = tree["a"], DriveLetterB = "?:", PathB = tree["b"],
-                        Items = new[] { new { IsFolder = false, RelativePathName = "both.txt", Direction = CopyToB, Status = ModifiedInBothLocations } }
-                    };
-                    helper.Finish(new { Request = "SyncConflictFiles", SyncConflictsRequest = JsonConvert.SerializeObject(request) });
+                    helper.Finish(CopyBothTxtToB(tree, "tw"));
                 }
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
@@ -141,32 +154,21 @@ namespace SyncFolder.Tests
             using (var tree = new TestFolder())
             {
                 var dataFolder = tree.Sub("appdata");
-                var task = SyncWithConflict(tree, dataFolder);
-                using (var helper = new HelperSession(dataFolder: dataFolder))
-                {
-                    var request = new { Task = task, DriveLetterA = "?:", DriveTypeA = LocalOrNetwork, DriveLetterB = "?:", DriveTypeB = LocalOrNetwork };
-                    helper.Send(new { Request = "GetConflictFiles", ConflictFilesRequest = JsonConvert.SerializeObject(request) });
-                    var answer = helper.WaitFor("GetConflictFilesResponse");
-                    helper.Finish(new { Request = "Exit" });
-
-                    Assert.True((bool)answer["Success"]);
-                    var item = JObject.Parse((string)answer["ConflictInfo"])["Items"].Single();
-                    Assert.Equal("both.txt", (string)item["RelativePathName"]);
-                    Assert.Equal(ModifiedInBothLocations, (int)item["Status"]);
-                    Assert.Equal("B's longer version".Length, (int)item["LengthB"]);
-                }
+                var answer = GetConflictFiles(dataFolder, SyncWithConflict(tree, dataFolder));
+                Assert.True((bool)answer["Success"]);
+                var item = JObject.Parse((string)answer["ConflictInfo"])["Items"].Single();
+                Assert.Equal("both.txt", (string)item["RelativePathName"]);
+                Assert.Equal(ModifiedInBothLocations, (int)item["Status"]);
+                Assert.Equal("B's longer version".Length, (int)item["LengthB"]);
             }
         }
 
         [Fact]
         public void GetConflictFiles_WithoutAnyConflictFails()
         {
-            using (var helper = new HelperSession())
+            using (var tree = new TestFolder())
             {
-                var request = new { Task = JObject.FromObject(new { ID = "never-run" }), DriveLetterA = "?:", DriveTypeA = LocalOrNetwork, DriveLetterB = "?:", DriveTypeB = LocalOrNetwork };
-                helper.Send(new { Request = "GetConflictFiles", ConflictFilesRequest = JsonConvert.SerializeObject(request) });
-                var answer = helper.WaitFor("GetConflictFilesResponse");
-                helper.Finish(new { Request = "Exit" });
+                var answer = GetConflictFiles(tree.Sub("appdata"), JObject.FromObject(new { ID = "never-run" }));
                 Assert.False((bool)answer["Success"]);
                 Assert.Null(answer["ConflictInfo"]);
             }
@@ -182,12 +184,7 @@ namespace SyncFolder.Tests
                 TestFolder.Write(tree["a"], 0, "both.txt=the user's choice");
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
-                    var request = new
-                    {
-                        TaskId = "cf", DriveLetterA = "?:", PathA = tree["a"], DriveLetterB = "?:", PathB = tree["b"],
-                        Items = new[] { new { IsFolder = false, RelativePathName = "both.txt", Direction = CopyToB, Status = ModifiedInBothLocations } }
-                    };
-                    helper.Finish(new { Request = "SyncConflictFiles", SyncConflictsRequest = JsonConvert.SerializeObject(request) });
+                    helper.Finish(CopyBothTxtToB(tree, "cf"));
 
                     Assert.Equal(100, (int)helper.WaitFor("SyncConflictFilesCopyProgressIndication")["Progress"]);
                     Assert.Equal(0, (int)helper.WaitFor("SyncConflictFilesJobFinished")["Result"]);
