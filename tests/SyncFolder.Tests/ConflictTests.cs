@@ -13,7 +13,7 @@ namespace SyncFolder.Tests
     public class ConflictTests
     {
         private const int DontCopyAndReport = 0, CopyNewerWithRenameOlder = 1, CopyToB = 0, ModifiedInBothLocations = 0, SingleInA = 1, SingleInB = 2;
-        private const int KeepWhenModifiedAndReport = 0, KeepWhenModifiedAndRestore = 1, Success = 11;
+        private const int KeepWhenModifiedAndReport = 0, KeepWhenModifiedAndRestore = 1, Success = 11, DriveNotAvailable = 2;
 
         /// <summary>Runs a two-way sync of a and b in which "both.txt" was changed at both, B's newer.</summary>
         private static object SyncWithConflict(TestFolder tree, string dataFolder)
@@ -50,11 +50,11 @@ namespace SyncFolder.Tests
         }
 
         /// <summary>Asks a new helper on dataFolder for the task's conflict files and ends it; gives the answer.</summary>
-        private static JObject GetConflictFiles(string dataFolder, object task)
+        private static JObject GetConflictFiles(string dataFolder, object task, string driveLetterA = "?:")
         {
             using (var helper = new HelperSession(dataFolder: dataFolder))
             {
-                var request = new { Task = task, DriveLetterA = "?:", DriveTypeA = LocalOrNetwork, DriveLetterB = "?:", DriveTypeB = LocalOrNetwork };
+                var request = new { Task = task, DriveLetterA = driveLetterA, DriveTypeA = LocalOrNetwork, DriveLetterB = "?:", DriveTypeB = LocalOrNetwork };
                 helper.Send(new { Request = "GetConflictFiles", ConflictFilesRequest = JsonConvert.SerializeObject(request) });
                 var answer = helper.WaitFor("GetConflictFilesResponse");
                 helper.Finish(new { Request = "Exit" });
@@ -154,12 +154,18 @@ namespace SyncFolder.Tests
             using (var tree = new TestFolder())
             {
                 var dataFolder = tree.Sub("appdata");
-                var answer = GetConflictFiles(dataFolder, SyncWithConflict(tree, dataFolder));
+                var task = SyncWithConflict(tree, dataFolder);
+                var answer = GetConflictFiles(dataFolder, task);
                 Assert.True((bool)answer["Success"]);
                 var item = JObject.Parse((string)answer["ConflictInfo"])["Items"].Single();
                 Assert.Equal("both.txt", (string)item["RelativePathName"]);
                 Assert.Equal(ModifiedInBothLocations, (int)item["Status"]);
                 Assert.Equal("B's longer version".Length, (int)item["LengthB"]);
+
+                // Location A's drive is not available, B is: the answer names A's error.
+                answer = GetConflictFiles(dataFolder, task, driveLetterA: "");
+                Assert.False((bool)answer["Success"]);
+                Assert.Equal(DriveNotAvailable, (int)answer["ErrorCode"]);
             }
         }
 

@@ -86,6 +86,30 @@ namespace SyncFolder.Tests
         }
 
         [Fact]
+        public void OneWayMirror_ExclusionsKeepOnlyTheirOwnFolders()
+        {
+            using (var tree = new TestFolder())
+            {
+                string src = tree.Sub("src"), dst = tree.Sub("dst");
+                TestFolder.Write(src, 10, "Doc/private.txt=excluded", "Docs/d.txt=d", "abc/f.txt=f");
+                var task = Task("ex", src, dst, extra: new { ExcludedSubFolderNames = new[] { "Doc" }, ExcludedFileTypes = new[] { ".tmp" }, AllwaysScanTarget = true });
+                var dataFolder = tree.Sub("appdata");
+                using (var helper = new HelperSession(dataFolder: dataFolder))
+                    helper.Finish(ExecJob(task));
+                // Extra at the destination: a file beside the excluded folder "Doc", an excluded file,
+                // and folders whose names begin another folder's name.
+                TestFolder.Write(dst, 10, "Docs/old.txt=old", "abc/k.tmp=excluded", "ab/old.txt=old", "x/1.txt=1", "xy/2.txt=2", "rs/3.txt=3", "r/4.txt=4");
+                using (var helper = new HelperSession(dataFolder: dataFolder))
+                {
+                    helper.Finish(ExecJob(task));
+                    Assert.Equal(Success, (int)Finished(helper, "ex")["Status"]);
+                }
+                Assert.Equal(new[] { "Docs/d.txt=d", "abc/f.txt=f", "abc/k.tmp=excluded" }, TestFolder.Read(dst));
+                Assert.Equal(new[] { "Docs", "abc" }, Directory.GetDirectories(dst).Select(Path.GetFileName).OrderBy(d => d, System.StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
         public void OneWayMirror_FirstRunAsksBeforeDeleting()
         {
             using (var tree = new TestFolder())

@@ -82,7 +82,7 @@ namespace SyncFolder.Tests
                 var phone = tree.Sub("phone");
                 var backup = Directory.CreateDirectory(Path.Combine(phone, "Internal storage", "Backup")).FullName;
                 var src = tree.Sub("src");
-                TestFolder.Write(src, 60, "a.txt=alpha", "sub/b.txt=beta");
+                TestFolder.Write(src, 60, "a.txt=alpha", "c.txt=gamma", "sub/b.txt=beta");
                 var dataFolder = tree.Sub("appdata");
                 var task = DeviceTask("w", src, @"Internal storage\Backup", toDevice: true);
                 using (var helper = Session(phone, dataFolder))
@@ -90,12 +90,13 @@ namespace SyncFolder.Tests
                     helper.Finish(ExecJob(task));
                     var finished = helper.WaitFor("TaskFinishedIndication");
                     Assert.Equal(Success, (int)finished["Status"]);
-                    Assert.Equal(2, (int)finished["NrOfFilesCopied"]);
+                    Assert.Equal(3, (int)finished["NrOfFilesCopied"]);
                 }
-                Assert.Equal(new[] { "a.txt=alpha", "sub/b.txt=beta" }, TestFolder.Read(backup));
+                Assert.Equal(new[] { "a.txt=alpha", "c.txt=gamma", "sub/b.txt=beta" }, TestFolder.Read(backup));
 
                 TestFolder.Write(src, 0, "a.txt=alpha changed");
                 Directory.Delete(Path.Combine(src, "sub"), true);
+                File.Move(Path.Combine(src, "c.txt"), Path.Combine(src, "C.txt"));
                 using (var helper = Session(phone, dataFolder))
                 {
                     helper.Finish(ExecJob(task));
@@ -103,8 +104,10 @@ namespace SyncFolder.Tests
                     Assert.Equal(Success, (int)finished["Status"]);
                     Assert.Equal(1, (int)finished["NrOfFilesDeleted"]);
                 }
-                Assert.Equal(new[] { "a.txt=alpha changed" }, TestFolder.Read(backup));
+                Assert.Equal(new[] { "C.txt=gamma", "a.txt=alpha changed" }, TestFolder.Read(backup));
                 Assert.False(Directory.Exists(Path.Combine(backup, "sub")));
+                // Renamed on the device, the file stays writable.
+                Assert.False(File.GetAttributes(Path.Combine(backup, "C.txt")).HasFlag(FileAttributes.ReadOnly));
             }
         }
 

@@ -169,10 +169,10 @@ namespace SyncFolder.Tests
             }
         }
 
-        private object SftpTask(string id, string localPath, string serverPath, bool toServer)
+        private object SftpTask(string id, string localPath, string serverPath, bool toServer, object extra = null)
         {
             var device = new { DeviceType = SFTP, Name = "127.0.0.1", Port = _server.Port, PrivKeyFilePathName = toServer ? null : Path.Combine(_server.Keys, "user_rsa") };
-            var task = JObject.FromObject(Task(id, toServer ? localPath : serverPath, toServer ? serverPath : localPath));
+            var task = JObject.FromObject(Task(id, toServer ? localPath : serverPath, toServer ? serverPath : localPath, extra: extra));
             var options = (JObject)task["Task"];
             options[toServer ? "DestinationDriveType" : "SourceDriveType"] = SFTPServer;
             options[toServer ? "DestinationDevice" : "SourceDevice"] = JObject.FromObject(device);
@@ -193,9 +193,10 @@ namespace SyncFolder.Tests
                 _server.GiveToUser();
                 var src = tree.Sub("src");
                 TestFolder.Write(src, 180, "old.txt=written three hours ago", "sub/new.txt=new");
+                var task = SftpTask("sftpdst", src, serverFolder, toServer: true, new { ExcludedSubFolderNames = new[] { "Doc" }, AllwaysScanTarget = true });
                 using (var helper = TrustingSession(tree.Sub("appdata")))
                 {
-                    helper.Finish(ExecJob(SftpTask("sftpdst", src, serverFolder, toServer: true)));
+                    helper.Finish(ExecJob(task));
                     var finished = helper.WaitFor("TaskFinishedIndication");
                     Assert.Equal(Success, (int)finished["Status"]);
                     Assert.Equal(2, (int)finished["NrOfFilesCopied"]);
@@ -203,6 +204,17 @@ namespace SyncFolder.Tests
                 Assert.Equal(new[] { "old.txt=written three hours ago", "sub/new.txt=new" }, TestFolder.Read(serverFolder));
                 var age = File.GetLastWriteTimeUtc(Path.Combine(src, "old.txt")) - File.GetLastWriteTimeUtc(Path.Combine(serverFolder, "old.txt"));
                 Assert.True(Math.Abs(age.TotalSeconds) < 2);
+
+                // A folder only at the server goes, but not while an excluded subfolder holds files.
+                TestFolder.Write(serverFolder, 10, "extra/e.txt=e", "x/Doc/f.txt=kept");
+                _server.GiveToUser();
+                using (var helper = new HelperSession(dataFolder: tree["appdata"]))
+                {
+                    helper.Finish(ExecJob(task));
+                    Assert.Equal(Success, (int)helper.WaitFor("TaskFinishedIndication")["Status"]);
+                }
+                Assert.Equal(new[] { "old.txt=written three hours ago", "sub/new.txt=new", "x/Doc/f.txt=kept" }, TestFolder.Read(serverFolder));
+                Assert.False(Directory.Exists(Path.Combine(serverFolder, "extra")));
             }
         }
 

@@ -506,9 +506,7 @@ namespace SyncFolder.Services
         public IEnumerable<TaskBackupResult> ActiveTaskResults()
         {
             _settingsSemaphore.Wait();
-            // This returns a deferred Where query, so the filtering runs when the caller
-            // enumerates it, after the semaphore has been released.
-            var activeResults = TaskBackupResults.Where(t => t.Status.IsBusyWithBackup());
+            var activeResults = TaskBackupResults.Where(t => t.Status.IsBusyWithBackup()).ToList();
             _settingsSemaphore.Release();
 
             return activeResults;

@@ -1,6 +1,7 @@
 namespace SyncFolder.Services {
     using System.Collections.Generic;
     using System;
+    using System.Linq;
     using System.Net.Http;
     using System.Threading.Tasks;
     using System.Net.Http.Headers;
@@ -22,19 +23,16 @@ namespace SyncFolder.Services {
 
             GetDriveItemResult result = new GetDriveItemResult();
 
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
 
-            HttpResponseMessage response;
             try {
 
-                // The path is appended unencoded, so characters that are reserved in a URL change
-                // the request.
-                string uri = "https://graph.microsoft.com/v1.0/me/drive/root:/" + itemPath;
+                string uri = "https://graph.microsoft.com/v1.0/me/drive/root:/" + string.Join("/", itemPath.Split('/').Select(Uri.EscapeDataString));
 
                 var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-                response = await httpClient.SendAsync(request);
+                using HttpResponseMessage response = await httpClient.SendAsync(request);
 
                 string content = await response.Content.ReadAsStringAsync();
 
@@ -78,7 +76,7 @@ namespace SyncFolder.Services {
         public async static Task<GetDriveItemsResult> GetOneDriveFoldersAsync(string parentFolderId, int count, string token) {
             GetDriveItemsResult result = new GetDriveItemsResult();
 
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
 
             try {
                 // determine which path to address (root or folder id)
@@ -91,35 +89,38 @@ namespace SyncFolder.Services {
 
                 string uri = $"https://graph.microsoft.com/v1.0/me/drive/{parentUri}?{optionalCount}";
 
-                var request = new HttpRequestMessage(HttpMethod.Get,uri );
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                // Without a count, the pages that follow (NextLink) are read as well.
+                OneDriveItemsContent contentClass;
+                do {
+                    var request = new HttpRequestMessage(HttpMethod.Get,uri );
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                var response = await httpClient.SendAsync(request);
+                    using var response = await httpClient.SendAsync(request);
 
-                string content = await response.Content.ReadAsStringAsync();
+                    string content = await response.Content.ReadAsStringAsync();
 
-                // The HTTP status is not checked; success or failure is decided by whether the
-                // body holds a "value" or an "error".
-                OneDriveItemsContent contentClass = JsonConvert.DeserializeObject<OneDriveItemsContent>(content);
+                    // The HTTP status is not checked; success or failure is decided by whether the
+                    // body holds a "value" or an "error".
+                    contentClass = JsonConvert.DeserializeObject<OneDriveItemsContent>(content);
 
-                if (contentClass.Values != null) {
+                    if (contentClass.Values != null) {
 
-                    // Only the first page is read: NextLink is ignored, so a folder can have more
-                    // children than are returned.
-                    foreach (var item in contentClass.Values) {
-                        result.Folders.Add(new OneDriveItem { ItemID = item.id, Name = item.name, IsFolder = true });
+                        foreach (var item in contentClass.Values) {
+                            result.Folders.Add(new OneDriveItem { ItemID = item.id, Name = item.name, IsFolder = true });
+                        }
+
+                    } else if (contentClass.Error != null) {
+                        result.ErrorCode = contentClass.Error.code;
+                        result.ErrorMsg = contentClass.Error.message;
                     }
+                    else {
+                        result.ErrorCode = "unexpectedError";
+                        result.ErrorMsg = "Unexpected error";
+                    }
+                    uri = contentClass.NextLink;
+                } while (count == 0 && contentClass.Values != null && uri != null);
 
-                    result.IsSuccess = true;
-
-                } else if (contentClass.Error != null) {
-                    result.ErrorCode = contentClass.Error.code;
-                    result.ErrorMsg = contentClass.Error.message;
-                }
-                else {
-                    result.ErrorCode = "unexpectedError";    
-                    result.ErrorMsg = "Unexpected error";
-                }
+                result.IsSuccess = contentClass.Values != null;
             }
             catch (Exception ex) {
                 result.ErrorCode = "exception";

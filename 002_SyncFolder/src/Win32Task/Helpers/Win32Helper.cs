@@ -54,7 +54,7 @@ namespace SyncFolder.Win32Task.Helpers
             switch(errCode)
             {
                 // ERROR_NETNAME_DELETED
-                case 0x00000036: return true;
+                case 0x00000040: return true;
 
                 // ERROR_GEN_FAILURE
                 case 0x0000001f: return true;

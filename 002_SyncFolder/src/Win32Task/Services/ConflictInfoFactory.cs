@@ -73,18 +73,17 @@ namespace SyncFolder.Win32Task.Services
             string sftpOpenErrorMessage;
             bool authFailed;
 
-            // Both opens share the same out variables, so after this pair they hold only B's
-            // results.
+            // Both opens share the same out variables; B is opened only when A opened, so on a
+            // failure they hold the failed location's results.
             var storageDeviceA = StorageDeviceHelper.OpenStorageDevice(pathA,
                 driveLetterA, driveTypeA, deviceIdA, serverNameA, serverPortA, userNameA, passwordA, null,
                 connectionModeA, tlsProtocolA, privKeyPathNameA, privKeyPassphraseA, out authFailed, 3, out openError, out openErrorCode, out sftpOpenErrorMessage);
 
-            var storageDeviceB = StorageDeviceHelper.OpenStorageDevice(pathB,
+            var storageDeviceB = storageDeviceA == null ? null : StorageDeviceHelper.OpenStorageDevice(pathB,
                 driveLetterB, driveTypeB, deviceIdB, serverNameB, serverPortB, userNameB, passwordB, null,
                 connectionModeB, tlsProtocolB, privKeyPathNameB, privKeyPassphraseB, out authFailed, 3, out openError, out openErrorCode, out sftpOpenErrorMessage);
 
-            // The error cast relies on OpenError values lining up with ConflictInfoError; if A
-            // failed but B opened, openError holds B's result.
+            // The error cast relies on OpenError values lining up with ConflictInfoError.
             if (storageDeviceA == null || storageDeviceB == null)
             {
                 error = (ConflictInfoError)openError;

@@ -223,13 +223,13 @@ namespace SyncFolder.Win32Task.Services
 
         /// <summary>
         /// Builds a placeholder for a file that could not be read: Exists stays false and ErrorCode
-        /// is always ItemNotFound, whatever errorCode is passed.
+        /// is the errorCode passed, or ItemNotFound when None is passed (the file was not found).
         /// </summary>
         public FTPStorageDeviceFileInfo(string pathName, StorageDeviceErrorCode errorCode, string errorMessage)
         {
             this.PathName = pathName.Replace('/', '\\');
             this.Error = true;
-            this.ErrorCode = StorageDeviceErrorCode.ItemNotFound;
+            this.ErrorCode = errorCode == StorageDeviceErrorCode.None ? StorageDeviceErrorCode.ItemNotFound : errorCode;
             this.ErrorMessage = errorMessage;
         }
 

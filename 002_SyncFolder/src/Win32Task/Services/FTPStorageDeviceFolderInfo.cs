@@ -101,8 +101,8 @@ namespace SyncFolder.Win32Task.Services
                 {
                     // Turns a wildcard into a regex: backslashes and special characters are
                     // escaped, then '*' becomes a lazy ".*?". For example "a*.txt" becomes
-                    // "^a.*?\.txt$". '?' is escaped, so it matches only a literal question mark.
-                    searchPattern = searchPattern.Replace("\\", "\\\\").RegexReplace(@"([+?|{[()^$#.])", "\\$1").Replace("*", ".*?");
+                    // "^a.*?\.txt$". '?' matches any one character.
+                    searchPattern = searchPattern.Replace("\\", "\\\\").RegexReplace(@"([+|{[()^$#.])", "\\$1").Replace("?", ".").Replace("*", ".*?");
                     searchPattern = "^" + searchPattern + "$";
                 }
 
@@ -153,7 +153,7 @@ namespace SyncFolder.Win32Task.Services
                 bool hasPattern = !searchPattern.Equals("*");
                 if (hasPattern)
                 {
-                    searchPattern = searchPattern.Replace("\\", "\\\\").RegexReplace(@"([+?|{[()^$#.])", "\\$1").Replace("*", ".*?");
+                    searchPattern = searchPattern.Replace("\\", "\\\\").RegexReplace(@"([+|{[()^$#.])", "\\$1").Replace("?", ".").Replace("*", ".*?");
                     searchPattern = "^" + searchPattern + "$";
                 }
 

@@ -51,9 +51,9 @@ namespace SyncFolder.Win32Task.Services
         public string Extension => File.Path.GetExtension(Name);
 
         /// <summary>
-        /// Size is null for items with no stored content, and this cast would then throw.
+        /// Size is null for items with no stored content; their length is 0.
         /// </summary>
-        public FileLengthInfo Length => new FileLengthInfo() { Length = (long)_driveItem.Size };
+        public FileLengthInfo Length => new FileLengthInfo() { Length = _driveItem.Size ?? 0 };
 
         public DateTime CreationTime
         {

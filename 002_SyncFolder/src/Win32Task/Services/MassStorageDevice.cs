@@ -106,7 +106,8 @@ namespace SyncFolder.Win32Task.Services
                 // The list is created before any call that can throw, so on failure the caller
                 // gets an empty list with errCode set, never null.
                 allDirs = new List<IStorageDeviceFolderInfo>();
-                var rootInfo = new DirectoryInfo("");
+                // The device is named by its drive letter, e.g. "E:"; its root is "E:\".
+                var rootInfo = new DirectoryInfo(Name + @"\");
                 var directories = rootInfo.GetDirectories("*", SearchOption.TopDirectoryOnly);
                 foreach (var folder in directories)
                 {

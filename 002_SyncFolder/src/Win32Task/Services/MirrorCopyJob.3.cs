@@ -214,8 +214,8 @@ namespace SyncFolder.Win32Task.Services
             {
                 // The subfolder takes the last part of the source path as its name. For example, a
                 // source folder ending in "Photos" gives a subfolder "Photos" under the
-                // destination.
-                string sourceDeviceFolderName = new DirectoryInfo(_sourceDOSDevicePath).Name;
+                // destination. A drive root such as "E:\" gives "E".
+                string sourceDeviceFolderName = new DirectoryInfo(_sourceDOSDevicePath).Name.TrimEnd('\\', '/', ':');
                 ConditionalFileLogger.Log("Task is configured to copy to auto-created subfolder [" + sourceDeviceFolderName + "]");
                 destinationPathNameOnDevice = Path.Combine(destinationPathNameOnDevice, sourceDeviceFolderName);
                 // destinationPath is the path shown to the user. The device path is built from

@@ -29,9 +29,7 @@ namespace SyncFolder.Win32Task.Services
       foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FileBackupProperties> fPair in
         firstFilesDict.Except(secondFilesDict, new FilesDictionaryNameComparer()))
       {
-        // Excluded folders are matched by plain StartsWith, which is case-sensitive and also
-        // matches a sibling that shares the prefix, for example "Doc" excludes "Docs\a.txt".
-        if (dontHandleExcludedFolders || excludedFolders == null || !excludedFolders.Exists(f => fPair.Key.StartsWith(f)))
+        if (dontHandleExcludedFolders || excludedFolders == null || !excludedFolders.Exists(f => IsInFolder(fPair.Key, f)))
         {
           string ext = IOPath.GetExtension(fPair.Key);
           // The extension compare is ordinal and case-sensitive, so a history file whose extension
@@ -59,12 +57,12 @@ namespace SyncFolder.Win32Task.Services
       foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties> fPair in
         firstFoldersDict.Except(secondFoldersDict, new FoldersDictionaryNameComparer()))
       {
-        if (dontHandleExcludedFolders || excludedFolders == null || !excludedFolders.Exists(f => fPair.Key.StartsWith(f)))
+        if (dontHandleExcludedFolders || excludedFolders == null || !excludedFolders.Exists(f => IsInFolder(fPair.Key, f)))
         {
-          // With onlyRootFolder, a folder is dropped when an earlier entry is its prefix. This
+          // With onlyRootFolder, a folder is dropped when it lies below an earlier entry. This
           // relies on parents being enumerated before their children; a child met first is kept
           // alongside its parent.
-          if (!onlyRootFolder || !nonMatchingFolders.Exists(f => fPair.Key.StartsWith(f)))
+          if (!onlyRootFolder || !nonMatchingFolders.Exists(f => IsInFolder(fPair.Key, f)))
           {
             nonMatchingFolders.Add(fPair.Key);
           }
@@ -73,7 +71,7 @@ namespace SyncFolder.Win32Task.Services
     }
 
     /// <summary>
-    /// Returns destination-only folders, keeping only the top-most of each tree by prefix, so
+    /// Returns destination-only folders, keeping only the top-most of each tree, so
     /// deleting the returned folders also removes their descendants.
     /// </summary>
     private List<string> GetRootFoldersFromDestinationNotExistingInSource(bool skipExcludedFolders)
@@ -83,9 +81,9 @@ namespace SyncFolder.Win32Task.Services
         _foldersAtDestination.Except(_foldersAtSource, new FoldersDictionaryNameComparer()))
       {
         if (!skipExcludedFolders || _excludedFoldersAtLocA == null || 
-            !_excludedFoldersAtLocA.Exists(f => fPair.Key.StartsWith(f)))
+            !_excludedFoldersAtLocA.Exists(f => IsInFolder(fPair.Key, f)))
         {
-          if (!rootFoldersNonMatching.Exists(f => fPair.Key.StartsWith(f)))
+          if (!rootFoldersNonMatching.Exists(f => IsInFolder(fPair.Key, f)))
           {
             rootFoldersNonMatching.Add(fPair.Key);
           }
@@ -114,7 +112,7 @@ namespace SyncFolder.Win32Task.Services
         // If unselected folders must be removed OR the destination folder is not contained in the list with excluded source folders,
         // the root folder must still be checked if it maybe must be added to the list with folders that can be deleted
         if (_taskReq.Task.DeleteUnselectedFolders || _excludedFoldersAtLocA == null || 
-            !_excludedFoldersAtLocA.Exists(f => fPair.Key.StartsWith(f)))
+            !_excludedFoldersAtLocA.Exists(f => IsInFolder(fPair.Key, f)))
         {
           bool addEntry = true;
           if (!_taskReq.Task.DeleteUnselectedFolders && _taskReq.Task.ExcludedSubFolderNames != null && _taskReq.Task.ExcludedSubFolderNames.Count > 0)
@@ -130,7 +128,7 @@ namespace SyncFolder.Win32Task.Services
                 addEntry = false;
                 // Only the first entry with this prefix is removed; any further descendant entries
                 // stay in the list.
-                var entryToRemove = rootFoldersNonMatching.FirstOrDefault(f => f.StartsWith(fPair.Key));
+                var entryToRemove = rootFoldersNonMatching.FirstOrDefault(f => IsInFolder(f, fPair.Key));
                 if (entryToRemove != null)
                 {
                   rootFoldersNonMatching.Remove(entryToRemove);
@@ -138,7 +136,7 @@ namespace SyncFolder.Win32Task.Services
               }
             }
           }
-          if (addEntry && !rootFoldersNonMatching.Exists(f => fPair.Key.StartsWith(f)))
+          if (addEntry && !rootFoldersNonMatching.Exists(f => IsInFolder(fPair.Key, f)))
           {
             rootFoldersNonMatching.Add(fPair.Key);
           }

@@ -125,5 +125,15 @@ namespace SyncFolder.Win32Task.Services
                 return x.ToLower().GetHashCode();
             }
         }
+
+        /// <summary>
+        /// True when the relative path is the folder or lies below it, regardless of case: "Doc"
+        /// holds "Doc\a.txt" but not "Docs\a.txt".
+        /// </summary>
+        private static bool IsInFolder(string path, string folder)
+        {
+            return path.StartsWith(folder, StringComparison.OrdinalIgnoreCase) &&
+                (path.Length == folder.Length || path[folder.Length] == '\\' || path[folder.Length] == '/');
+        }
     }
 }

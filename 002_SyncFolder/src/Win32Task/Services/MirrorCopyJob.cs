@@ -409,12 +409,10 @@ namespace SyncFolder.Win32Task.Services
 
                             foldersToDelete = GetRootFoldersFromDestinationNotExistingInSourceAndNotExcluded();
 
-                            // Any candidate folder that is a string prefix of a path holding
+                            // Any candidate folder that holds, at any depth, a folder with
                             // excluded files at B is dropped. This keeps excluded files, and the
-                            // folders around them, from being removed. The check is a plain prefix
-                            // match, not a path-segment match, so it can also match a sibling
-                            // folder whose name starts with the same text.
-                            foldersToDelete = foldersToDelete.Where(f => !_foldersContainingExcludedFilesAtLocB.Any(b => b.StartsWith(f))).ToList();
+                            // folders around them, from being removed.
+                            foldersToDelete = foldersToDelete.Where(f => !_foldersContainingExcludedFilesAtLocB.Any(b => IsInFolder(b, f))).ToList();
 
                             if (foldersToDelete.Count != 0)
                             {
@@ -591,7 +589,7 @@ namespace SyncFolder.Win32Task.Services
                                                 DeleteFiles(sourceFilesToDelete, _sourceStorageDevice, _sourceDOSDevicePath, true);
 
                                                 // Source folders are removed only if their sync did
-                                                // not fail. Folders that are a prefix of a path
+                                                // not fail. Folders that hold a folder
                                                 // containing excluded files are also kept, so
                                                 // excluded content is never deleted along with its
                                                 // parent.
@@ -601,7 +599,7 @@ namespace SyncFolder.Win32Task.Services
                                                 foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties> pos in foldersCut)
                                                 {
                                                     //Check if it contains excluded files
-                                                    if (!_foldersContainingExcludedFilesAtLocA.Any(a => a.StartsWith(pos.Key)))
+                                                    if (!_foldersContainingExcludedFilesAtLocA.Any(a => IsInFolder(a, pos.Key)))
                                                     {
                                                         sourceFoldersToDelete.Add(pos.Key);
                                                     }

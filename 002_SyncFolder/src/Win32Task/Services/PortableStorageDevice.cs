@@ -24,10 +24,9 @@ namespace SyncFolder.Win32Task.Services {
         public bool System { get { return _wpdFile.IsSystem; } }
 
         public bool IsReadOnly { 
-            // The device's CanDelete flag is used as the inverse of read-only, yet the setter
-            // writes the value through without inverting it.
+            // The device's CanDelete flag is used as the inverse of read-only.
             get { return !_wpdFile.CanDelete; }
-            set { _wpdFile.CanDelete = value; }
+            set { _wpdFile.CanDelete = !value; }
         }
 
         public string Extension { get { return Path.GetExtension(_wpdFile.Name); } }

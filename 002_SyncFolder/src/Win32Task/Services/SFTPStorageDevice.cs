@@ -172,8 +172,9 @@ namespace SyncFolder.Win32Task.Services
                     // is returned for the child path.
                     if (dirObject.Exists)
                     {
-                        modifiedDateTime.ToUniversalTime();
                         _sftpClient.CreateDirectory(dirPath);
+                        SetLastWriteDateTimeUtc(dirPath, modifiedDateTime.ToUniversalTime());
+                        dirObject = GetDirObjectInfo(pathName);
                     }
                 }
                 else
@@ -205,9 +206,9 @@ namespace SyncFolder.Win32Task.Services
         {
             StorageDeviceErrorCode errorCode;
             var sftpFile = GetFileObjectInfo(filePathName, out errorCode);
-            // errorCode is discarded here. A missing file, or a failed listing, gives a file info
-            // that wraps null.
-            return new SFTPStorageDeviceFileInfo(this, sftpFile, null);
+            // A missing file, or a failed listing, gives a file info that wraps null, with
+            // ItemNotFound or the listing's error.
+            return new SFTPStorageDeviceFileInfo(this, sftpFile, null, errorCode == StorageDeviceErrorCode.None ? StorageDeviceErrorCode.ItemNotFound : errorCode);
         }
         #endregion
 
@@ -295,14 +296,13 @@ namespace SyncFolder.Win32Task.Services
         public static StorageDeviceErrorCode ExceptionToErrorCode(Exception e)
         {
             // Only a connection-level failure or a message starting "The session is not open"
-            // counts as a disconnect. Any other SSH error falls through to the HResult test below.
+            // counts as a disconnect. Any other SSH error falls through to the test below.
             if (e is SshConnectionException || e.Message.StartsWith("The session is not open"))
             {
                 return StorageDeviceErrorCode.DeviceHasDisconnected;
             }
-            // Only the low 24 bits of HResult are compared, so the severity and facility byte is
-            // ignored. Anything that does not match becomes UnhandledException.
-            if ((e.HResult & 0x00FFFFFF) == 0x131500)
+            // Anything but a missing path becomes UnhandledException.
+            if (e is SftpPathNotFoundException)
             {
                 return StorageDeviceErrorCode.ItemNotFound;
             }

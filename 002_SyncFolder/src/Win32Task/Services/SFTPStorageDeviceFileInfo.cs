@@ -5,8 +5,8 @@ using System.IO;
 namespace SyncFolder.Win32Task.Services
 {
     /// <summary>
-    /// File view over an SSH.NET SftpFile. A null item gives Exists false with ItemNotFound, and
-    /// Name and the time getters then fail or fall back.
+    /// File view over an SSH.NET SftpFile. A null item gives Exists false with ItemNotFound (or the
+    /// error passed in), and Name and the time getters then fail or fall back.
     /// </summary>
     public class SFTPStorageDeviceFileInfo : IStorageDeviceFileInfo
     {
@@ -203,7 +203,7 @@ namespace SyncFolder.Win32Task.Services
             }
         }
 
-        public SFTPStorageDeviceFileInfo(SFTPStorageDevice sftpStorageDevice, SftpFile fileItem, string pathName = null)
+        public SFTPStorageDeviceFileInfo(SFTPStorageDevice sftpStorageDevice, SftpFile fileItem, string pathName = null, StorageDeviceErrorCode errorCode = StorageDeviceErrorCode.ItemNotFound)
         {
             _sftpStorageDevice = sftpStorageDevice;
             _fileItem = fileItem;
@@ -219,7 +219,7 @@ namespace SyncFolder.Win32Task.Services
             else
             {
                 Error = true;
-                ErrorCode = StorageDeviceErrorCode.ItemNotFound;
+                ErrorCode = errorCode;
                 ErrorMessage = null;
             }
         }

@@ -79,6 +79,7 @@ namespace SyncFolder.Win32Task.Services
             PathName = pathName.Replace('/', '\\');
             Exists = false;
             ErrorCode = errorCode == StorageDeviceErrorCode.ItemNotFound ? StorageDeviceErrorCode.None : errorCode;
+            Error = ErrorCode != StorageDeviceErrorCode.None;
             ErrorMessage = errorMessage;
         }
 
@@ -97,7 +98,13 @@ namespace SyncFolder.Win32Task.Services
             var listings = _sftpStorageDevice.GetListing(PathName, out errCode);
             if (listings != null)
             {
-                return listings.Any(i => i.IsRegularFile == true);
+                if (listings.Any(i => i.IsRegularFile == true))
+                    return true;
+                // With AllDirectories, the files of the subfolders count as well.
+                if (searchOption == SearchOption.AllDirectories)
+                    foreach (var item in listings.Where(i => i.IsDirectory && i.Name != "." && i.Name != ".."))
+                        if (_sftpStorageDevice.GetDirObjectInfo(item.FullName).HasFiles(searchOption, out errCode))
+                            return true;
             }
 
             return false;
@@ -114,8 +121,8 @@ namespace SyncFolder.Win32Task.Services
                 {
                     // This turns a wildcard into a regex. Backslashes and regex metacharacters are
                     // escaped first, then each '*' becomes a lazy ".*?". For example, "a.b*"
-                    // becomes "^a\.b.*?$". A '?' is escaped, so it matches only a literal '?'.
-                    searchPattern = searchPattern.Replace("\\", @"\\").RegexReplace(@"([+?|{[()^$#.])", @"\$1").Replace("*", ".*?");
+                    // becomes "^a\.b.*?$". A '?' matches any one character.
+                    searchPattern = searchPattern.Replace("\\", @"\\").RegexReplace(@"([+|{[()^$#.])", @"\$1").Replace("?", ".").Replace("*", ".*?");
                     searchPattern = "^" + searchPattern + "$";
                 }
                 var listings = _sftpStorageDevice.GetListing(PathName, out errCode);
@@ -172,7 +179,7 @@ namespace SyncFolder.Win32Task.Services
                 bool isPattern = searchPattern.Equals("*") ? false : true;
                 if (isPattern)
                 {
-                    searchPattern = searchPattern.Replace("\\", @"\\").RegexReplace(@"([+?|{[()^$#.])", @"\$1").Replace("*", ".*?");
+                    searchPattern = searchPattern.Replace("\\", @"\\").RegexReplace(@"([+|{[()^$#.])", @"\$1").Replace("?", ".").Replace("*", ".*?");
                     searchPattern = "^" + searchPattern + "$";
                 }
                 var listings = _sftpStorageDevice.GetListing(this.PathName, out errCode);
