@@ -68,13 +68,13 @@ namespace SyncFolder.Tests
             return JObject.Parse((string)answer["ConflictInfo"])["Items"].Select(i => (string)i["RelativePathName"] + "=" + (int)i["Status"]).OrderBy(i => i).ToArray();
         }
 
-        /// <summary>The SyncConflictFiles request that copies A's "both.txt" to B.</summary>
-        private static object CopyBothTxtToB(TestFolder tree, string taskId)
+        /// <summary>The SyncConflictFiles request that copies A's file (by default "both.txt") to B.</summary>
+        private static object CopyToBRequest(TestFolder tree, string taskId, string relativePathName = "both.txt", int status = ModifiedInBothLocations)
         {
             var request = new
             {
                 TaskId = taskId, DriveLetterA = "?:", PathA = tree["a"], DriveLetterB = "?:", PathB = tree["b"],
-                Items = new[] { new { IsFolder = false, RelativePathName = "both.txt", Direction = CopyToB, Status = ModifiedInBothLocations } }
+                Items = new[] { new { IsFolder = false, RelativePathName = relativePathName, Direction = CopyToB, Status = status } }
             };
             return new { Request = "SyncConflictFiles", SyncConflictsRequest = JsonConvert.SerializeObject(request) };
         }
@@ -110,12 +110,15 @@ namespace SyncFolder.Tests
 
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
-                    helper.Finish(CopyBothTxtToB(tree, "tw"));
+                    helper.Finish(CopyToBRequest(tree, "tw"));
                 }
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
                     helper.Finish(ExecJob(Task("tw", tree["a"], tree["b"], MirrorBiDirectional, extra: new { FilesModified2WaySyncAction = DontCopyAndReport })));
-                    Assert.Equal(Success, (int)helper.WaitFor("TaskFinishedIndication")["Status"]);
+                    var finished = helper.WaitFor("TaskFinishedIndication");
+                    Assert.Equal(Success, (int)finished["Status"]);
+                    // The copy made by SyncConflictFiles is known at both locations: nothing to copy.
+                    Assert.Equal(0, (int)finished["NrOfFilesCopiedLocA"] + (int)finished["NrOfFilesCopiedLocB"]);
                 }
                 Assert.Equal(TestFolder.Read(tree["a"]), TestFolder.Read(tree["b"]));
                 Assert.Contains("both.txt=A's change", TestFolder.Read(tree["b"]));
@@ -186,17 +189,27 @@ namespace SyncFolder.Tests
             using (var tree = new TestFolder())
             {
                 var dataFolder = tree.Sub("appdata");
+                TestFolder.Write(tree.Sub("a"), 60, "d/x.txt=in a folder");
                 SyncWithConflict(tree, dataFolder);
                 TestFolder.Write(tree["a"], 0, "both.txt=the user's choice");
                 using (var helper = new HelperSession(dataFolder: dataFolder))
                 {
-                    helper.Finish(CopyBothTxtToB(tree, "cf"));
+                    helper.Finish(CopyToBRequest(tree, "cf"));
 
                     Assert.Equal(100, (int)helper.WaitFor("SyncConflictFilesCopyProgressIndication")["Progress"]);
                     Assert.Equal(0, (int)helper.WaitFor("SyncConflictFilesJobFinished")["Result"]);
                     Assert.Equal("both.txt=the user's choice", TestFolder.Read(tree["b"])[0]);
                     Assert.Empty(JObject.Parse(File.ReadAllText(Path.Combine(helper.LocalFolder, "cf-conflicts.json")))["ConflictFiles"]);
                 }
+
+                // A file whose folder is gone at B: the folder is made again.
+                Directory.Delete(tree["b/d"], true);
+                using (var helper = new HelperSession(dataFolder: dataFolder))
+                {
+                    helper.Finish(CopyToBRequest(tree, "cf", "d/x.txt", SingleInA));
+                    Assert.Equal(0, (int)helper.WaitFor("SyncConflictFilesJobFinished")["Result"]);
+                }
+                Assert.Equal(File.ReadAllText(tree["a/d/x.txt"]), File.ReadAllText(tree["b/d/x.txt"]));
             }
         }
     }

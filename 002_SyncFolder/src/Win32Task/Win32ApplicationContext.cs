@@ -381,10 +381,11 @@ namespace SyncFolder.Win32Task
                             AsyncAutoResetEvent jobFinishedMessageEvent = new AsyncAutoResetEvent(false);
 
                             // Set up background job that triggers on Host launch
-                            ExecTasksBackgroundWorker.DoWork += new DoWorkEventHandler(async (object sender, DoWorkEventArgs e) =>
+                            // DoWork waits for the whole job, so the worker completes only when it ends.
+                            ExecTasksBackgroundWorker.DoWork += new DoWorkEventHandler((object sender, DoWorkEventArgs e) =>
                             {
-                                await _execTasksHandler.RunAsync(_taskRequestsList, _postExecTaskRequestsList, isBackgroundTaskRequest, isFirstRunFromSchedular,
-                                                                 _execTasksCancelTokenSource.Token,  _notifyIcon);
+                                _execTasksHandler.RunAsync(_taskRequestsList, _postExecTaskRequestsList, isBackgroundTaskRequest, isFirstRunFromSchedular,
+                                                                 _execTasksCancelTokenSource.Token,  _notifyIcon).GetAwaiter().GetResult();
 
                                 ConditionalFileLogger.Log("SyncCopy thread stopped");
                             });
@@ -998,9 +999,9 @@ namespace SyncFolder.Win32Task
                         AsyncAutoResetEvent jobFinishedMessageEvent = new AsyncAutoResetEvent(false);
 
                         // Set up background job that triggers on Host launch
-                        SyncConflictFilesBackgroundWorker.DoWork += new DoWorkEventHandler(async (object sender, DoWorkEventArgs e) =>
+                        SyncConflictFilesBackgroundWorker.DoWork += new DoWorkEventHandler((object sender, DoWorkEventArgs e) =>
                         {
-                            await _syncConflictFilesHandler.RunAsync(scRequest, _syncConflictFilesCancelTokenSource.Token);
+                            _syncConflictFilesHandler.RunAsync(scRequest, _syncConflictFilesCancelTokenSource.Token).GetAwaiter().GetResult();
                             ConditionalFileLogger.Log("SyncConflictFiles thread stopped");
                         });
 
@@ -1520,8 +1521,9 @@ namespace SyncFolder.Win32Task
 
             // Dispose AppServiceConnection (with small delay to be able to send final messages)
             await Task.Delay(100);
-            // If ExitAsync has already nulled _connection, this throws inside an async void
-            // handler.
+            // ExitAsync may have disposed and nulled _connection meanwhile.
+            if (_connection == null)
+                return;
             _connection.RequestReceived -= OnAppServiceRequestReceived;
             _connection.ServiceClosed -= OnAppServiceClosed;
             _connection.Dispose();

@@ -199,15 +199,12 @@ namespace SyncFolder.Win32Task.Services
                                         currentDestDir = destDirPath;
                                         if (folderCreated)
                                         {
-                                            // The folder cache is chosen by the item's status, not
-                                            // by copy direction. It is searched by the file's
-                                            // relative path, but the entry added is keyed by its
-                                            // parent folder. Adding an existing key to a
-                                            // Dictionary throws, and the outer catch then ends the
-                                            // run.
-                                            var folderCache = item.Status == ConflictItemInfo.ConflictStatus.SingleInA ? locAFolders : locBFolders;
+                                            // The folder was created at the destination, so it goes
+                                            // into that location's cache, keyed by the file's
+                                            // parent folder, unless the cache already holds it.
+                                            var folderCache = isCopyToB ? locBFolders : locAFolders;
                                             var folderCacheInfo = folderCache
-                                                .FirstOrDefault(f => f.Key.Equals(item.RelativePathName));
+                                                .FirstOrDefault(f => f.Key.Equals(Path.GetDirectoryName(item.RelativePathName)));
                                             if (folderCacheInfo.Equals(default(KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties>)))
                                             {
                                                 string relPath = Path.GetDirectoryName(item.RelativePathName);
@@ -265,9 +262,8 @@ namespace SyncFolder.Win32Task.Services
                                 syncResult = SyncConflictsRequest.SyncResult.OneOrMoreCopyErrors;
                             }
 
-                            // After a successful copy the file exists on both sides, so it is
-                            // added to each cache that does not have it yet. Entries already there
-                            // keep their old length and time.
+                            // After a successful copy the file exists on both sides with the
+                            // source's length and time, so each cache gets or updates its entry.
                             if (ok)
                             {
                                 var existingItem = taskExecutionConflict.ConflictFiles.FirstOrDefault(cf => cf.RelativePathName.Equals(item.RelativePathName, StringComparison.OrdinalIgnoreCase));
@@ -276,22 +272,18 @@ namespace SyncFolder.Win32Task.Services
                                     taskExecutionConflict.ConflictFiles.Remove(existingItem);
                                 }
 
-                                if (!locAFiles.Any(f => f.Key.Equals(item.RelativePathName, StringComparison.OrdinalIgnoreCase)))
+                                string keyA = locAFiles.Keys.FirstOrDefault(k => k.Equals(item.RelativePathName, StringComparison.OrdinalIgnoreCase)) ?? item.RelativePathName;
+                                locAFiles[keyA] = new Win32FilesAndFoldersCollector.FileBackupProperties()
                                 {
-                                    locAFiles.Add(item.RelativePathName, new Win32FilesAndFoldersCollector.FileBackupProperties()
-                                    {
-                                        Length = sourceFileInfo.Length.Length,
-                                        ModifiedDateTimeUtc = sourceFileInfo.LastWriteTimeUtc
-                                    });
-                                }
-                                if (!locBFiles.Any(f => f.Key.Equals(item.RelativePathName, StringComparison.OrdinalIgnoreCase)))
+                                    Length = sourceFileInfo.Length.Length,
+                                    ModifiedDateTimeUtc = sourceFileInfo.LastWriteTimeUtc
+                                };
+                                string keyB = locBFiles.Keys.FirstOrDefault(k => k.Equals(item.RelativePathName, StringComparison.OrdinalIgnoreCase)) ?? item.RelativePathName;
+                                locBFiles[keyB] = new Win32FilesAndFoldersCollector.FileBackupProperties()
                                 {
-                                    locBFiles.Add(item.RelativePathName, new Win32FilesAndFoldersCollector.FileBackupProperties()
-                                    {
-                                        Length = sourceFileInfo.Length.Length,
-                                        ModifiedDateTimeUtc = sourceFileInfo.LastWriteTimeUtc
-                                    });
-                                }
+                                    Length = sourceFileInfo.Length.Length,
+                                    ModifiedDateTimeUtc = sourceFileInfo.LastWriteTimeUtc
+                                };
                             }
                             else
                             {
@@ -365,8 +357,8 @@ namespace SyncFolder.Win32Task.Services
             catch (Exception exc)
             {
                 ConditionalFileLogger.Log("Got exception in sync conflict files process. Exception: " + exc.Message);
-                // After an exception, syncResult keeps its last value, which may still be Success.
-                // The finished message below is sent in every case.
+                // The finished message below is sent in every case, and tells of the failure.
+                syncResult = SyncConflictsRequest.SyncResult.OneOrMoreCopyErrors;
                 ExitReason = "ExceptionInBackup";
             }
 
