@@ -227,6 +227,8 @@ namespace SyncFolder.Tests
                 TestFolder.Write(serverFolder, 10, "d1.txt=first", "deep/d2.txt=second");
                 _server.GiveToUser();
                 var dst = tree.Sub("dst");
+                // An older and longer copy at the destination is replaced as a whole.
+                TestFolder.Write(dst, 60, "d1.txt=an older and longer text");
                 using (var helper = TrustingSession())
                 {
                     helper.Finish(ExecJob(SftpTask("sftpsrc", dst, serverFolder, toServer: false)));

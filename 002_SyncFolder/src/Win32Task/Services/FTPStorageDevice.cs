@@ -388,7 +388,11 @@ namespace SyncFolder.Win32Task.Services
                 {
                     if (srcStream is object)
                     {
-                        _ftpClient.Upload(srcStream, safeDstPathname, FtpRemoteExists.Overwrite, false);
+                        // A file that exists is kept unless allowOverwrite; that, or a failed
+                        // upload, ends the copy as failed.
+                        var status = _ftpClient.Upload(srcStream, safeDstPathname, allowOverwrite ? FtpRemoteExists.Overwrite : FtpRemoteExists.Skip, false);
+                        if (status != FtpStatus.Success)
+                            throw new FtpException($"Upload of {safeDstPathname}: {status}");
                         // The timestamp is set only when the server supports MFMT; otherwise the
                         // server keeps its own upload time.
                         if (_ftpClient.HasFeature(FtpCapability.MFMT))

@@ -322,7 +322,13 @@ namespace SyncFolder.Win32Task.Services
                 stream = new FileStream(Path.Combine(ApplicationData.Current.TemporaryFolder.Path, @"googledrive_download.tmp"), FileMode.Create, FileAccess.ReadWrite);
             }
 
-            request.Download(stream);
+            var progress = request.DownloadWithStatus(stream);
+            if (progress.Status != DownloadStatus.Completed)
+            {
+                LastError = progress.Exception?.Message;
+                stream.Close();
+                return null;
+            }
             stream.Seek(0, SeekOrigin.Begin);
 
             return stream;
@@ -366,10 +372,11 @@ namespace SyncFolder.Win32Task.Services
                 }
             }
 
+            /// <summary>
+            /// Nothing is written, so there is nothing to flush.
+            /// </summary>
             public override void Flush()
             {
-                _chunkFilePosition = 0;
-                _length = 0;
             }
 
             public override long Seek(long offset, SeekOrigin origin)
@@ -401,7 +408,8 @@ namespace SyncFolder.Win32Task.Services
             {
                 if (_chunkStream == null)
                 {
-                    _chunkStream = (MemoryStream)_device.OpenRead(_filePathName, offset, _device.PartialReadChunkSize);
+                    _chunkFileOffset = _chunkFilePosition;
+                    _chunkStream = (MemoryStream)_device.OpenRead(_filePathName, _chunkFilePosition, _device.PartialReadChunkSize);
                 }
 
                 // The chunk already holds the end of the file when its start offset plus its
@@ -426,11 +434,10 @@ namespace SyncFolder.Win32Task.Services
 
                 while (!lastBufferLoaded && totalCopied < count)
                 {
-                    _chunkStream = (MemoryStream)_device.OpenRead(_filePathName, offset, cMaxChunkSize);
-                    // The chunk offset advances by the nominal chunk size, not by the number of
-                    // bytes actually returned. A chunk shorter than cMaxChunkSize is treated as
-                    // the final one.
-                    _chunkFileOffset += cMaxChunkSize;
+                    // The next chunk starts at the current file position. A chunk shorter than
+                    // cMaxChunkSize is treated as the final one.
+                    _chunkStream = (MemoryStream)_device.OpenRead(_filePathName, _chunkFilePosition, cMaxChunkSize);
+                    _chunkFileOffset = _chunkFilePosition;
                     lastBufferLoaded = _chunkStream.Length < cMaxChunkSize;
                     int bytesToCopy = (count - totalCopied < (int)_chunkStream.Length ? count - totalCopied : (int)_chunkStream.Length);
 
@@ -476,7 +483,11 @@ namespace SyncFolder.Win32Task.Services
                     }
                 };
 
-                request.Download(dstStream);
+                var progress = request.DownloadWithStatus(dstStream);
+                // A failed download, or a cancellation thrown in the callback, comes back as a
+                // failed status.
+                if (progress.Status == DownloadStatus.Failed)
+                    throw progress.Exception;
             }
             catch (Exception ex)
             {
@@ -542,7 +553,9 @@ namespace SyncFolder.Win32Task.Services
                         // This blocks until the upload finishes. The token is passed to
                         // UploadAsync, and the progress callback only records the cancellation in
                         // LastError.
-                        request.UploadAsync(cancellationToken).GetAwaiter().GetResult();
+                        var uploadProgress = request.UploadAsync(cancellationToken).GetAwaiter().GetResult();
+                        if (uploadProgress.Status == UploadStatus.Failed)
+                            throw uploadProgress.Exception;
 
                         fileStream.Close();
                     }

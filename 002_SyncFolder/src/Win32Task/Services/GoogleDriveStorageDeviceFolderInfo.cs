@@ -212,11 +212,11 @@ namespace SyncFolder.Win32Task.Services
                     // and needs its metadata.
                     request.Fields = "nextPageToken, files(*)";
                     request.PageToken = pageToken;
-                    char[] invalidFilePathChars = global::System.IO.Path.GetInvalidPathChars();
+                    char[] invalidFilePathChars = global::System.IO.Path.GetInvalidFileNameChars();
                     var result = request.Execute();
                     foreach (var file in result.Files)
                     {
-                        // Only names free of Windows invalid path characters become usable
+                        // Only names free of characters invalid in a file name become usable
                         // entries.
                         if (file.Name.IndexOfAny(invalidFilePathChars) == -1)
                         {
@@ -265,7 +265,7 @@ namespace SyncFolder.Win32Task.Services
                     request.Spaces = "drive";
                     request.Fields = "nextPageToken, files(*)";
                     request.PageToken = pageToken;
-                    char[] invalidFilePathChars = global::System.IO.Path.GetInvalidPathChars();
+                    char[] invalidFilePathChars = global::System.IO.Path.GetInvalidFileNameChars();
                     var result = request.Execute();
                     foreach (var driveFolderItem in result.Files)
                     {

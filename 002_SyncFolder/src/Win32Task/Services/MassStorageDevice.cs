@@ -170,6 +170,13 @@ namespace SyncFolder.Win32Task.Services
 
         public StorageDeviceErrorCode CopyFile(IStorageDevice srcDevice, String sourceFilePathName, String destinationFilePathName, long fileSize, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult, bool allowOverwrite, DateTime createdDateTime, DateTime modifiedDateTime)
         {
+            // An existing destination is only replaced when allowOverwrite is set.
+            if (!allowOverwrite && File.Exists(destinationFilePathName))
+            {
+                errMsg = "The file exists";
+                hResult = 0;
+                return StorageDeviceErrorCode.NameAlreadyExists;
+            }
             // Between two mass storage devices, the native copy with progress is used, and it can
             // resume on retries.
             if (srcDevice.HasMassStorageSupport)
@@ -248,6 +255,8 @@ namespace SyncFolder.Win32Task.Services
                 {
                     using (var fileStream = File.OpenWrite(destinationFilePathName))
                     {
+                        // An existing, longer file would keep its tail: it is emptied first.
+                        fileStream.SetLength(0);
                         // Seek not required. Copy from beginning
                         var errCode = srcDevice.CopyFile(sourceFilePathName, fileStream, progressDelegate, cancellationToken, out errMsg, out hResult);
 
@@ -278,6 +287,7 @@ namespace SyncFolder.Win32Task.Services
                                 srcStream.Seek(0, System.IO.SeekOrigin.Begin);
                                 using (var fileStream = File.OpenWrite(destinationFilePathName))
                                 {
+                                    fileStream.SetLength(0);
                                     var buffer = new byte[cDefaultCopyBufferSize];
                                     int bytesRead;
                                     long totalBytesCopied = 0;
@@ -329,6 +339,7 @@ namespace SyncFolder.Win32Task.Services
 
                         using (var fileStream = File.OpenWrite(destinationFilePathName))
                         {
+                            fileStream.SetLength(0);
                             Int64 srcOffset = 0;
                             Int64 totalBytesCopied = 0;
                             for (int i = 0; i < numOfChunks; i++)

@@ -265,7 +265,7 @@ namespace SyncFolder.Win32Task.Services
                     if (remoteFileStream != null)
                     {
                         var remotePath = destinationFilePathName.Replace('\\', '/');
-                        _sftpClient.UploadFile(remoteFileStream, remotePath);
+                        _sftpClient.UploadFile(remoteFileStream, remotePath, allowOverwrite);
                         // The modification time is set in a separate round trip after the upload,
                         // so the file briefly carries the upload time.
                         var attrs = _sftpClient.GetAttributes(remotePath);

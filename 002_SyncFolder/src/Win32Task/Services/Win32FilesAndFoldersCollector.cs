@@ -490,7 +490,9 @@ namespace SyncFolder.Win32Task.Services
                     }
                     else
                     {
-                        if (errCode == StorageDeviceErrorCode.AccessDenied)
+                        if (errCode == StorageDeviceErrorCode.AccessDenied ||
+                            errCode == StorageDeviceErrorCode.ItemUnavailable ||
+                            errCode == StorageDeviceErrorCode.FolderContainsInvalidItems)
                         {
                             unauthorizedFolders.Add(folderInfo.PathName);
                         }
