@@ -87,8 +87,8 @@ namespace SyncFolder.Tests
                 var dataFolder = tree.Sub("appdata");
                 SyncWithConflict(tree, dataFolder);
                 var a = TestFolder.Read(tree["a"]);
-                Assert.Equal("both.txt=B's longer version", a[0]);
-                Assert.Matches(@"^both\.txt - SFConflict - \d{8}-\d{6}\.txt=A's version$", a[1]);
+                Assert.Matches(@"^both - SFConflict - \d{8}-\d{6}\.txt=A's version$", a[0]);
+                Assert.Equal("both.txt=B's longer version", a[1]);
                 Assert.Equal("both.txt=B's longer version", TestFolder.Read(tree["b"])[0]);
                 // B's version went to A, and the run report says so.
                 var report = File.ReadAllText(Path.Combine(dataFolder, "LocalState", "cf-run.txt"));

@@ -1093,7 +1093,8 @@ namespace SyncFolder.Win32Task
                         string privKeyPassphrase = (string)input["PrivKeyPassphrase"];
 
                         var connectionState = StorageDeviceConnectState.Disconnected;
-                        // Each connect replaces the previous SFTP device without closing it.
+                        // Each connect closes and replaces the previous SFTP device.
+                        _sftpDevice?.Close();
                         _sftpDevice = new SFTPStorageDevice("SFTP");
                         AuthenticateRequestResult result = _sftpDevice.Initialize(host, port, userName, password, privKeyFilePathName, privKeyPassphrase);
                         bool success = result.AuthState == AuthenticateRequestResult.SignInState.Success;
@@ -1190,7 +1191,9 @@ namespace SyncFolder.Win32Task
 
                         var connectionState = StorageDeviceConnectState.Disconnected;
                         // The device is always named "host", so FTP requests must send that
-                        // DeviceID to match in the folder and disconnect handlers.
+                        // DeviceID to match in the folder and disconnect handlers. The previous
+                        // device is closed first.
+                        _ftpDevice?.Close();
                         _ftpDevice = new FTPStorageDevice("host");
                         AuthenticateRequestResult result = _ftpDevice.Initialize(host, port, userName, password, connectionMode, tlsProtocol);
                         bool success = result.AuthState == AuthenticateRequestResult.SignInState.Success;

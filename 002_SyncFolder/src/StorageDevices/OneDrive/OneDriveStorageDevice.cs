@@ -367,9 +367,14 @@ namespace SyncFolder.StorageDevices.OneDrive
                 webRequest.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(startIndex, startIndex + maxNumberOfOctets - 1);
 
 
-                var httpClient = new HttpClient();
-                var response = httpClient.SendAsync(webRequest).GetAwaiter().GetResult();
-                var stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult();
+                // An error answer (an expired URL, say) fails the read rather than passing its body
+                // on as the file's data. The chunk is copied out so the response can be released.
+                using var httpClient = new HttpClient();
+                using var response = httpClient.SendAsync(webRequest).GetAwaiter().GetResult();
+                response.EnsureSuccessStatusCode();
+                var stream = new MemoryStream();
+                response.Content.CopyToAsync(stream).GetAwaiter().GetResult();
+                stream.Position = 0;
 
                 return stream;
             }
@@ -570,7 +575,8 @@ namespace SyncFolder.StorageDevices.OneDrive
             {
                 errMsg = e.Message;
                 ConditionalFileLogger.Log($"OneDriveStorageDevice.CopyFile - Exception 3 (step: {step}) - File: {destinationFilePathName}, Length: {fileSize}, Error: {errMsg}");
-                return StorageDeviceErrorCode.UnhandledException;
+                // A cancelled upload ends here with the token's exception.
+                return cancellationToken.IsCancellationRequested ? StorageDeviceErrorCode.Canceled : StorageDeviceErrorCode.UnhandledException;
             }
         }
 

@@ -82,6 +82,7 @@ namespace SyncFolder.Win32Task.Services
 
                 NetworkCredential credentials = new NetworkCredential(account, password);
                 _ftpClient = new FtpClient(host, port, credentials);
+                _workingDirectory = "";
                 if (ConditionalFileLogger.LoggingEnabled)
                     _ftpClient.OnLogEvent = OnFTPLogEvent;
 
@@ -194,6 +195,7 @@ namespace SyncFolder.Win32Task.Services
                     // Made-up credentials are used on purpose: a login failure after a completed
                     // handshake shows the TLS version works.
                     _ftpClient = new FtpClient(host, port, "guest", "fakepw");
+                    _workingDirectory = "";
                     if (ConditionalFileLogger.LoggingEnabled)
                         _ftpClient.OnLogEvent = OnFTPLogEvent;
                     _ftpClient.EncryptionMode = connectionMode == 0 ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Implicit;
@@ -450,16 +452,15 @@ namespace SyncFolder.Win32Task.Services
             try
             {
                 string safePath = pathName.Replace('\\', '/');
-                // A path that is a prefix of the root directory, the root itself or an ancestor
-                // such as "/" for root "/home/x", is reported as existing without asking the
-                // server.
-                if (FtpRootDirectory.StartsWith(safePath))
+                // The root directory itself or an ancestor such as "/" for root "/home/x" is
+                // reported as existing without asking the server.
+                if ((FtpRootDirectory.TrimEnd('/') + "/").StartsWith(safePath.TrimEnd('/') + "/"))
                 {
                     ftpStorageDeviceFolderInfo = new FTPStorageDeviceFolderInfo(this, pathName, DateTime.Now, DateTime.Now);
                 }
                 else
                 {
-                    string parentPath = Path.GetDirectoryName(safePath);
+                    string parentPath = Path.GetDirectoryName(safePath).Replace('\\', '/');
                     string dirName = Path.GetFileName(pathName);
                     // The name match is case-sensitive and only directory entries count, so a file
                     // with the same name gives ItemNotFound.
@@ -547,7 +548,7 @@ namespace SyncFolder.Win32Task.Services
             try
             {
                 // The last directory changed into is cached so repeated listings of one folder
-                // skip the CWD command; the cache is not reset when the connection is replaced.
+                // skip the CWD command; a new connection resets it.
                 if (!_workingDirectory.Equals(pathName))
                 {
                     _ftpClient.SetWorkingDirectory(pathName);

@@ -177,9 +177,7 @@ namespace SyncFolder.Win32Task.Services
                 try
                 {
                     Error = false;
-                    // Returned as the listing gives it, with no local conversion, unlike
-                    // CreationTime.
-                    return _fileItem.Modified;
+                    return _fileItem.Modified.ToLocalTime();
 
                 }
                 catch (Exception exc)

@@ -61,15 +61,14 @@ namespace SyncFolder.Win32Task.Services
                         var f_fileInfo = storageDevice.GetFile(absArchiveFileName);
                         // A copy is made only when a file already sits at the archive path;
                         // otherwise nothing is copied and the status is left as it was.
-                        if (f_fileInfo != null)
+                        if (f_fileInfo != null && f_fileInfo.Exists)
                         {
                             // The stamp is always 15 characters, 8 date digits, a dash and 6 time
-                            // digits, so a file with OldName "report" and extension ".docx" is
-                            // saved as "report - SFConflict - " plus those 15 characters plus
-                            // ".docx".
+                            // digits, so a file with OldName "report.docx" is saved as
+                            // "report - SFConflict - " plus those 15 characters plus ".docx".
                             String modifiedDpathName = DateTime.Now.ToString("yyyyMMdd-HHmmss");
                             String fileExtension = Path.GetExtension(f_fileInfo.Name);
-                            string conflictFileName = file.Value.OldName + " - SFConflict - " + modifiedDpathName + fileExtension;
+                            string conflictFileName = Path.GetFileNameWithoutExtension(file.Value.OldName) + " - SFConflict - " + modifiedDpathName + fileExtension;
                             // The conflict copy goes in the same folder as the existing file, so
                             // it stays on the same device and account.
                             string absConflictFileName = Path.Combine(Path.GetDirectoryName(absArchiveFileName), conflictFileName);
