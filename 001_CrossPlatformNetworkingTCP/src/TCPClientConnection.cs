@@ -91,6 +91,8 @@ namespace CrossPlatform.Networking.TCP
         private ManualResetEvent _sendFileResetEvent =
             new ManualResetEvent(false);
 
+        private bool _sendFileSucceeded;
+
 
         /// <summary>
         /// Unconnected socket; the address family is chosen by the runtime, so ConnectReq must use
@@ -281,6 +283,9 @@ namespace CrossPlatform.Networking.TCP
             try
             {
                 _requestCallback = callback;
+                // Pending is set before the send starts, so a completion on another thread is
+                // not overwritten.
+                result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r =
                     _socket.BeginSend(data, offset, size, SocketFlags.None,
                         new AsyncCallback(OnSendCallback1), result);
@@ -289,13 +294,6 @@ namespace CrossPlatform.Networking.TCP
                 {
                     result.IsCompleted = true;
                     result.CompletedSynchronously = r.CompletedSynchronously;
-                }
-                else
-                {
-                    result.RequestStatus = RequestStatus.Pending;
-                    // Replaces the caller's state with the socket's IAsyncResult while pending;
-                    // the callback still receives the same result object.
-                    result.AsyncState = r;
                 }
             }
             catch (Exception ex)
@@ -357,19 +355,11 @@ namespace CrossPlatform.Networking.TCP
                         {
                             IAsyncResult r =
                                 _socket.BeginSend(buffer, 0, bytesRead, SocketFlags.None,
-                                    new AsyncCallback((ar) =>
-                                    {
-                                        int x = (int) ar.AsyncState;
-                                        if (_socket!=null)
-                                        {
-                                            _socket.EndSend(ar);
-                                        }
+                                    null, bytesRead);
 
-                                    }), bytesRead);
-
-                            // The socket's own handle is signalled on completion, which can come
-                            // before EndSend has run in the lambda.
-                            r.AsyncWaitHandle.WaitOne();
+                            // EndSend waits for the chunk here and throws when it failed, which
+                            // ends the loop below as a failure.
+                            _socket.EndSend(r);
 
                             if (!r.IsCompleted)
                             {
@@ -407,7 +397,7 @@ namespace CrossPlatform.Networking.TCP
             {
                 _socket.BeginSendFile(filePathName, new AsyncCallback(FileSendCallback), _socket);
                 _sendFileResetEvent.WaitOne();
-
+                ret = _sendFileSucceeded;
 
             }
             catch (Exception ex)
@@ -419,11 +409,19 @@ namespace CrossPlatform.Networking.TCP
         }
 
         /// <summary>
-        /// If EndSendFile throws, the event is never set and SendFile2 stays blocked.
+        /// Records whether EndSendFile succeeded and always releases SendFile2.
         /// </summary>
         private void FileSendCallback(IAsyncResult ar)
         {
-            ((Socket) ar.AsyncState).EndSendFile(ar);
+            try
+            {
+                ((Socket) ar.AsyncState).EndSendFile(ar);
+                _sendFileSucceeded = true;
+            }
+            catch (Exception)
+            {
+                _sendFileSucceeded = false;
+            }
             _sendFileResetEvent.Set();
         }
 
@@ -470,17 +468,13 @@ namespace CrossPlatform.Networking.TCP
             try
             {
                 _requestCallback = callback;
+                result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r = _socket.BeginSendFile(filePathName,
                     new AsyncCallback(OnSendFileCallback), result);
                 if (r.IsCompleted)
                 {
                     result.IsCompleted = true;
                     result.CompletedSynchronously = r.CompletedSynchronously;
-                }
-                else
-                {
-                    result.RequestStatus = RequestStatus.Pending;
-                    result.AsyncState = r;
                 }
             }
             catch(Exception ex)
@@ -605,22 +599,16 @@ namespace CrossPlatform.Networking.TCP
             {
                
 
+                result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r = _socket.BeginReceive(data,
                     offset, size, SocketFlags.None,
                     new AsyncCallback(OnReceiveCallback1), result);
 
+                // BytesRead is set on this result by OnReceiveCallback1.
                 if (r.IsCompleted)
                 {
-                    // _bytesRead is only current if OnReceiveCallback1 already ran inline for this
-                    // request; otherwise it holds the previous receive's count.
-                    result.BytesRead = _bytesRead;
                     result.IsCompleted = true;
                     result.CompletedSynchronously = r.CompletedSynchronously;
-                }
-                else
-                {
-                    result.RequestStatus = RequestStatus.Pending;
-                    result.AsyncState = r;
                 }
 
             }
@@ -650,8 +638,6 @@ namespace CrossPlatform.Networking.TCP
                 }
                 else
                 {
-                    // Marking the connection closed makes IsClosed true, so Close will then skip
-                    // disposing the socket.
                     Connected = false;
                     result.RequestStatus = RequestStatus.Closed;
                 }
@@ -669,12 +655,12 @@ namespace CrossPlatform.Networking.TCP
 
 
         /// <summary>
-        /// Disposes the socket once; the connection cannot be reused afterward because _socket
-        /// becomes null.
+        /// Disposes the socket once, also after the peer closed or a connect failed; the
+        /// connection cannot be reused afterward because _socket becomes null.
         /// </summary>
         public void Close()
         {
-            if (!IsClosed())
+            if (_socket != null)
             {
                 try
                 {

@@ -35,8 +35,8 @@ namespace CrossPlatform.Networking.TCP
         }
 
         /// <summary>
-        /// Binds, listens with a backlog of 100 and posts the first accept. Errors are swallowed,
-        /// so a failed start leaves the server inactive with no signal to the caller.
+        /// Binds, listens with a backlog of 100 and posts the first accept. A failure, such as a
+        /// port in use, closes the socket and is thrown to the caller.
         /// </summary>
         public void Start(IPEndPoint localEndPoint,
             TCPClientIncomingConnectionCallback callback)
@@ -53,9 +53,10 @@ namespace CrossPlatform.Networking.TCP
                     _socket.BeginAccept(new AsyncCallback(OnAcceptCallback),
                         _socket);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-
+                _socket?.Close();
+                throw;
             }
         }
 
@@ -76,10 +77,18 @@ namespace CrossPlatform.Networking.TCP
         {
             if (_isActive == true)
             {
-                TCPClientConnection connection =
-                    new TCPClientConnection(((Socket) ar.AsyncState)
-                        .EndAccept(ar));
-                _clientConnectedCallback.Invoke(connection);
+                try
+                {
+                    TCPClientConnection connection =
+                        new TCPClientConnection(((Socket) ar.AsyncState)
+                            .EndAccept(ar));
+                    _clientConnectedCallback.Invoke(connection);
+                }
+                catch (Exception)
+                {
+                    // A client that failed during the accept, or a callback that threw, costs
+                    // only that client; the next accept is posted all the same.
+                }
                 _socket.BeginAccept(new AsyncCallback(OnAcceptCallback),
                     _socket);
 

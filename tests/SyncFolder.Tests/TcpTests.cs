@@ -102,7 +102,30 @@ namespace SyncFolder.Tests
             Assert.True(send.AsyncWaitHandle.WaitOne(Timeout));
             Assert.False(send.IsCompleted);
             Assert.NotEmpty(send.ErrorMessage);
+            // Closed by the peer, the connection still releases its socket.
             serverSide.Close();
+            Assert.Null(serverSide.ClientSocket);
+            server.Stop();
+        }
+
+        [Fact]
+        public void Server_StartFailsOnAPortInUseAndAThrowingCallbackCostsOnlyItsClient()
+        {
+            var calls = 0;
+            var accepted = new ManualResetEvent(false);
+            var server = new TCPServer();
+            server.Start(new IPEndPoint(IPAddress.Loopback, 0), c =>
+            {
+                if (Interlocked.Increment(ref calls) == 1)
+                    throw new InvalidOperationException("the first client is refused");
+                accepted.Set();
+            });
+            Assert.ThrowsAny<System.Net.Sockets.SocketException>(() => new TCPServer().Start(server.LocalEndPoint, c => { }));
+
+            for (var i = 0; i < 2; i++)
+                Assert.True(new TCPClientConnection().ConnectReq(server.LocalEndPoint, null, null).AsyncWaitHandle.WaitOne(Timeout));
+            Assert.True(accepted.WaitOne(Timeout));
+            Assert.Equal(2, calls);
             server.Stop();
         }
 

@@ -108,8 +108,9 @@ namespace SyncFolder.Win32Task
                 Application.Idle += caller.OnApplicationIdle;
                 Application.Run(caller.context);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ConditionalFileLogger.Log("Main - Exception: " + ex.Message);
             }
 
             ConditionalFileLogger.Log("Main - Stopped\n");

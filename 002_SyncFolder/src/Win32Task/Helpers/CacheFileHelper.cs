@@ -30,7 +30,8 @@ namespace SyncFolder.Win32Task.Helpers
 
                     string locationLabel = isLocA ? "A" : "B";
 
-                    StreamReader dirsCacheReadStream = new StreamReader(dirsCacheFilePath);
+                    // The readers and writers are disposed on every way out, a throw included.
+                    using StreamReader dirsCacheReadStream = new StreamReader(dirsCacheFilePath);
                     string line;
                     while ((line = dirsCacheReadStream.ReadLine()) != null)
                     {
@@ -94,7 +95,7 @@ namespace SyncFolder.Win32Task.Helpers
                     }
                     dirsCacheReadStream.Close();
 
-                    StreamReader fileCacheReadStream = new StreamReader(filesCacheFilePath);
+                    using StreamReader fileCacheReadStream = new StreamReader(filesCacheFilePath);
                     // Files are written sorted, so a folder's files are contiguous; remembering
                     // the last folder avoids a linear scan for every file.
                     string lastFolderPath = "";
@@ -173,7 +174,7 @@ namespace SyncFolder.Win32Task.Helpers
                 {
                     File.Delete(cacheFilePathName);
                 }
-                StreamWriter writeStream = new StreamWriter(cacheFilePathName);
+                using StreamWriter writeStream = new StreamWriter(cacheFilePathName);
                 foreach (var file in filesDict.OrderBy(f => f.Key))
                 {
                     if (file.Value.Status == Win32FilesAndFoldersCollector.FileBackupProperties.CopyStatus.Success ||
@@ -203,7 +204,7 @@ namespace SyncFolder.Win32Task.Helpers
                     File.Delete(cacheFilePathName);
                 }
 
-                StreamWriter writeStream = new StreamWriter(cacheFilePathName);
+                using StreamWriter writeStream = new StreamWriter(cacheFilePathName);
                 foreach (var folder in foldersDict.OrderBy(f => f.Key))
                 {
                     // With ignoreSyncFailed set, folders whose sync failed are written as well.

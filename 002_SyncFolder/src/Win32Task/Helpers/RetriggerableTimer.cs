@@ -64,8 +64,10 @@ namespace SyncFolder.Win32Task.Helpers
         private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             // Stopped first so the callback fires once per quiet period; only Stop releases the
-            // timer.
-            _timer.Stop();
+            // timer. The sender is used because Stop may have cleared _timer meanwhile. The
+            // callback counts as the last one for the maximum interval.
+            ((System.Timers.Timer)sender).Stop();
+            _stopWatch.Restart();
             _callback(this);
         }
     }

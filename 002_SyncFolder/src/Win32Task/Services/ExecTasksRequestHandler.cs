@@ -246,9 +246,7 @@ namespace SyncFolder.Win32Task.Services
                   msg = _resourceManager.GetString("UntrustedHostKey") + ": " + path;
                   break;
                case BackupError.TLSNotSupported:
-                  // Here the mapping is reversed compared with the neighbouring cases: LocB
-                  // selects the source path.
-                  path = (e.TriggeredBy == MirrorCopyJob.CopyErrorEventArgs.ErrorTrigger.LocB) ? e.SourcePath : e.DestinationPath;
+                  path = (e.TriggeredBy == MirrorCopyJob.CopyErrorEventArgs.ErrorTrigger.LocB) ? e.DestinationPath : e.SourcePath;
                   msg = _resourceManager.GetString("TLSNotSupported") + ": " + path;
                   break;
                case BackupError.CouldNotAuthenticate:

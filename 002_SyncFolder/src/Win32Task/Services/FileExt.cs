@@ -109,7 +109,8 @@ namespace SyncFolder.Win32Task.Services
 
             // When the token is cancelled during the copy, this flips the flag that CopyFileExW
             // polls.
-            cancellationToken.Register(() => { pbCancel = 1; });
+            // The registration is released when the copy returns.
+            using var registration = cancellationToken.Register(() => { pbCancel = 1; });
 
             // In restartable mode, an interrupted copy can be resumed by a later call with the
             // same paths.

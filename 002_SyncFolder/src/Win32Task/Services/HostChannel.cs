@@ -83,7 +83,8 @@ namespace SyncFolder.Win32Task.Services
             State = ChannelState.Idle;
 
             // Queued messages that were not sent yet are dropped.
-            _messageQueue.Clear();
+            lock (_messageQueue)
+                _messageQueue.Clear();
 
             if (_socketSendCancelTokenSource != null && !_socketSendCancelTokenSource.IsCancellationRequested)
             {
@@ -167,8 +168,10 @@ namespace SyncFolder.Win32Task.Services
                             {
                                 ConditionalFileLogger.Log($"HostChannel - Exception when sending message, Exception: {sendEx.Message}. Force socket connection to close");
                                 // A send failure closes the channel. Cancelling the receiver makes
-                                // its loop stop at the next check.
-                                OnChannelDisconnected?.Invoke(this, null);
+                                // its loop stop at the next check. After an explicit Close the
+                                // channel is idle and no disconnect is raised.
+                                if (State == ChannelState.Active)
+                                    OnChannelDisconnected?.Invoke(this, null);
                                 _socketReceiveCancelTokenSource.Cancel();
                                 break;
                             }
@@ -245,8 +248,9 @@ namespace SyncFolder.Win32Task.Services
                         if (socketWasClosed)
                             ConditionalFileLogger.Log($"HostChannel - Socket has been closed");
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        ConditionalFileLogger.Log($"HostChannel - Exception in incoming socket task, Exception: {ex.Message}");
                     }
 
                     // OnChannelDisconnected is raised only if the channel was not already set

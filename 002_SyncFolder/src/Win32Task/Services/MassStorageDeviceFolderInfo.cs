@@ -306,10 +306,12 @@ namespace SyncFolder.Win32Task.Services
 
         public StorageDeviceErrorCode Delete(bool recursive, out string errMsg)
         {
+            FileAttributes attributes = 0;
             try
             {
                 // A read-only attribute on the folder would block its deletion. Only this folder's
-                // attributes are reset, not those of its contents.
+                // attributes are reset, not those of its contents; a failed delete puts them back.
+                attributes = _dirInfo.Attributes;
                 _dirInfo.Attributes = FileAttributes.Normal;
                 _dirInfo.Delete(recursive);
                 String nullCopy = null;
@@ -319,6 +321,14 @@ namespace SyncFolder.Win32Task.Services
             }
             catch (Exception e)
             {
+                if (attributes != 0 && Directory.Exists(_dirInfo.FullName))
+                {
+                    try
+                    {
+                        _dirInfo.Attributes = attributes;
+                    }
+                    catch (Exception) { }
+                }
                 var invalidChars = Path.GetInvalidPathChars();
                 // Invalid path characters are removed from the message as well, because it can
                 // contain the path.
@@ -354,7 +364,8 @@ namespace SyncFolder.Win32Task.Services
         /// </summary>
         private String ToFriendlyPathName(String pathName)
         {
-            if (pathName.StartsWith(@"\\"))
+            // Only long-path names are changed; a plain share path such as "\\srv\share" stays.
+            if (pathName.StartsWith(@"\\?\"))
             {
                 var aux = pathName.Substring(2);
                 if (aux.StartsWith(@"?\"))

@@ -349,6 +349,9 @@ namespace SyncFolder.Win32Task.Services
                     }
                     else
                     {
+                        // This is the final number of files the matching selected for copying.
+                        _nrOfFilesToBeCopied = filesToBeCopied.Count;
+
                         if (_taskReq.Task.SynchronizationType == MirrorCopyOptions.SyncType.MirrorOneDirectional)
                         {
                             ConditionalFileLogger.Log("Get all files to be deleted");
@@ -449,8 +452,6 @@ namespace SyncFolder.Win32Task.Services
                                 ConditionalFileLogger.Log("No folders to be deleted");
                             }
                         }
-                        // This is the final number of files the matching selected for copying.
-                        _nrOfFilesToBeCopied = filesToBeCopied.Count;
 
                         CopyResult cr = CopyResult.Success;
                         // When nothing is to be copied, the result stays Success, so the later

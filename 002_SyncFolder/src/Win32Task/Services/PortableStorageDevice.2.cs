@@ -160,7 +160,22 @@ namespace SyncFolder.Win32Task.Services
                             // open result is mapped to an error code.
                             if (hResult == 0)
                             {
-                                stream.CopyTo(dstStream);
+                                // Copied in parts, so the progress is reported and a cancel stops
+                                // the copy.
+                                var buffer = new byte[81920];
+                                int bytesRead;
+                                long totalBytesCopied = 0;
+                                while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
+                                {
+                                    if (cancellationToken.IsCancellationRequested)
+                                    {
+                                        err = StorageDeviceErrorCode.Canceled;
+                                        break;
+                                    }
+                                    dstStream.Write(buffer, 0, bytesRead);
+                                    totalBytesCopied += bytesRead;
+                                    progressDelegate?.Invoke(new CopyProgress() { BytesCopied = totalBytesCopied });
+                                }
                                 dstStream.Flush();
                             }
                             else
