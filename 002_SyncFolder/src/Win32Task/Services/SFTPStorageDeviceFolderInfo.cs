@@ -103,7 +103,7 @@ namespace SyncFolder.Win32Task.Services
                 // With AllDirectories, the files of the subfolders count as well.
                 if (searchOption == SearchOption.AllDirectories)
                     foreach (var item in listings.Where(i => i.IsDirectory && i.Name != "." && i.Name != ".."))
-                        if (_sftpStorageDevice.GetDirObjectInfo(item.FullName).HasFiles(searchOption, out errCode))
+                        if (new SFTPStorageDeviceFolderInfo(_sftpStorageDevice, item.FullName, item.LastWriteTimeUtc, item.LastWriteTimeUtc).HasFiles(searchOption, out errCode))
                             return true;
             }
 
