@@ -69,9 +69,6 @@ namespace CrossPlatform.Networking.TCP
             get { return _socket; }
         }
 
-
-        private int _bytesRead;
-
         /// <summary>
         /// Shared by connect and all send requests, so only one such request may be outstanding at
         /// a time; a new request resets it and would release or strand an earlier waiter.
@@ -264,7 +261,7 @@ namespace CrossPlatform.Networking.TCP
 
 
         /// <summary>
-        /// Callback variant: the same result object is passed to OnSendCallback1, which fills in
+        /// Callback variant: the same result object is passed to OnSendRequestCallback, which fills in
         /// the final status.
         /// </summary>
         public AsyncNetworkConnectionRequestResult SendReq(byte[] data, int offset, int size,
@@ -282,13 +279,12 @@ namespace CrossPlatform.Networking.TCP
 
             try
             {
-                _requestCallback = callback;
                 // Pending is set before the send starts, so a completion on another thread is
                 // not overwritten.
                 result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r =
                     _socket.BeginSend(data, offset, size, SocketFlags.None,
-                        new AsyncCallback(OnSendCallback1), result);
+                        new AsyncCallback(OnSendRequestCallback), result);
 
                 if (r.IsCompleted)
                 {
@@ -307,7 +303,7 @@ namespace CrossPlatform.Networking.TCP
         }
 
 
-        private void OnSendCallback1(IAsyncResult ar)
+        private void OnSendRequestCallback(IAsyncResult ar)
         {
             AsyncNetworkConnectionRequestResult result =
                 ar.AsyncState as AsyncNetworkConnectionRequestResult;
@@ -467,7 +463,6 @@ namespace CrossPlatform.Networking.TCP
 
             try
             {
-                _requestCallback = callback;
                 result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r = _socket.BeginSendFile(filePathName,
                     new AsyncCallback(OnSendFileCallback), result);
@@ -556,9 +551,8 @@ namespace CrossPlatform.Networking.TCP
             {
                 // EndReceive returns 0 only on graceful shutdown by the peer, which is treated as
                 // the connection closing.
-                _bytesRead = _socket.EndReceive(ar);
-                result.BytesRead = _bytesRead;
-                if (_bytesRead > 0)
+                result.BytesRead = _socket.EndReceive(ar);
+                if (result.BytesRead > 0)
                 {
                     result.IsCompleted = true;
                 }
@@ -602,9 +596,9 @@ namespace CrossPlatform.Networking.TCP
                 result.RequestStatus = RequestStatus.Pending;
                 IAsyncResult r = _socket.BeginReceive(data,
                     offset, size, SocketFlags.None,
-                    new AsyncCallback(OnReceiveCallback1), result);
+                    new AsyncCallback(OnReceiveRequestCallback), result);
 
-                // BytesRead is set on this result by OnReceiveCallback1.
+                // BytesRead is set on this result by OnReceiveRequestCallback.
                 if (r.IsCompleted)
                 {
                     result.IsCompleted = true;
@@ -622,16 +616,15 @@ namespace CrossPlatform.Networking.TCP
             return result;
         }
 
-        private void OnReceiveCallback1(IAsyncResult ar)
+        private void OnReceiveRequestCallback(IAsyncResult ar)
         {
             AsyncNetworkConnectionRequestResult result =
                 ar.AsyncState as AsyncNetworkConnectionRequestResult;
 
             try
             {
-                _bytesRead = _socket.EndReceive(ar);
-                result.BytesRead = _bytesRead;
-                if (_bytesRead > 0)
+                result.BytesRead = _socket.EndReceive(ar);
+                if (result.BytesRead > 0)
                 {
                     result.RequestStatus = RequestStatus.ReceiveSucceeded;
                     result.IsCompleted = true;

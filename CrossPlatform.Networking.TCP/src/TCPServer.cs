@@ -10,8 +10,7 @@ namespace CrossPlatform.Networking.TCP
     /// <summary>
     /// Called once per accepted client, on the accept completion thread.
     /// </summary>
-    public delegate void TCPClientIncomingConnectionCallback(TCPClientConnection
-        c);
+    public delegate void TCPClientIncomingConnectionCallback(TCPClientConnection connection);
 
     public class TCPServer
     {
@@ -49,9 +48,8 @@ namespace CrossPlatform.Networking.TCP
                 _socket.Bind(localEndPoint);
                 _socket.Listen(100);
                 _isActive = true;
-                IAsyncResult r =
-                    _socket.BeginAccept(new AsyncCallback(OnAcceptCallback),
-                        _socket);
+                _socket.BeginAccept(new AsyncCallback(OnAcceptCallback),
+                    _socket);
             }
             catch (Exception)
             {
@@ -75,7 +73,7 @@ namespace CrossPlatform.Networking.TCP
         /// </summary>
         private void OnAcceptCallback(IAsyncResult ar)
         {
-            if (_isActive == true)
+            if (_isActive)
             {
                 try
                 {
