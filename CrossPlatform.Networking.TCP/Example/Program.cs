@@ -77,9 +77,8 @@ namespace CrossPlatform.Networking.TCP.Example
             server.Stop();
 
             // A connect to a port where nothing listens (any more)
-            var unused = stopped;
             var failed = new TCPClientConnection();
-            failed.ConnectReq(unused, r => Console.WriteLine($"connect to {unused} where nothing listens: {r.RequestStatus}"), null).AsyncWaitHandle.WaitOne();
+            failed.ConnectReq(stopped, r => Console.WriteLine($"connect to {stopped} where nothing listens: {r.RequestStatus}"), null).AsyncWaitHandle.WaitOne();
 
             if (args.Length == 0)
                 File.Delete(file);
