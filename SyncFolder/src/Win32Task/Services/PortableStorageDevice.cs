@@ -1,217 +1,247 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using Windows.Storage;
 using PodcastUtilities.PortableDevices;
 
-namespace SyncFolder.Win32Task.Services {
-    /// <summary>
-    /// File on a portable device, wrapping a device object. Apart from PathName and the status
-    /// flags, every member needs the device object, which is null when Exists is false.
-    /// </summary>
-    public class PortableStorageDeviceFileInfo : IStorageDeviceFileInfo {
-        private IDeviceObject _wpdFile = null;
+namespace SyncFolder.Win32Task.Services
+{
+    public class PortableStorageDevice : IStorageDevice
+    {
+        private IDevice _device;
+        public bool HasMassStorageSupport => false;
+        public bool CanCopyToStream { get; }
+        public long MaxReadStreamLimit { get; }
+        public long PartialReadChunkSize { get; }
+        public string LastError { get; private set; }
+        public string Name { get; }
+        private Dictionary<string, IStorageDeviceFolderInfo> _wpdFolders = new Dictionary<string, IStorageDeviceFolderInfo>();
 
-        public bool Exists { get; private set; }
-        public bool Error { get; private set; }
-        public StorageDeviceErrorCode ErrorCode { get; private set; }
-        public string ErrorMessage { get; private set; }
-        public string PathName { get; private set; }
-
-        public string Name { get { return _wpdFile.Name; } }
-
-        public bool Hidden { get { return _wpdFile.IsHidden; } }
-
-        public bool System { get { return _wpdFile.IsSystem; } }
-
-        public bool IsReadOnly { 
-            // The device's CanDelete flag is used as the inverse of read-only.
-            get { return !_wpdFile.CanDelete; }
-            set { _wpdFile.CanDelete = !value; }
-        }
-
-        public string Extension { get { return Path.GetExtension(_wpdFile.Name); } }
-
-        public FileLengthInfo Length {
-            get { return new FileLengthInfo { Length = _wpdFile.Length }; }
-        }
-
-        public DateTime CreationTime { 
-            // Devices may report no creation time (DateTime.MinValue), and in that case the last
-            // write time is used so comparisons still have a real date.
-            get { return _wpdFile.CreationTime == DateTime.MinValue ? LastWriteTime : _wpdFile.CreationTime; }
-        }
-
-        public DateTime CreationTimeUtc {
-            // Device times are taken as local time, so this result depends on the time zone of
-            // this machine.
-            get { return CreationTime.ToUniversalTime(); }
-        }
-
-        public DateTime LastWriteTime { 
-            get { return _wpdFile.LastWriteTime;  }
-        }
-
-        public DateTime LastWriteTimeUtc { 
-            get { return _wpdFile.LastWriteTime.ToUniversalTime();  }
-        }
-
-        public PortableStorageDeviceFileInfo(string pathName, IDeviceObject wpdFile, bool isError = false, StorageDeviceErrorCode errorCode = StorageDeviceErrorCode.None, string errorMessage = null)
+        public PortableStorageDevice(IDevice device, string name)
         {
-            PathName = pathName;
-            _wpdFile = wpdFile;
-            Exists = wpdFile != null;
-            Error = isError;
-            ErrorCode = errorCode;
-            ErrorMessage = errorMessage;
+            _device = device;
+            Name = name;
         }
 
-        public StorageDeviceErrorCode Delete(out string errorMessage)
+        public void Close()
+        { }
+
+        public IStorageDeviceFolderInfo DirectoryCreate(string path, DateTime createdDateTime, DateTime modifiedDateTime)
         {
-            errorMessage = null;
-            // Always reports success; any failure on the device comes out of the device object,
-            // not through the return value.
-            _wpdFile.Delete(false);
-            return StorageDeviceErrorCode.None;
+            PortableStorageDeviceFolderInfo folder = null;
+            // Any exception is turned into an error folder info rather than being thrown, so
+            // callers only have to check the error flag.
+            try
+            {
+                int hResult;
+                var deviceObject = _device.CreateFolderObjectFromPath(path, createdDateTime, modifiedDateTime, out hResult);
+                if (deviceObject != null)
+                    folder = new PortableStorageDeviceFolderInfo(path, deviceObject, false, StorageDeviceErrorCode.None, null);
+                else
+                    folder = new PortableStorageDeviceFolderInfo(path, null, true, HResultErrorCode(hResult), null);
+            }
+            catch (Exception ex)
+            {
+                folder = new PortableStorageDeviceFolderInfo(path, null, true, HResultErrorCode(ex.HResult), ex.Message);
+            }
+            return folder;
         }
 
-        public StorageDeviceErrorCode Rename(string newName, bool isCapitalizationRename, out string errorMessage)
+        public IStorageDeviceFolderInfo GetDirectory(string path)
         {
-            errorMessage = "";
-            bool success = _wpdFile.Rename(newName);
-            return success ? StorageDeviceErrorCode.None : StorageDeviceErrorCode.NotAllowed;
-        }
-    }
-
-    /// <summary>
-    /// Folder on a portable device. Apart from PathName and the status flags, every member needs
-    /// the device object, which is null when Exists is false.
-    /// </summary>
-    public class PortableStorageDeviceFolderInfo : IStorageDeviceFolderInfo {
-        IDeviceObject _wpdFolder = null;
-        public bool Exists { get; private set; }
-        public bool Error { get; private set; }
-        public StorageDeviceErrorCode ErrorCode { get; private set; }
-        public string ErrorMessage { get; set; }
-        public string PathName { get; private set; }
-
-        public string Name { get { return _wpdFolder.Name; } }
-
-        public bool Hidden { get {  return _wpdFolder.IsHidden; } }
-
-        public bool System { get {  return _wpdFolder.IsSystem; } }
-
-        public bool ReparsePoint { get { return false; }}
-
-        public bool IsRootFolder { get { return false; } }
-
-        public DateTime CreationTime { 
-            get { return _wpdFolder.CreationTime == DateTime.MinValue ? LastWriteTime : _wpdFolder.CreationTime; }
-            set { _wpdFolder.CreationTime = value; }
+            int hResult;
+            var deviceObject = _device.GetDeviceObjectFromPath(path, out hResult);
+            // A zero result counts as success even when no object comes back, so callers can get a
+            // non-error folder whose device object is null.
+            if (deviceObject != null || hResult == 0)
+            {
+                return new PortableStorageDeviceFolderInfo(path, deviceObject, false, StorageDeviceErrorCode.None, null);
+            }
+            return new PortableStorageDeviceFolderInfo(path, null, true, HResultErrorCode(hResult), null);
         }
 
-        public DateTime CreationTimeUtc { 
-            get { return CreationTime.ToUniversalTime(); }
-            // The device stores local time, so UTC values are converted back before they are
-            // written.
-            set { _wpdFolder.CreationTime = value.ToLocalTime(); }
-        }
-
-        public DateTime LastWriteTime { 
-            get { return _wpdFolder.LastWriteTime; }
-            set { _wpdFolder.LastWriteTime = value; }
-        }
-
-        public DateTime LastWriteTimeUtc { 
-            get { return _wpdFolder.LastWriteTime.ToUniversalTime(); }
-            set { _wpdFolder.LastWriteTime = value.ToLocalTime(); }
-        }
-
-        public PortableStorageDeviceFolderInfo(string pathName, IDeviceObject wpdFolder, bool isError = false, StorageDeviceErrorCode errorCode = StorageDeviceErrorCode.None, string errorMessage = null)
+        public IStorageDeviceFileInfo GetFile(string filePathName)
         {
-            _wpdFolder = wpdFolder;
-            PathName = pathName;
-            Exists = wpdFolder != null;
-            Error = isError;
-            ErrorCode = errorCode;
-            ErrorMessage = errorMessage;
+            int hResult;
+            var deviceObject = _device.GetDeviceObjectFromPath(filePathName, out hResult);
+            if (deviceObject != null || hResult == 0)
+            {
+                return new PortableStorageDeviceFileInfo(filePathName, deviceObject, false, StorageDeviceErrorCode.None, null);
+            }
+            return new PortableStorageDeviceFileInfo(filePathName, null, true, HResultErrorCode(hResult), null);
         }
 
-        public bool HasSubFolders(out StorageDeviceErrorCode errCode) {
-            int result;
-            Int32 foldersCount = _wpdFolder.GetFoldersCount(out result);
-            errCode = PortableStorageDevice.HResultErrorCode(result);
-            // If the count call fails, errCode carries the HRESULT mapping and the count decides
-            // the result.
-            return foldersCount == 0 ? false : true;
+        public IEnumerable<IStorageDeviceFolderInfo> GetRootDirectories(out StorageDeviceErrorCode errCode)
+        {
+            IList<IStorageDeviceFolderInfo> folders = new List<IStorageDeviceFolderInfo>();
+            int hResult;
+            var dirs = _device.GetDeviceRootStorageObjects(out hResult);
+            // A zero result with a null list is reported as UnhandledException. Any failure still
+            // returns an empty list, so callers must check errCode rather than the count.
+            if (hResult == 0)
+            {
+                if (dirs != null)
+                {
+                    foreach (var dir in dirs)
+                    {
+                        // Only roots whose Id starts with "s" or "o", or with an uppercase drive
+                        // prefix such as "E:\", are listed; any other root object is dropped
+                        // without an error.
+                        if ((dir.Id.StartsWith("s")) || (dir.Id.StartsWith("o")) || StartsWithDrive(dir.Id))
+                            folders.Add(new PortableStorageDeviceFolderInfo(dir.Name, dir, false, StorageDeviceErrorCode.None, null));
+                    }
+                    errCode = StorageDeviceErrorCode.None;
+                }
+                else
+                    errCode = StorageDeviceErrorCode.UnhandledException;
+            }
+            else
+                errCode = HResultErrorCode(hResult);
+            return folders;
         }
 
-        public bool HasFiles(SearchOption searchOption, out StorageDeviceErrorCode errCode) {
-            int result;
-            // The flag passed is true for a top-level-only search, so a recursive search passes
-            // false.
-            bool hasFiles = _wpdFolder.HasFiles(searchOption == SearchOption.TopDirectoryOnly ? true : false, out result);
-            errCode = PortableStorageDevice.HResultErrorCode(result);
-            return hasFiles;
+        public Stream OpenRead(string sourceFilePathName)
+        {
+            try
+            {
+                var tempFolder = ApplicationData.Current.TemporaryFolder.Path;
+                // Every download goes to the same fixed temporary file name, so a second OpenRead
+                // overwrites the copy behind a stream that is still open.
+                var localPathName = tempFolder + "\\mtpdownload";
+                _device.DownloadFile(sourceFilePathName, localPathName);
+                return File.OpenRead(localPathName);
+            }
+            catch (Exception ex)
+            {
+                // On failure the caller only gets null; the reason is kept in LastError, which
+                // CopyFile reads back as errMsg.
+                LastError = ex.Message;
+            }
+            return null;
         }
 
         /// <summary>
-        /// searchOption and invalidFolderPathNames are not used; only the immediate subfolders are
-        /// returned, and the result is empty, never null.
+        /// Not supported: MaxReadStreamLimit is 0, so callers read a file whole with OpenRead.
         /// </summary>
-        public IEnumerable<IStorageDeviceFolderInfo> GetDirectories(string searchPattern, SearchOption searchOption, IList<string> invalidFolderPathNames, out StorageDeviceErrorCode errCode) {
-            IList<IStorageDeviceFolderInfo> result = new List<IStorageDeviceFolderInfo>();
-
-            int hResult;
-            IEnumerable<IDeviceObject> folders = _wpdFolder.GetFolders(searchPattern, out hResult);
-            errCode = PortableStorageDevice.HResultErrorCode(hResult);
-            if (folders != null) {
-                foreach (IDeviceObject wpdFolder in folders) {
-                    // Child paths are built by appending "\" and the device name to this folder's
-                    // PathName.
-                    result.Add (new PortableStorageDeviceFolderInfo(PathName + "\\" + wpdFolder.Name, wpdFolder));
-                }
-            }
-            return result;
+        public Stream OpenRead(string sourceFilePathName, long startIndex, long maxNumberOfOctets)
+        {
+            LastError = "Partial reads are not supported";
+            return null;
         }
 
         /// <summary>
-        /// Returns null, not an empty list, when the device call fails; callers have to check
-        /// errCode or test for null.
+        /// Not supported: CanCopyToStream is false.
         /// </summary>
-        public IEnumerable<IStorageDeviceFileInfo> GetFiles(string searchPattern, SearchOption searchOption, IList<InvalidFileProperties> invalidFileNames, out StorageDeviceErrorCode errCode) {
-            IList<IStorageDeviceFileInfo> result = null;
-            int hResult;
-            IEnumerable<IDeviceObject> files = _wpdFolder.GetFiles(searchPattern, out hResult);
-            errCode = PortableStorageDevice.HResultErrorCode(hResult);
-            if (files != null && hResult == 0) {
-                result = new List<IStorageDeviceFileInfo>();
-                foreach (IDeviceObject wpdFile in files) {
-                    result.Add (new PortableStorageDeviceFileInfo(PathName + "\\" + wpdFile.Name, wpdFile));
-                }
-            }
-            return result;
-        }
-
-        public StorageDeviceErrorCode Delete(bool recursive, out string errMsg)
+        public StorageDeviceErrorCode CopyFile(string sourceFilePathName, Stream dstStream, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult)
         {
-             _wpdFolder.Delete(recursive);
             errMsg = null;
-             return StorageDeviceErrorCode.None;
-        }
-
-        public StorageDeviceErrorCode Rename(string newName, out string errorMessage) {
-            errorMessage = "";
-            bool success = _wpdFolder.Rename(newName);
-            return success ? StorageDeviceErrorCode.None : StorageDeviceErrorCode.NotAllowed;
-        }
-
-        /// <summary>
-        /// Moving is not available on portable devices; callers get NotSupported and nothing
-        /// happens.
-        /// </summary>
-        public StorageDeviceErrorCode Move(string destinationPathName, out string errorMessage) {
-            errorMessage = "";
+            hResult = 0;
             return StorageDeviceErrorCode.NotSupported;
+        }
+
+        public StorageDeviceErrorCode CopyFile(IStorageDevice srcDevice, string sourceFilePathName, string destinationFilePathName, long fileSize, Action<CopyProgress> progressDelegate, CancellationToken cancellationToken, out string errMsg, out int hResult, bool allowOverwrite, DateTime createdDateTime, DateTime modifiedDateTime)
+        {
+            errMsg = "";
+            hResult = 0;
+            var err = StorageDeviceErrorCode.None;
+            try
+            {
+                using (var stream = srcDevice.OpenRead(sourceFilePathName))
+                {
+                    if (stream != null)
+                    {
+                        // The total length is read up front because the device write is opened
+                        // with a declared size, so the source stream must support Length.
+                        long fileLen = stream.Length;
+                        using (var dstStream = _device.OpenWrite(destinationFilePathName, fileLen, allowOverwrite, createdDateTime, modifiedDateTime, ref hResult))
+                        {
+                            // The copy only runs when the device accepted the write; otherwise the
+                            // open result is mapped to an error code.
+                            if (hResult == 0)
+                            {
+                                // Copied in parts, so the progress is reported and a cancel stops
+                                // the copy.
+                                var buffer = new byte[81920];
+                                int bytesRead;
+                                long totalBytesCopied = 0;
+                                while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) != 0)
+                                {
+                                    if (cancellationToken.IsCancellationRequested)
+                                    {
+                                        err = StorageDeviceErrorCode.Canceled;
+                                        break;
+                                    }
+                                    dstStream.Write(buffer, 0, bytesRead);
+                                    totalBytesCopied += bytesRead;
+                                    progressDelegate?.Invoke(new CopyProgress() { BytesCopied = totalBytesCopied });
+                                }
+                                dstStream.Flush();
+                            }
+                            else
+                                err = HResultErrorCode(hResult);
+                        }
+                    }
+                    else
+                    {
+                        // A null source stream means the source device could not open the file, so
+                        // its LastError is passed on.
+                        err = StorageDeviceErrorCode.ItemUnavailable;
+                        errMsg = srcDevice.LastError;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                err = HResultErrorCode(ex.HResult);
+                // Unmapped failures keep the raw code in the message, for example "0x80004005:
+                // ..."; mapped ones show only the message text.
+                errMsg = (err == StorageDeviceErrorCode.UnhandledException) ? string.Format("0x{0:X8}: {1}", ex.HResult, ex.Message) : ex.Message;
+            }
+            return err;
+        }
+
+        public static StorageDeviceErrorCode HResultErrorCode(int hResult)
+        {
+            // Known codes are matched on the full 32-bit value first; everything else falls back
+            // to matching the low 16 bits, so a Win32 error wrapped in any facility maps the same
+            // way.
+            switch ((uint)hResult)
+            {
+                case 0:
+                    return StorageDeviceErrorCode.None;
+                case 0x8007048f:
+                case 0x800710d2:
+                case 0x802a0002:
+                    return StorageDeviceErrorCode.DeviceNotConnected;
+            }
+            // Low word only: for example 0x80070005 and a bare 5 both give 5, which maps to
+            // AccessDenied. Codes not listed here become UnhandledException.
+            switch (hResult & 0xffff)
+            {
+                case 5:
+                    return StorageDeviceErrorCode.AccessDenied;
+                case 32:
+                case 33:
+                    return StorageDeviceErrorCode.SharingViolation;
+                case 39:
+                case 112:
+                    return StorageDeviceErrorCode.DeviceIsFull;
+            }
+            return StorageDeviceErrorCode.UnhandledException;
+        }
+
+        public static bool StartsWithDrive(string id)
+        {
+            // At least three characters are needed for a letter, a colon and a backslash; shorter
+            // ids never count as drives.
+            if (id.Length > 2)
+            {
+                var drive = id.Substring(0, 3);
+                if (drive[0] >= 'A' && drive[0] <= 'Z' && drive[1] == ':' && drive[2] == '\\')
+                    return true;
+            }
+            return false;
         }
     }
 }
