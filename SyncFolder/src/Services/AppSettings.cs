@@ -446,12 +446,12 @@ namespace SyncFolder.Services
         {
             _settingsSemaphore.Wait();
 
-            TaskBackupResult result2 = TaskBackupResults.FirstOrDefault(t => t.TaskId == result.TaskId);
+            TaskBackupResult storedResult = TaskBackupResults.FirstOrDefault(t => t.TaskId == result.TaskId);
 
-            if (result2 != null)
+            if (storedResult != null)
             {
-                int pos = TaskBackupResults.IndexOf(result2);
-                TaskBackupResults.Remove(result2);
+                int pos = TaskBackupResults.IndexOf(storedResult);
+                TaskBackupResults.Remove(storedResult);
 
                 // Every result after the removed one moves down one slot, so each is rewritten
                 // under its new index to keep the TaskResult-N keys contiguous from 0. For
@@ -479,12 +479,12 @@ namespace SyncFolder.Services
         {
             _settingsSemaphore.Wait();
 
-            TaskBackupResult result2 = TaskBackupResults.FirstOrDefault(t => t.TaskId == result.TaskId);
+            TaskBackupResult storedResult = TaskBackupResults.FirstOrDefault(t => t.TaskId == result.TaskId);
 
             // An unknown TaskId leaves both the list and the settings unchanged.
-            if (result2 != null)
+            if (storedResult != null)
             {
-                int index = TaskBackupResults.IndexOf(result2);
+                int index = TaskBackupResults.IndexOf(storedResult);
                 TaskBackupResults[index] = result;
                 SaveTaskBackupResultToSettings(string.Format("TaskResult-{0}", index), result);
             }
@@ -567,9 +567,9 @@ namespace SyncFolder.Services
                 // with the same type used when saving.
                 if (composite.ContainsKey("SubTaskResults"))
                 {
-                    string stks = (string)composite["SubTaskResults"];
+                    string subTaskResultsJson = (string)composite["SubTaskResults"];
 
-                    using (MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(stks)))
+                    using (MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(subTaskResultsJson)))
                     {
                         DataContractJsonSerializer dcjson = new DataContractJsonSerializer(typeof(List<SubTaskBackupResult>));
                         result.SubTaskResults = (List<SubTaskBackupResult>)dcjson.ReadObject(ms);
@@ -629,8 +629,7 @@ namespace SyncFolder.Services
                 ms.Position = 0;
                 using (StreamReader sr = new System.IO.StreamReader(ms))
                 {
-                    string stks = sr.ReadToEnd();
-                    composite["SubTaskResults"] = stks;
+                    composite["SubTaskResults"] = sr.ReadToEnd();
                     sr.Close();
                     ms.Close();
                 }

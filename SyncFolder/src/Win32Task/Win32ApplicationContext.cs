@@ -701,7 +701,7 @@ namespace SyncFolder.Win32Task
                         response.Add("MsgType", "GetWPDDevicesResponse");
                         response.Add("Success", true);
                         response.Add("Devices", jsonString);
-                        response.Add("ErrorCode", (int)0);
+                        response.Add("ErrorCode", 0);
                         await SendMessageToHostAsync(response, request != null);
                     }
                     break;
@@ -1123,18 +1123,17 @@ namespace SyncFolder.Win32Task
                                         // it.
                                         response.Add("HostKey", _sftpDevice.HostKey);
                                         response.Add("HostKeyAlgorithm", _sftpDevice.HostKeyAlgorithm);
-                                        var sbFpr = new StringBuilder();
-                                        var fprr = _sftpDevice.HostFingerprints;
+                                        var fingerprintsText = new StringBuilder();
+                                        var fingerprints = _sftpDevice.HostFingerprints;
                                         // The fingerprints are joined with commas, for example
                                         // "a,b,c". No comma comes before the first one.
-                                        for (var i = 0; i < fprr.Length; i++)
+                                        for (var i = 0; i < fingerprints.Length; i++)
                                         {
-                                            var fpr = fprr[i];
-                                            if (sbFpr.Length > 0)
-                                                sbFpr.Append(',');
-                                            sbFpr.Append(fpr);
+                                            if (fingerprintsText.Length > 0)
+                                                fingerprintsText.Append(',');
+                                            fingerprintsText.Append(fingerprints[i]);
                                         }
-                                        response.Add("HostFingerprints", sbFpr.ToString());
+                                        response.Add("HostFingerprints", fingerprintsText.ToString());
                                     }
                                     break;
                                 default:

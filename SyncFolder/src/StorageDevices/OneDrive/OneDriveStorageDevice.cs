@@ -111,9 +111,6 @@ namespace SyncFolder.StorageDevices.OneDrive
             /*
              *  Graph service doesn't has a close/dispose
              */
-
-            var gs = _graphClient;
-            return;
         }
         public async Task<bool> RemoveAccountAsync(string accountName)
         {
@@ -174,9 +171,7 @@ namespace SyncFolder.StorageDevices.OneDrive
 
         public IStorageDeviceFolderInfo GetDirectory(string path)
         {
-            OneDriveStorageDeviceFolderInfo folderInfo = null;
-
-            folderInfo = ExecGetDirectory(path);
+            OneDriveStorageDeviceFolderInfo folderInfo = ExecGetDirectory(path);
             // Same single silent re-authentication and one retry as CopyFile. A second token
             // failure is returned as is.
             if (folderInfo.ErrorCode == StorageDeviceErrorCode.InvalidAuthenticationToken)

@@ -69,14 +69,14 @@ namespace SyncFolder.Win32Task.Helpers
                                 // ErrorObtainingResource stops the open. UseTemporaryResource
                                 // means this login created the connection, so the caller must log
                                 // out.
-                                NetworkShareAccesser.LoginNetworkShareResult result1 = NetworkShareAccesser.LoginToNetworkShare(GetNetworkShare(storageDevicePathName), accountName, password);
-                                if (result1.ResourceUsage == NetworkShareAccesser.LoginNetworkShareResult.NetworkResourceUsage.ErrorObtainingResource)
+                                NetworkShareAccesser.LoginNetworkShareResult loginResult = NetworkShareAccesser.LoginToNetworkShare(GetNetworkShare(storageDevicePathName), accountName, password);
+                                if (loginResult.ResourceUsage == NetworkShareAccesser.LoginNetworkShareResult.NetworkResourceUsage.ErrorObtainingResource)
                                 {
                                     error = OpenError.NetworkShareNotAccessible;
-                                    errorCode = result1.ErrorCode;
+                                    errorCode = loginResult.ErrorCode;
                                     proceed = false;
                                 }
-                                if (result1.ResourceUsage == NetworkShareAccesser.LoginNetworkShareResult.NetworkResourceUsage.UseTemporaryResource)
+                                if (loginResult.ResourceUsage == NetworkShareAccesser.LoginNetworkShareResult.NetworkResourceUsage.UseTemporaryResource)
                                 {
                                     logoutFromDevice = true;
                                 }

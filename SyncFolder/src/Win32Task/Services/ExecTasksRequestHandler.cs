@@ -509,23 +509,23 @@ namespace SyncFolder.Win32Task.Services
          AppSetting.Instance.UpdateTaskBackupResult(_result);
          ConditionalFileLogger.Log("Reported job finished in local settings - Status: " + _result.Status.ToString() + ", LastStatus: " + _result.LastStatus.ToString());
          
-         ValueSet msg2 = new ValueSet();
-         msg2.Add("MsgType", "TaskFinishedIndication");
-         msg2.Add("TaskId", _result.TaskId);
-         msg2.Add("Status", (int)_result.Status);
-         msg2.Add("StartDateTime", _result.StartDateTime.Ticks);
-         msg2.Add("FinishDateTime", _result.FinishDateTime.Ticks);
-         msg2.Add("NrOfFilesAtSource", _result.NrOfFilesAtSource);
-         msg2.Add("NrOfFilesToCopy", _result.NrOfFilesToCopy);
-         msg2.Add("NrOfFilesCopied", _result.NrOfFilesCopied);
-         msg2.Add("NrOfFilesCopiedLocA", _result.NrOfFilesCopiedLocA);
-         msg2.Add("NrOfFilesCopiedLocB", _result.NrOfFilesCopiedLocB);
-         msg2.Add("NrOfFilesDeleted", _result.NrOfFilesDeleted);
-         msg2.Add("NrOfFilesDeletedLocA", _result.NrOfFilesDeletedLocA);
-         msg2.Add("NrOfFilesDeletedLocB", _result.NrOfFilesDeletedLocB);
-         msg2.Add("NrOfFilesFailed", _result.NrOfFilesFailed);
-         msg2.Add("NrOfUnAuthSrcFolders", _result.NrOfUnAuthSrcFolders);
-         SendMessageToHost(msg2, HostMessageType.TaskFinished);
+         ValueSet finishedMsg = new ValueSet();
+         finishedMsg.Add("MsgType", "TaskFinishedIndication");
+         finishedMsg.Add("TaskId", _result.TaskId);
+         finishedMsg.Add("Status", (int)_result.Status);
+         finishedMsg.Add("StartDateTime", _result.StartDateTime.Ticks);
+         finishedMsg.Add("FinishDateTime", _result.FinishDateTime.Ticks);
+         finishedMsg.Add("NrOfFilesAtSource", _result.NrOfFilesAtSource);
+         finishedMsg.Add("NrOfFilesToCopy", _result.NrOfFilesToCopy);
+         finishedMsg.Add("NrOfFilesCopied", _result.NrOfFilesCopied);
+         finishedMsg.Add("NrOfFilesCopiedLocA", _result.NrOfFilesCopiedLocA);
+         finishedMsg.Add("NrOfFilesCopiedLocB", _result.NrOfFilesCopiedLocB);
+         finishedMsg.Add("NrOfFilesDeleted", _result.NrOfFilesDeleted);
+         finishedMsg.Add("NrOfFilesDeletedLocA", _result.NrOfFilesDeletedLocA);
+         finishedMsg.Add("NrOfFilesDeletedLocB", _result.NrOfFilesDeletedLocB);
+         finishedMsg.Add("NrOfFilesFailed", _result.NrOfFilesFailed);
+         finishedMsg.Add("NrOfUnAuthSrcFolders", _result.NrOfUnAuthSrcFolders);
+         SendMessageToHost(finishedMsg, HostMessageType.TaskFinished);
 
          ConditionalFileLogger.Log(string.Format("Job finished. Status: {0}, FilesCopied: {1}, FilesFailed: {2}, LastStatus: {3}",
             backupResult.Status, backupResult.NrOfFilesCopied, backupResult.NrOfFilesFailed,

@@ -329,7 +329,7 @@ namespace SyncFolder.Win32Task.Services
                     {
                         // Example: fileSize 10 and limit 4 give 2 whole chunks with restLength 2,
                         // so 3 chunks read at offsets 0, 4 and 8 with lengths 4, 4 and 2.
-                        var readLength = (long)(srcDevice.MaxReadStreamLimit);
+                        var readLength = srcDevice.MaxReadStreamLimit;
                         var numOfChunks = (int)(fileSize / readLength);
                         var restLength = fileSize % readLength;
                         if(restLength > 0)

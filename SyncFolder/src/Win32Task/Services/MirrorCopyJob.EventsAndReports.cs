@@ -526,8 +526,8 @@ namespace SyncFolder.Win32Task.Services
                 case MirrorCopyOptions.LocationDriveType.FTPServer:
                     // Explicit mode gives "ftp" and any other mode gives "ftps", the same mapping
                     // used in FriendlyDosDevicePathNameWithIStorageDevice.
-                    string ftpAccess1 = task.SourceDevice.FTPConnectionMode == (int)FtpEncryptionMode.Explicit ? "ftp" : "ftps";
-                    return ftpAccess1 + "://" + accountName + "@" + task.SourceDevice.Name + task.SourcePath.Replace('\\', '/');
+                    string ftpAccess = task.SourceDevice.FTPConnectionMode == (int)FtpEncryptionMode.Explicit ? "ftp" : "ftps";
+                    return ftpAccess + "://" + accountName + "@" + task.SourceDevice.Name + task.SourcePath.Replace('\\', '/');
                 case MirrorCopyOptions.LocationDriveType.SFTPServer:
                     return "sftp://" + accountName + "@" + task.SourceDevice.Name + task.SourcePath.Replace('\\', '/');
                 // An unknown drive type gives an empty string rather than throwing an exception.
@@ -733,8 +733,8 @@ namespace SyncFolder.Win32Task.Services
                         errorText.AppendLine();
                     }
 
-                    string error2Text = f.Error == InvalidFileProperties.InvalidFileError.DuplicateFile ? "D" : @"S";
-                    errorText.Append(@"  " + error2Text + @" - " + f.FilePathName);
+                    string errorTypeText = f.Error == InvalidFileProperties.InvalidFileError.DuplicateFile ? "D" : @"S";
+                    errorText.Append(@"  " + errorTypeText + @" - " + f.FilePathName);
                 }
 
                 OnCopyError?.Invoke(this,

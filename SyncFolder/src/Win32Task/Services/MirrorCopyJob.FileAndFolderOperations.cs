@@ -58,16 +58,16 @@ namespace SyncFolder.Win32Task.Services
 
                         // check if the file does not already exist: if yes, first save this one as <filename> - SFConflict - yyyymmdd-hhmmss.<filetype>
 
-                        var f_fileInfo = storageDevice.GetFile(absArchiveFileName);
+                        var archiveFileInfo = storageDevice.GetFile(absArchiveFileName);
                         // A copy is made only when a file already sits at the archive path;
                         // otherwise nothing is copied and the status is left as it was.
-                        if (f_fileInfo != null && f_fileInfo.Exists)
+                        if (archiveFileInfo != null && archiveFileInfo.Exists)
                         {
                             // The stamp is always 15 characters, 8 date digits, a dash and 6 time
                             // digits, so a file with OldName "report.docx" is saved as
                             // "report - SFConflict - " plus those 15 characters plus ".docx".
                             String modifiedDpathName = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                            String fileExtension = Path.GetExtension(f_fileInfo.Name);
+                            String fileExtension = Path.GetExtension(archiveFileInfo.Name);
                             string conflictFileName = Path.GetFileNameWithoutExtension(file.Value.OldName) + " - SFConflict - " + modifiedDpathName + fileExtension;
                             // The conflict copy goes in the same folder as the existing file, so
                             // it stays on the same device and account.
@@ -75,7 +75,7 @@ namespace SyncFolder.Win32Task.Services
 
                             // save it to the same storage device and storage device path
 
-                            savedFileError = storageDevice.CopyFile(storageDevice, absArchiveFileName, absConflictFileName, f_fileInfo.Length.Length,
+                            savedFileError = storageDevice.CopyFile(storageDevice, absArchiveFileName, absConflictFileName, archiveFileInfo.Length.Length,
                                                                     (progress) =>
                                                                     {
                                                                         // The percentage is bytes copied divided by the
@@ -89,7 +89,7 @@ namespace SyncFolder.Win32Task.Services
                                                                         });
                                                                     },
                                                                     _cancelToken, out errMsg, out hResult,
-                                                                    true, f_fileInfo.CreationTime, f_fileInfo.LastWriteTime);
+                                                                    true, archiveFileInfo.CreationTime, archiveFileInfo.LastWriteTime);
 
                             if (savedFileError == StorageDeviceErrorCode.None)
                             {
@@ -150,8 +150,8 @@ namespace SyncFolder.Win32Task.Services
                                                 Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> restoredFolders)
         {
             CopyResult result = CopyResult.Success;
-            Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> rfilesToCopyDict = new Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties>();
-            Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> rfoldersToSyncDict = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
+            Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> filesToCopyDict = new Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties>();
+            Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> foldersToSyncDict = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
             List<string> filesToDelete = new List<string>();
             List<string> subFoldersToDelete = new List<string>();
             List<string> conflictingFiles = new List<string>();
@@ -159,14 +159,14 @@ namespace SyncFolder.Win32Task.Services
             List<string> invalidFolderNames = new List<string>();
 
             string absoluteFolderPath = Path.Combine(srcDOSDevicePath, relativeFolderPath);
-            IStorageDeviceFolderInfo f_folder = srcStorageDevice.GetDirectory(absoluteFolderPath);
+            IStorageDeviceFolderInfo srcFolder = srcStorageDevice.GetDirectory(absoluteFolderPath);
             // Length of the root prefix to strip from full paths, including the separator:
             // "C:\Mirror" (9 chars) gives 10, "C:\Mirror\" (10 chars) also gives 10.
             int totalMirrorPathNameLength = srcDOSDevicePath.EndsWith("\\") ? srcDOSDevicePath.Length : srcDOSDevicePath.Length + 1; // don't take starting '\\' into account
 
             // restore the folder
 
-            if (Win32FilesAndFoldersCollector.CollectFilesAndFoldersFromFolder(f_folder, totalMirrorPathNameLength,
+            if (Win32FilesAndFoldersCollector.CollectFilesAndFoldersFromFolder(srcFolder, totalMirrorPathNameLength,
                                                                                 _taskReq.Task.IncludeAllRootFolders,
                                                                                 _taskReq.Task.IncludedRootSubFolderNames,
                                                                                 _taskReq.Task.ExcludeRootFiles,
@@ -176,8 +176,8 @@ namespace SyncFolder.Win32Task.Services
                                                                                 _taskReq.Task.FilesFilterMode == SyncFilterModes.INCLUSIVE ? _taskReq.Task.IncludedFileTypes : null,
                                                                                 _taskReq.Task.ExcludedFileTypes,
                                                                                 _taskReq.Task.ExcludedSubFolderNames,
-                                                                                rfilesToCopyDict,
-                                                                                rfoldersToSyncDict,
+                                                                                filesToCopyDict,
+                                                                                foldersToSyncDict,
                                                                                 filesToDelete,
                                                                                 subFoldersToDelete,
                                                                                 conflictingFiles,
@@ -189,21 +189,21 @@ namespace SyncFolder.Win32Task.Services
                                                                                 null,
                                                                                 true))
             {
-                DateTime folderLastModifiedDate = f_folder.LastWriteTimeUtc;
-                DateTime folderCreatedDate = f_folder.CreationTimeUtc;
+                DateTime folderLastModifiedDate = srcFolder.LastWriteTimeUtc;
+                DateTime folderCreatedDate = srcFolder.CreationTimeUtc;
                 // The folder's own path relative to the root, without a leading separator.
-                string folderRelativePath = f_folder.PathName.Substring(totalMirrorPathNameLength);
+                string folderRelativePath = srcFolder.PathName.Substring(totalMirrorPathNameLength);
                 // Dictionary.Add throws if this relative path is already in restoredFolders, so
                 // each folder must be restored only once.
                 restoredFolders.Add(folderRelativePath, new Win32FilesAndFoldersCollector.FolderBackupProperties()
                 {
                     ModifiedDateTimeUtc = folderLastModifiedDate,
                     CreatedDateTimeUtc = folderCreatedDate,
-                    HasChildren = (rfilesToCopyDict.Count() != 0 || rfoldersToSyncDict.Count() != 0),
+                    HasChildren = (filesToCopyDict.Count() != 0 || foldersToSyncDict.Count() != 0),
                     IsLocA = isLocA
                 });
                 // Sub-folders already known are kept as they are; only new ones are added.
-                foreach (var folder in rfoldersToSyncDict)
+                foreach (var folder in foldersToSyncDict)
                 {
                     if (!restoredFolders.ContainsKey(folder.Key))
                     {
@@ -212,7 +212,7 @@ namespace SyncFolder.Win32Task.Services
                 }
                 // Unlike folders, files are added without a duplicate check, so a file already in
                 // restoredFiles makes Add throw.
-                foreach (var file in rfilesToCopyDict)
+                foreach (var file in filesToCopyDict)
                 {
                     restoredFiles.Add(file.Key, file.Value);
                 }
@@ -223,12 +223,12 @@ namespace SyncFolder.Win32Task.Services
                 {
                     Status = TaskBackupStatus.Copying,
                     NrOfFilesAtSource = _nrOfFilesAtSource,
-                    NrOfFilesToCopy = rfilesToCopyDict.Count
+                    NrOfFilesToCopy = filesToCopyDict.Count
                 });
 
                 // Only the files collected from this folder are copied; the caller's restoredFiles
                 // also gains them.
-                result = CopyFiles(rfilesToCopyDict, _taskReq.Task.HistoryFileTypes, null, true);
+                result = CopyFiles(filesToCopyDict, _taskReq.Task.HistoryFileTypes, null, true);
             }
             else
             {
@@ -254,23 +254,23 @@ namespace SyncFolder.Win32Task.Services
 
             try
             {
-                IStorageDeviceFolderInfo f_dstFolder = folderStorageDevice.GetDirectory(currentFullFolderPathName);
+                IStorageDeviceFolderInfo dstFolder = folderStorageDevice.GetDirectory(currentFullFolderPathName);
                 // A failed lookup is logged, but the rename is still tried below and its result
                 // replaces this error code.
-                if (f_dstFolder.Error)
+                if (dstFolder.Error)
                 {
-                    ConditionalFileLogger.Log($"Can't get directory {currentFullFolderPathName}, errorCode: {f_dstFolder.ErrorCode}");
-                    errorCode = f_dstFolder.ErrorCode;
-                    errMsg = f_dstFolder.ErrorMessage;
+                    ConditionalFileLogger.Log($"Can't get directory {currentFullFolderPathName}, errorCode: {dstFolder.ErrorCode}");
+                    errorCode = dstFolder.ErrorCode;
+                    errMsg = dstFolder.ErrorMessage;
                 }
 
-                if (f_dstFolder != null)
+                if (dstFolder != null)
                 {
                     string folderNewName = Path.GetFileName(newFullFolderPathName);
 
                     // renaming in 2 steps to make it most likely to succeed
 
-                    errorCode = f_dstFolder.Rename(folderNewName, out errMsg);
+                    errorCode = dstFolder.Rename(folderNewName, out errMsg);
 
                     if (errorCode != StorageDeviceErrorCode.None)
                     {
@@ -279,19 +279,19 @@ namespace SyncFolder.Win32Task.Services
                         // temporary name.
                         string tmpDestFolderPathName = $"{currentFullFolderPathName}__sf__";
 
-                        errorCode = f_dstFolder.Move(tmpDestFolderPathName, out errMsg);
+                        errorCode = dstFolder.Move(tmpDestFolderPathName, out errMsg);
                         if (errorCode == StorageDeviceErrorCode.None)
                         {
-                            IStorageDeviceFolderInfo f_newDstFolder = folderStorageDevice.GetDirectory(tmpDestFolderPathName);
-                            if (f_newDstFolder.Error)
+                            IStorageDeviceFolderInfo newDstFolder = folderStorageDevice.GetDirectory(tmpDestFolderPathName);
+                            if (newDstFolder.Error)
                             {
-                                ConditionalFileLogger.Log($"Can't get directory {tmpDestFolderPathName}, errorCode: {f_newDstFolder.ErrorCode}");
-                                errorCode = f_newDstFolder.ErrorCode;
-                                errMsg = f_newDstFolder.ErrorMessage;
+                                ConditionalFileLogger.Log($"Can't get directory {tmpDestFolderPathName}, errorCode: {newDstFolder.ErrorCode}");
+                                errorCode = newDstFolder.ErrorCode;
+                                errMsg = newDstFolder.ErrorMessage;
                             }
                             else
                             {
-                                errorCode = f_newDstFolder.Move(newFullFolderPathName, out errMsg);
+                                errorCode = newDstFolder.Move(newFullFolderPathName, out errMsg);
                             }
                         }
                     }

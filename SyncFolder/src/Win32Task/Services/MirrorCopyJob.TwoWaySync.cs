@@ -101,8 +101,8 @@ namespace SyncFolder.Win32Task.Services
                     // A fresh conflict set is built for this run. Old conflicts still unresolved
                     // are added to it again below, and it is saved only if it ends up holding
                     // files.
-                    var taskExecutionConflict2 = new TaskExecutionConflict { TaskId = _taskReq.Task.ID };
-                    taskExecutionConflict2.Clear();
+                    var newTaskExecutionConflict = new TaskExecutionConflict { TaskId = _taskReq.Task.ID };
+                    newTaskExecutionConflict.Clear();
 
                     ConditionalFileLogger.Log("Get files/folders that are modified at both locations");
 
@@ -280,7 +280,7 @@ namespace SyncFolder.Win32Task.Services
                                 foreach (var bothModifiedFile in bothModifiedFiles)
                                 {
                                     if (bothModifiedFile[0].Value.MustBeCopied)   // (If TRUE then identical condition for Location B)
-                                        taskExecutionConflict2.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = bothModifiedFile[0].Key, IsModified = true });       // Add it as a 'modified' conflict file
+                                        newTaskExecutionConflict.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = bothModifiedFile[0].Key, IsModified = true });       // Add it as a 'modified' conflict file
                                 }
                             }
 
@@ -409,10 +409,10 @@ namespace SyncFolder.Win32Task.Services
                                 if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                 {
                                     foreach (var singleFolder in singleFoldersAtA)
-                                        taskExecutionConflict2.ConflictFolders.Add(new TaskExecutionConflict.FolderConflict { RelativePathName = singleFolder, IsSingle = true, InLocA = true });
+                                        newTaskExecutionConflict.ConflictFolders.Add(new TaskExecutionConflict.FolderConflict { RelativePathName = singleFolder, IsSingle = true, InLocA = true });
 
                                     foreach (var singleFolder in singleFoldersAtB)
-                                        taskExecutionConflict2.ConflictFolders.Add(new TaskExecutionConflict.FolderConflict { RelativePathName = singleFolder, IsSingle = true, InLocA = false });
+                                        newTaskExecutionConflict.ConflictFolders.Add(new TaskExecutionConflict.FolderConflict { RelativePathName = singleFolder, IsSingle = true, InLocA = false });
                                 }
                                 else if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore)
                                 {
@@ -491,10 +491,10 @@ namespace SyncFolder.Win32Task.Services
                                     if (lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndReport)
                                     {
                                         foreach (var singleFile in uncopiedFilesAtA)
-                                            taskExecutionConflict2.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = singleFile.Key, IsSingle = true, InLocA = true });
+                                            newTaskExecutionConflict.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = singleFile.Key, IsSingle = true, InLocA = true });
 
                                         foreach (var singleFile in uncopiedFilesAtB)
-                                            taskExecutionConflict2.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = singleFile.Key, IsSingle = true, InLocA = false });
+                                            newTaskExecutionConflict.ConflictFiles.Add(new TaskExecutionConflict.FileConflict { RelativePathName = singleFile.Key, IsSingle = true, InLocA = false });
                                     }
 
                                     // Prepare to copy last empty folders from both locations
@@ -541,7 +541,7 @@ namespace SyncFolder.Win32Task.Services
                                     _nrOfFilesKept = uncopiedFilesAtA.Count() + uncopiedFilesAtB.Count();
                                     // Counts every conflict file of this run: carried-over
                                     // modified conflicts plus single-sided files.
-                                    _nrOfFilesNeedingAttention = taskExecutionConflict2.ConflictFiles.Count;
+                                    _nrOfFilesNeedingAttention = newTaskExecutionConflict.ConflictFiles.Count;
 
 
                                     // Save last updated list of files and folders at each location, unless this is for simulation only
@@ -722,13 +722,13 @@ namespace SyncFolder.Win32Task.Services
                                             keptFilesAtB.Add(file.Key);
                                     }
 
-                                    CreateResultFiles(_taskReq.Task, filesCopiedToB, filesCopiedToA, foldersToCopyAtA, foldersToCopyAtB, filesAllowedToDeleteAtA, foldersAllowedToDeleteAtA, filesAllowedToDeleteAtB, foldersAllowedToDeleteAtB, filesNotToCopyBecauseFolderDeletedAtB, filesNotToCopyBecauseFolderDeletedAtA, keptFilesAtA, keptFilesAtB, lastModFilesActionSelected == FileCopyMode.CopyNewerWithRenameOlder ? newestFilesFromConflictFiles : null, taskExecutionConflict2.ConflictFiles.Where(conflict => conflict.IsModified), lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtA : null, lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtB : null);
+                                    CreateResultFiles(_taskReq.Task, filesCopiedToB, filesCopiedToA, foldersToCopyAtA, foldersToCopyAtB, filesAllowedToDeleteAtA, foldersAllowedToDeleteAtA, filesAllowedToDeleteAtB, foldersAllowedToDeleteAtB, filesNotToCopyBecauseFolderDeletedAtB, filesNotToCopyBecauseFolderDeletedAtA, keptFilesAtA, keptFilesAtB, lastModFilesActionSelected == FileCopyMode.CopyNewerWithRenameOlder ? newestFilesFromConflictFiles : null, newTaskExecutionConflict.ConflictFiles.Where(conflict => conflict.IsModified), lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtA : null, lastDelFilesAndFoldersActionSelected == FileFolderDeleteMode.KeepWhenModifiedAndRestore ? singleFoldersAtB : null);
 
                                     // The conflict set is saved only when it holds files.
                                     // Folder-only conflicts from report mode are not written on
                                     // their own.
-                                    if (taskExecutionConflict2.ConflictFiles.Count != 0)
-                                        taskExecutionConflict2.Save();
+                                    if (newTaskExecutionConflict.ConflictFiles.Count != 0)
+                                        newTaskExecutionConflict.Save();
 
                                     // A clean run with no failed files, no delete error and no
                                     // folder sync error is a Success. Any error gives

@@ -68,7 +68,7 @@ namespace SyncFolder.Win32Task.Services
                     string errorMessage;
                     bool isNewDevice;
 
-                    IStorageDevice locASD = StorageDeviceHelper.OpenStorageDevice(
+                    IStorageDevice locAStorageDevice = StorageDeviceHelper.OpenStorageDevice(
                         request.PathA, request.DriveLetterA, MirrorCopyOptions.LocationDriveType.LocalOrNetwork, null, request.ServerNameA,
                         request.ServerPortA, request.AccountNameA, request.PasswordA, null,
                         request.FTPConnectionModeA, request.TLSProtocolA, request.PrivKeyFilePathNameA, request.PrivKeyPassphraseA,
@@ -78,16 +78,16 @@ namespace SyncFolder.Win32Task.Services
                     string locAShortPathName = PathNameHelper.PathNameToDOSDevicePathName(locAStorageDevicePathName, MirrorCopyOptions.LocationDriveType.LocalOrNetwork);
                     // Location B is only opened when A opened, so a failure on A also leaves B
                     // null and the run ends in the else branch below.
-                    if (locASD == null)
+                    if (locAStorageDevice == null)
                     {
                         _taskErrorLogger.Log(_resourceManager.GetString("DriveANotAvailable") + ": " + locAStorageDevicePathName);
                     }
 
-                    IStorageDevice locBSD = null;
+                    IStorageDevice locBStorageDevice = null;
                     bool isNewDeviceB = false;
-                    if (locASD != null)
+                    if (locAStorageDevice != null)
                     {
-                        locBSD = StorageDeviceHelper.OpenStorageDevice(
+                        locBStorageDevice = StorageDeviceHelper.OpenStorageDevice(
                             request.PathB, request.DriveLetterB, MirrorCopyOptions.LocationDriveType.LocalOrNetwork, null, request.ServerNameB,
                             request.ServerPortB, request.AccountNameB, request.PasswordB, null,
                             request.FTPConnectionModeB, request.TLSProtocolB, request.PrivKeyFilePathNameB, request.PrivKeyPassphraseB,
@@ -96,12 +96,12 @@ namespace SyncFolder.Win32Task.Services
                     }
                     string locBStorageDevicePathName = PathNameHelper.PathNameToStorageDevicePathName(request.PathB, request.DriveLetterB);
                     string locBShortPathName = PathNameHelper.PathNameToDOSDevicePathName(locBStorageDevicePathName, MirrorCopyOptions.LocationDriveType.LocalOrNetwork);
-                    if (locBSD == null)
+                    if (locBStorageDevice == null)
                     {
                         _taskErrorLogger.Log(_resourceManager.GetString("DriveBNotAvailable") + ": " + locBStorageDevicePathName);
                     }
 
-                    if (locASD != null && locBSD != null)
+                    if (locAStorageDevice != null && locBStorageDevice != null)
                     {
                         bool isSchedulerCopyJob;
                         Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> locAFiles = new Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties>();
@@ -179,9 +179,9 @@ namespace SyncFolder.Win32Task.Services
                             bool ok = false;
                             bool isCopyToB = item.Direction == SyncConflictItem.CopyDirection.CopyToB;
                             string sourceFilePathName = Path.Combine(isCopyToB ? locAShortPathName : locBShortPathName, item.RelativePathName);
-                            var srcStorageDevice = isCopyToB ? locASD : locBSD;
+                            var srcStorageDevice = isCopyToB ? locAStorageDevice : locBStorageDevice;
                             string destFilePathName = Path.Combine(isCopyToB ? locBShortPathName : locAShortPathName, item.RelativePathName);
-                            IStorageDevice destStorageDevice = isCopyToB ? locBSD : locASD;
+                            IStorageDevice destStorageDevice = isCopyToB ? locBStorageDevice : locAStorageDevice;
 
                             IStorageDeviceFileInfo sourceFileInfo = GetSourceFileInfo(sourceFilePathName, srcStorageDevice);
                             if (sourceFileInfo != null)
@@ -231,16 +231,16 @@ namespace SyncFolder.Win32Task.Services
                                 if (ok)
                                 {
                                     string errMsg;
-                                    int errCode2;
+                                    int hResult;
                                     // The source's creation and modification times are passed
                                     // along so the copy gets the same timestamps as the source.
                                     StorageDeviceErrorCode copyResult = destStorageDevice.CopyFile(srcStorageDevice,
                                         sourceFilePathName, destFilePathName, sourceFileInfo.Length.Length,
-                                        null, cancelToken, out errMsg, out errCode2, true, sourceFileInfo.CreationTime, sourceFileInfo.LastWriteTime);
+                                        null, cancelToken, out errMsg, out hResult, true, sourceFileInfo.CreationTime, sourceFileInfo.LastWriteTime);
                                     if (copyResult != StorageDeviceErrorCode.None)
                                     {
                                         ok = false;
-                                        ConditionalFileLogger.Log(string.Format("Copy conflict file error '{0}', errorCode: {1}. {2}", sourceFilePathName, errCode2, errMsg));
+                                        ConditionalFileLogger.Log(string.Format("Copy conflict file error '{0}', errorCode: {1}. {2}", sourceFilePathName, hResult, errMsg));
                                         string errStr = _resourceManager.GetString("CopyError") + ": " + sourceFilePathName + " => " + destFilePathName + ". " + errMsg;
                                         _taskErrorLogger.Log(errStr);
                                         syncResult = SyncConflictsRequest.SyncResult.OneOrMoreCopyErrors;

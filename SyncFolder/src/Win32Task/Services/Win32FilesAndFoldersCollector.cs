@@ -643,17 +643,17 @@ namespace SyncFolder.Win32Task.Services
             {
                 return false;
             }
-            string x_Name = Path.GetFileName(x.Key);
-            string y_Name = Path.GetFileName(y.Key);
-            if (!ignoreIfSourceOlderOrOnlyCaseChange && !y_Name.Equals(x_Name))
+            string xName = Path.GetFileName(x.Key);
+            string yName = Path.GetFileName(y.Key);
+            if (!ignoreIfSourceOlderOrOnlyCaseChange && !yName.Equals(xName))
             {
                 y.Value.MustBeRenamed = true;
-                y.Value.OldName = x_Name;
+                y.Value.OldName = xName;
             }
             // The difference is positive when y is newer than x.
-            var mtdif = new TimeSpan(y.Value.ModifiedDateTimeUtc.Ticks - x.Value.ModifiedDateTimeUtc.Ticks);
+            var modifiedTimeDifference = new TimeSpan(y.Value.ModifiedDateTimeUtc.Ticks - x.Value.ModifiedDateTimeUtc.Ticks);
             if (!ignoreIfSourceOlderOrOnlyCaseChange ||
-                mtdif.TotalSeconds > 0)
+                modifiedTimeDifference.TotalSeconds > 0)
             {
                 if (x.Value.Length != y.Value.Length)
                 {
@@ -665,9 +665,9 @@ namespace SyncFolder.Win32Task.Services
             if (!ignoreModifiedDateTime)
             {
                 if (!ignoreIfSourceOlderOrOnlyCaseChange ||
-                    mtdif.TotalSeconds > 0)
+                    modifiedTimeDifference.TotalSeconds > 0)
                 {
-                    if (Math.Abs(mtdif.TotalSeconds) > 2 /* seconds tolerance */)
+                    if (Math.Abs(modifiedTimeDifference.TotalSeconds) > 2 /* seconds tolerance */)
                     {
                         y.Value.MustBeCopied = true;
                         y.Value.ModifiedIsDifferent = true;
@@ -732,20 +732,20 @@ namespace SyncFolder.Win32Task.Services
                 {
                     return false;
                 }
-                string x_Name = Path.GetFileName(x.Key);
-                string y_Name = Path.GetFileName(y.Key);
-                if (!_ignoreIfOlderOrOnlyCaseChange && !y_Name.Equals(x_Name))
+                string xName = Path.GetFileName(x.Key);
+                string yName = Path.GetFileName(y.Key);
+                if (!_ignoreIfOlderOrOnlyCaseChange && !yName.Equals(xName))
                 {
                     y.Value.MustBeRenamed = true;
-                    y.Value.OldName = x_Name;
+                    y.Value.OldName = xName;
                 }
                 if (!_ignoreModifiedDateTime)
                 {
-                    var mtdif = new TimeSpan(y.Value.ModifiedDateTimeUtc.Ticks - x.Value.ModifiedDateTimeUtc.Ticks);
+                    var modifiedTimeDifference = new TimeSpan(y.Value.ModifiedDateTimeUtc.Ticks - x.Value.ModifiedDateTimeUtc.Ticks);
                     if (!_ignoreIfOlderOrOnlyCaseChange ||
-                        mtdif.TotalSeconds > 0)
+                        modifiedTimeDifference.TotalSeconds > 0)
                     {
-                        if (Math.Abs(mtdif.TotalSeconds) > 2 /* seconds tolerance */)
+                        if (Math.Abs(modifiedTimeDifference.TotalSeconds) > 2 /* seconds tolerance */)
                         {
                             y.Value.MustBeSynced = true;
                             return false;
@@ -767,9 +767,9 @@ namespace SyncFolder.Win32Task.Services
             public bool Equals(KeyValuePair<string, FileBackupProperties> x,
                                KeyValuePair<string, FileBackupProperties> y)
             {
-                string x_Name = Path.GetFileName(x.Key);
-                string y_Name = Path.GetFileName(y.Key);
-                return x_Name.Equals(y_Name, StringComparison.OrdinalIgnoreCase);
+                string xName = Path.GetFileName(x.Key);
+                string yName = Path.GetFileName(y.Key);
+                return xName.Equals(yName, StringComparison.OrdinalIgnoreCase);
             }
 
             public int GetHashCode(KeyValuePair<string, FileBackupProperties> obj)
@@ -784,9 +784,9 @@ namespace SyncFolder.Win32Task.Services
             public bool Equals(KeyValuePair<string, FolderBackupProperties> x,
                                KeyValuePair<string, FolderBackupProperties> y)
             {
-                string x_Name = Path.GetFileName(x.Key);
-                string y_Name = Path.GetFileName(y.Key);
-                return x_Name.Equals(y_Name, StringComparison.OrdinalIgnoreCase);
+                string xName = Path.GetFileName(x.Key);
+                string yName = Path.GetFileName(y.Key);
+                return xName.Equals(yName, StringComparison.OrdinalIgnoreCase);
             }
 
             public int GetHashCode(KeyValuePair<string, FolderBackupProperties> obj)
