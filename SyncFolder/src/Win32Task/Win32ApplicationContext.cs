@@ -261,8 +261,6 @@ namespace SyncFolder.Win32Task
         private void ExecuteAppServiceRequestInBackground(BackgroundMethod method)
         {
             BackgroundWorker bgWorker = new BackgroundWorker();
-            CancellationTokenSource _taskBGWorkerCancelTokenSource = new CancellationTokenSource();
-            AsyncAutoResetEvent jobFinishedMessageEvent = new AsyncAutoResetEvent(false);
 
             // Set up background job that triggers on Host launch
             bgWorker.DoWork += new DoWorkEventHandler((object sender, DoWorkEventArgs e) =>
@@ -821,14 +819,14 @@ namespace SyncFolder.Win32Task
                                 ConditionalFileLogger.Log("AuthResult: " + finalResult.AuthState.ToString());
 
                                 // Send response message
-                                ValueSet r = new ValueSet();
-                                r.Add("MsgType", "OneDriveAuthenticateResp");
-                                r.Add("AuthState", (int)finalResult.AuthState);
-                                r.Add("AccountName", finalResult.AccountName);
-                                r.Add("AccessToken", finalResult.AccessToken);
-                                r.Add("ErrorCode", finalResult.ErrorCode);
-                                r.Add("ErrorMessage", finalResult.ErrorMessage);
-                                await SendMessageToHostAsync(r, false);
+                                ValueSet finalResponse = new ValueSet();
+                                finalResponse.Add("MsgType", "OneDriveAuthenticateResp");
+                                finalResponse.Add("AuthState", (int)finalResult.AuthState);
+                                finalResponse.Add("AccountName", finalResult.AccountName);
+                                finalResponse.Add("AccessToken", finalResult.AccessToken);
+                                finalResponse.Add("ErrorCode", finalResult.ErrorCode);
+                                finalResponse.Add("ErrorMessage", finalResult.ErrorMessage);
+                                await SendMessageToHostAsync(finalResponse, false);
                             });
                         }
                         else if (result == null)
@@ -953,15 +951,15 @@ namespace SyncFolder.Win32Task
                         var success = false;
                         string jsonString = null;
                         ConflictInfoFactory.ConflictInfoError error;
-                        Model.ConflictInfo cInfo = factory.GetConflictInfo(cfRequest, out error, cancelTokenSource.Token);
-                        if (cInfo != null)
+                        Model.ConflictInfo conflictInfo = factory.GetConflictInfo(cfRequest, out error, cancelTokenSource.Token);
+                        if (conflictInfo != null)
                         {
                             success = true;
-                            // convert 'cInfo' to json string that can be sent via pipes
+                            // convert 'conflictInfo' to json string that can be sent via pipes
                             using (var stream = new MemoryStream())
                             {
                                 var s = new DataContractJsonSerializer(typeof(Model.ConflictInfo));
-                                s.WriteObject(stream, cInfo);
+                                s.WriteObject(stream, conflictInfo);
                                 stream.Position = 0;
                                 jsonString = new StreamReader(stream).ReadToEnd();
                             }
@@ -973,7 +971,7 @@ namespace SyncFolder.Win32Task
                         response.Add("Success", success);
                         // ConflictInfo is only included when a result exists, so the host must
                         // check Success before reading it.
-                        if (cInfo != null)
+                        if (conflictInfo != null)
                             response.Add("ConflictInfo", jsonString);
                         response.Add("ErrorCode", (int)error);
                         await SendMessageToHostAsync(response, request != null);
@@ -1153,8 +1151,7 @@ namespace SyncFolder.Win32Task
                     {
                         ConditionalFileLogger.Log("Handle SFTPDisconnectReq");
 
-                        string
-                            deviceId = (string) input["DeviceID"];
+                        string deviceId = (string)input["DeviceID"];
                         // Only the device whose name matches is closed. A mismatched ID still gets
                         // Success=true.
                         if (_sftpDevice != null && _sftpDevice.Name.Equals(deviceId))

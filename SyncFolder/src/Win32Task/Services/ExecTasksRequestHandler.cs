@@ -279,7 +279,7 @@ namespace SyncFolder.Win32Task.Services
             // The scan icons are cycled 0..5 to match the six scan icons; the counter starts at -1
             // so the first event shows icon 0.
             _currentScanProgressIconNr++;
-            if (_currentScanProgressIconNr > 5)
+            if (_currentScanProgressIconNr >= _scanProgressIcons.Length)
             {
                _currentScanProgressIconNr = 0;
             }

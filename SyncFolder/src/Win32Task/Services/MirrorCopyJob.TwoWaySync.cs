@@ -25,25 +25,16 @@ namespace SyncFolder.Win32Task.Services
             SyncFolder.Model.TaskBackupResult result = null;
 
 
-            var destinationIsFolder = !string.IsNullOrEmpty(_taskReq.Task.DestinationFolderId);
-
-            // The out parameter overwrites the value set from DestinationFolderId just above. From
-            // here on, only what CollectItemsAtLocA reports decides whether folder and file
-            // deletion phases run.
-            result = CollectItemsAtLocA(out destinationIsFolder);
+            // Whether the caches of the last run exist at A and at B decides whether the folder
+            // and file deletion phases run.
+            result = CollectItemsAtLocA(out var cacheExistsAtA);
             if (result == null)  // if no error
             {
-                var nrOfFiles = _filesAtSource.Count;
-
-                // doneSelectUnselect comes from collecting location B. Deleted files and folders
-                // are computed only when it is true, because otherwise the previous and current
-                // lists may not describe the same selection.
-                result = CollectItemsAtLocB(out var doneSelectUnselect);
+                // Deleted files and folders are computed only when both caches exist, because
+                // otherwise there is no previous list to compare the current one with.
+                result = CollectItemsAtLocB(out var cacheExistsAtB);
                 if (result == null)    //if no error
                 {
-                    var nrOfFilesAtDestination = _filesAtDestination.Count;
-
-
                     OnStateChange?.Invoke(this, new StateEventArgs() { Status = TaskBackupStatus.Matching });
 
                     ConditionalFileLogger.Log("Get all files and folders modified at location A");
@@ -86,7 +77,7 @@ namespace SyncFolder.Win32Task.Services
 
                     var foldersDeletedOnLocA = new List<string>();
                     var foldersDeletedOnLocB = new List<string>();
-                    if ((destinationIsFolder) && (doneSelectUnselect))
+                    if ((cacheExistsAtA) && (cacheExistsAtB))
                     {
                         ConditionalFileLogger.Log("Get folders that were deleted at location A");
                         // A folder present in the previous state of A but absent now counts as
@@ -129,7 +120,7 @@ namespace SyncFolder.Win32Task.Services
                     var singleFoldersAtA = new List<string>();
                     var singleFoldersAtB = new List<string>();
 
-                    if ((destinationIsFolder) && (doneSelectUnselect))
+                    if ((cacheExistsAtA) && (cacheExistsAtB))
                     {
 
                         ConditionalFileLogger.Log("Get all folders to be deleted and to be kept (because of a previous or a new update)");
@@ -219,7 +210,7 @@ namespace SyncFolder.Win32Task.Services
                         var filesNotToCopyBecauseDeletedAtA = new List<string>();
                         var filesNotToCopyBecauseDeletedAtB = new List<string>();
 
-                        if ((destinationIsFolder) && (doneSelectUnselect))
+                        if ((cacheExistsAtA) && (cacheExistsAtB))
                         {
 
                             ConditionalFileLogger.Log("Get all files to be deleted");
@@ -733,7 +724,7 @@ namespace SyncFolder.Win32Task.Services
                                     // A clean run with no failed files, no delete error and no
                                     // folder sync error is a Success. Any error gives
                                     // PartialBackupWithErrors.
-                                    var taskStatus = (TaskBackupStatus)((_nrOfFilesFailed == 0) && (!_mirrorDeleteError) && (!_syncFoldersError) ? (Int32)TaskBackupStatus.Success : (Int32)TaskBackupStatus.PartialBackupWithErrors);
+                                    var taskStatus = (_nrOfFilesFailed == 0) && (!_mirrorDeleteError) && (!_syncFoldersError) ? TaskBackupStatus.Success : TaskBackupStatus.PartialBackupWithErrors;
                                     result = new SyncFolder.Model.TaskBackupResult(_taskReq.Task.ID)
                                     {
                                         Status = taskStatus

@@ -137,7 +137,6 @@ namespace SyncFolder.Win32Task.Services
             _nrOfFilesDeleted = _nrOfFilesDeletedLocA = _nrOfFilesDeletedLocB = 0;
             _nrOfFilesKept = 0;
             _nrOfFilesNeedingAttention = 0;
-            _nrOfFilesNeedingAttention = 0;
             _nrOfFoldersSynced = 0;
             _mirrorDeleteError = false;
             _syncFoldersError = false;
@@ -453,7 +452,7 @@ namespace SyncFolder.Win32Task.Services
                             }
                         }
 
-                        CopyResult cr = CopyResult.Success;
+                        CopyResult copyResult = CopyResult.Success;
                         // When nothing is to be copied, the result stays Success, so the later
                         // steps still run.
                         if (_nrOfFilesToBeCopied != 0)
@@ -462,7 +461,7 @@ namespace SyncFolder.Win32Task.Services
 
                             ConditionalFileLogger.Log(string.Format("Copying {0} files", _nrOfFilesToBeCopied));
 
-                            cr = CopyFiles(filesToBeCopied, _taskReq.Task.HistoryFileTypes, null);
+                            copyResult = CopyFiles(filesToBeCopied, _taskReq.Task.HistoryFileTypes, null);
                         }
                         else
                         {
@@ -472,13 +471,13 @@ namespace SyncFolder.Win32Task.Services
                         // Outcomes are checked in a fixed order: lack of space on the target, then
                         // device disconnection, then cancellation. The first one that matches
                         // decides the status.
-                        if (cr == CopyResult.NotEnoughSpaceOnTarget)
+                        if (copyResult == CopyResult.NotEnoughSpaceOnTarget)
                         {
                             result = new TaskBackupResult(_taskReq.Task.ID) { Status = TaskBackupStatus.NotEnoughSpaceOnTarget };
                         }
                         else
                         {
-                            if (cr == CopyResult.DeviceHasDisconnected)
+                            if (copyResult == CopyResult.DeviceHasDisconnected)
                             {
                                 result = new TaskBackupResult(_taskReq.Task.ID) { Status = TaskBackupStatus.BackupOperationInterrupted };
                             }
@@ -580,9 +579,9 @@ namespace SyncFolder.Win32Task.Services
                                                 var filesCut = _filesAtSource.Where(fp => !fp.Value.MustBeCopied || fp.Value.Status == Win32FilesAndFoldersCollector.FileBackupProperties.CopyStatus.Success);
                                                 // Delete copied files and folders from source
                                                 sourceFilesToDelete = new List<string>();
-                                                foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FileBackupProperties> pos in filesCut)
+                                                foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FileBackupProperties> cutFile in filesCut)
                                                 {
-                                                    sourceFilesToDelete.Add(pos.Key);
+                                                    sourceFilesToDelete.Add(cutFile.Key);
                                                 }
 
                                                 // The trailing true marks these deletions as removal
@@ -597,12 +596,12 @@ namespace SyncFolder.Win32Task.Services
                                                 var foldersCut = _foldersAtSource.Where(fp => !fp.Value.SyncFailed);
 
                                                 sourceFoldersToDelete = new List<string>();
-                                                foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties> pos in foldersCut)
+                                                foreach (KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties> cutFolder in foldersCut)
                                                 {
                                                     //Check if it contains excluded files
-                                                    if (!_foldersContainingExcludedFilesAtLocA.Any(a => IsInFolder(a, pos.Key)))
+                                                    if (!_foldersContainingExcludedFilesAtLocA.Any(a => IsInFolder(a, cutFolder.Key)))
                                                     {
-                                                        sourceFoldersToDelete.Add(pos.Key);
+                                                        sourceFoldersToDelete.Add(cutFolder.Key);
                                                     }
                                                 }
 
@@ -655,12 +654,12 @@ namespace SyncFolder.Win32Task.Services
 
                                             // This placeholder is always replaced by one of the
                                             // branches below.
-                                            var r = TaskBackupStatus.Cancelling;
+                                            var status = TaskBackupStatus.Cancelling;
                                             // A pending confirmation takes priority over any copy
                                             // failures when the status is chosen.
                                             if (_requireConfirmationToDeleteItems == true)
                                             {
-                                                r = TaskBackupStatus.DeleteItemsConfirmationRequired;
+                                                status = TaskBackupStatus.DeleteItemsConfirmationRequired;
                                             }
                                             else
                                             {
@@ -671,15 +670,15 @@ namespace SyncFolder.Win32Task.Services
                                                 if ((_nrOfFilesFailed == 0 && !_mirrorDeleteError && !_syncFoldersError &&
                                                      _invalidFilesAtLocA.Count == 0 && _invalidFilesAtLocB.Count == 0))
                                                 {
-                                                    r = TaskBackupStatus.Success;
+                                                    status = TaskBackupStatus.Success;
                                                 }
                                                 else
                                                 {
-                                                    r = TaskBackupStatus.PartialBackupWithErrors;
+                                                    status = TaskBackupStatus.PartialBackupWithErrors;
                                                 }
                                             }
 
-                                            result = new TaskBackupResult(_taskReq.Task.ID) { Status = r };
+                                            result = new TaskBackupResult(_taskReq.Task.ID) { Status = status };
                                         }
                                     }
                                 }
