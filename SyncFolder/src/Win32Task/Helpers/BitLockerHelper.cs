@@ -19,11 +19,11 @@ namespace SyncFolder.Win32Task.Helpers
             bool bitLocker = false;
             try
             {
-                // If the property is missing or not an int?, s is null and the exception is caught
-                // below, leaving status 0.
-                var s = ShellObject.FromParsingName(volume).Properties.GetProperty("System.Volume.BitLockerProtection") as ShellProperty<int?>;
+                // If the property is missing or not an int?, protectionProperty is null and the
+                // exception is caught below, leaving status 0.
+                var protectionProperty = ShellObject.FromParsingName(volume).Properties.GetProperty("System.Volume.BitLockerProtection") as ShellProperty<int?>;
                 
-                int? protection = s.Value;
+                int? protection = protectionProperty.Value;
                 // HasValue alone already covers the null case.
                 if (protection != null && protection.HasValue)
                 {

@@ -149,7 +149,7 @@ namespace SyncFolder.Win32Task.Services
 
                 // Uses the task's own include and exclude filters, so the files listed match those
                 // the sync would consider. Included file types are passed only when
-                // FilesFilterMode is 1.
+                // FilesFilterMode is INCLUSIVE.
                 var result = Win32FilesAndFoldersCollector.CollectFilesAndFoldersFromFolder(dir, folderPathNameOffset,
                     request.Task.IncludeAllRootFolders,
                     request.Task.IncludedRootSubFolderNames,
@@ -157,7 +157,7 @@ namespace SyncFolder.Win32Task.Services
                     request.Task.ExcludeHiddenFolders,
                     request.Task.ExcludeSystemFolders,
                     request.Task.DontCopyEmptyFolders,
-                    request.Task.FilesFilterMode == 1 ? request.Task.IncludedFileTypes : null,
+                    request.Task.FilesFilterMode == SyncFilterModes.INCLUSIVE ? request.Task.IncludedFileTypes : null,
                     request.Task.ExcludedFileTypes,
                     request.Task.ExcludedSubFolderNames,
                     filesDict,

@@ -334,10 +334,10 @@ namespace SyncFolder.Win32Task.Services
                                                                                     includeInfoFromCacheFile, _excludedFoldersAtLocB,
                                                                                     _foldersContainingExcludedFilesAtLocB, _invalidFilesAtLocB, _invalidFoldersAtLocB,
                                                                                     count => OnScanProgress?.Invoke(this, new ScanProgressEventArgs() { NrOfFilesLocated = count }), _cancelToken,
-                                                                                    out StorageDeviceErrorCode scanError, out bool cacheReadyAndOk);
+                                                                                    out StorageDeviceErrorCode scanError, out bool cacheError);
 
                 // The cache state is reported before any scan errors.
-                ReportCacheFileError(destinationPath, cacheReadyAndOk);
+                ReportCacheFileError(destinationPath, cacheError);
                 ReportCopyErrorInvalidFiles(destinationPath, _invalidFilesAtLocB);
                 ReportCopyErrorInvalidFolders(destinationPath, _invalidFoldersAtLocB);
                 ReportCopyErrorUnauthorizedFolders(destinationPath, _unauthorizedAccessFoldersAtDestination);
@@ -383,12 +383,12 @@ namespace SyncFolder.Win32Task.Services
             // "C:\Data" (7 characters) gives 8, and "C:\Data\" also gives 8. This length is passed
             // on as the base length for the scan.
             int sourceBaseFolderPathLength = sourceBaseFolderPath.EndsWith("\\") ? sourceBaseFolderPath.Length : sourceBaseFolderPath.Length + 1;
-            // Included file types apply only when FilesFilterMode is 1. Excluded subfolder names
+            // Included file types apply only when FilesFilterMode is INCLUSIVE. Excluded subfolder names
             // are passed as null when DeleteUnselectedFolders is set.
             bool result = Win32FilesAndFoldersCollector.CollectFilesAndFoldersFromFolder(_sourceStorageDeviceFolderInfo, sourceBaseFolderPathLength,
                                                                                          _taskReq.Task.IncludeAllRootFolders, _taskReq.Task.IncludedRootSubFolderNames,
                                                                                          _taskReq.Task.ExcludeRootFiles, _taskReq.Task.ExcludeHiddenFolders, _taskReq.Task.ExcludeSystemFolders,
-                                                                                         _taskReq.Task.DontCopyEmptyFolders, _taskReq.Task.FilesFilterMode == 1 ? _taskReq.Task.IncludedFileTypes : null, _taskReq.Task.ExcludedFileTypes,
+                                                                                         _taskReq.Task.DontCopyEmptyFolders, _taskReq.Task.FilesFilterMode == SyncFilterModes.INCLUSIVE ? _taskReq.Task.IncludedFileTypes : null, _taskReq.Task.ExcludedFileTypes,
                                                                                          _taskReq.Task.DeleteUnselectedFolders ? null : _taskReq.Task.ExcludedSubFolderNames,
                                                                                          _filesAtSource, _foldersAtSource,
                                                                                          _unauthorizedAccessFoldersAtSource,
@@ -443,7 +443,7 @@ namespace SyncFolder.Win32Task.Services
             bool result = Win32FilesAndFoldersCollector.CollectFilesAndFoldersFromFolder(_destinationStorageDeviceFolderInfo, destBaseFolderPathLength,
                                                                                          _taskReq.Task.IncludeAllRootFoldersLocB, _taskReq.Task.IncludedRootSubFolderNamesLocB,
                                                                                          _taskReq.Task.ExcludeRootFilesLocB, _taskReq.Task.ExcludeHiddenFolders, _taskReq.Task.ExcludeSystemFolders,
-                                                                                         _taskReq.Task.DontCopyEmptyFolders,_taskReq.Task.FilesFilterMode == 1 ? _taskReq.Task.IncludedFileTypes : null, _taskReq.Task.ExcludedFileTypes,
+                                                                                         _taskReq.Task.DontCopyEmptyFolders,_taskReq.Task.FilesFilterMode == SyncFilterModes.INCLUSIVE ? _taskReq.Task.IncludedFileTypes : null, _taskReq.Task.ExcludedFileTypes,
                                                                                          _taskReq.Task.DeleteUnselectedFolders ? null : _taskReq.Task.ExcludedSubFolderNames,
                                                                                          _filesAtDestination, _foldersAtDestination,
                                                                                          _unauthorizedAccessFoldersAtDestination,

@@ -172,7 +172,7 @@ namespace SyncFolder.Win32Task.Services
         DateTime dtStart = DateTime.Now;
         int progressLastReport = -1;
         string lastDestinationFolder = null;
-        bool parentFolderCreationFailed = false;
+        bool deviceFailed = false;
 
         Stopwatch copyStopwatch = new Stopwatch();
         copyStopwatch.Start();
@@ -191,7 +191,7 @@ namespace SyncFolder.Win32Task.Services
             break;
           }
 
-          if (!parentFolderCreationFailed)
+          if (!deviceFailed)
           {
             var file = filePair.Value;
             //
@@ -450,10 +450,10 @@ namespace SyncFolder.Win32Task.Services
                             // version made.
                             if (destinationFileInfo == null || destinationFileInfo.Error)
                             {
-                              StorageDeviceErrorCode InternalErrorCode = destinationFileInfo == null
+                              StorageDeviceErrorCode internalErrorCode = destinationFileInfo == null
                                 ? StorageDeviceErrorCode.ItemNotFound
                                 : destinationFileInfo.ErrorCode;
-                              ConditionalFileLogger.Log("Can't get file " + destinationFilePathName + ", errorCode: " + InternalErrorCode);
+                              ConditionalFileLogger.Log("Can't get file " + destinationFilePathName + ", errorCode: " + internalErrorCode);
                             }
                             else if (destinationFileInfo.Exists)
                             {
@@ -556,7 +556,6 @@ namespace SyncFolder.Win32Task.Services
                 intOpError = Win32Helper.HResultToErrorCode(e.HResult);
                 errMessage = e.Message;
 
-                string stackReport = e.StackTrace;
                 ConditionalFileLogger.Log(
                   String.Format("Exception 0x{0:X8} when copying file ", e.HResult) +
                   String.Format("'{0}' to file '{1}'. Step: {2} - Exception: {3}", 
@@ -606,7 +605,7 @@ namespace SyncFolder.Win32Task.Services
 
                 _nrOfFilesFailed++;
 
-                // Device-level failures set parentFolderCreationFailed, so every remaining file in
+                // Device-level failures set deviceFailed, so every remaining file in
                 // the loop is marked CopyRenameFailed and counted as failed without being tried.
                 // Other errors only set OneOrMoreErrors and the loop goes on.
                 switch (intOpError)
@@ -617,7 +616,7 @@ namespace SyncFolder.Win32Task.Services
                     //
                     // Mark all files that are still to be processed as failed
                     //
-                    parentFolderCreationFailed = true;
+                    deviceFailed = true;
                     result = intOpError == StorageDeviceErrorCode.DeviceIsFull 
                       ? CopyResult.NotEnoughSpaceOnTarget 
                       : CopyResult.DeviceHasDisconnected;

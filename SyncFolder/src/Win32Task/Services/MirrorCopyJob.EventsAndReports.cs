@@ -648,8 +648,8 @@ namespace SyncFolder.Win32Task.Services
             return list.Any((t) =>
             {
                 if (t.StartsWith("."))
-                    return Path.GetExtension(filePathName).Like(t, true) ? true : false;
-                return Path.GetFileName(filePathName).Like(t, true) ? true : false;
+                    return Path.GetExtension(filePathName).Like(t, true);
+                return Path.GetFileName(filePathName).Like(t, true);
             });
         }
 
@@ -661,7 +661,7 @@ namespace SyncFolder.Win32Task.Services
         {
             return folderName.Split(new char[] { '\\' }).Any((sf) =>
             {
-                return sf.Like(folderSpec, true) ? true : false;
+                return sf.Like(folderSpec, true);
             });
         }
         
@@ -679,8 +679,8 @@ namespace SyncFolder.Win32Task.Services
                 {
                     foreach (string folderSpec in task.ExcludedSubFolderNames)
                     {
-                        IEnumerable<string> s = list.Where(f => MatchesFolderSpec(f, folderSpec));
-                        list = list.Except(s);
+                        IEnumerable<string> matchingFolders = list.Where(f => MatchesFolderSpec(f, folderSpec));
+                        list = list.Except(matchingFolders);
                     }
                 }
             }

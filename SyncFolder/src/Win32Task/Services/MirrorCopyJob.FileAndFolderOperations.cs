@@ -66,9 +66,9 @@ namespace SyncFolder.Win32Task.Services
                             // The stamp is always 15 characters, 8 date digits, a dash and 6 time
                             // digits, so a file with OldName "report.docx" is saved as
                             // "report - SFConflict - " plus those 15 characters plus ".docx".
-                            String modifiedDpathName = DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                            String conflictStamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
                             String fileExtension = Path.GetExtension(archiveFileInfo.Name);
-                            string conflictFileName = Path.GetFileNameWithoutExtension(file.Value.OldName) + " - SFConflict - " + modifiedDpathName + fileExtension;
+                            string conflictFileName = Path.GetFileNameWithoutExtension(file.Value.OldName) + " - SFConflict - " + conflictStamp + fileExtension;
                             // The conflict copy goes in the same folder as the existing file, so
                             // it stays on the same device and account.
                             string absConflictFileName = Path.Combine(Path.GetDirectoryName(absArchiveFileName), conflictFileName);
@@ -348,12 +348,12 @@ namespace SyncFolder.Win32Task.Services
                         string newFolderPathName = Path.Combine(folderRootPath, newFolderRelativePath);
 
                         string errMsg = null;
-                        var fs = RenameFolder(oldFolderPathName, newFolderPathName, folderStorageDevice, out errMsg);
-                        if (fs != StorageDeviceErrorCode.None)
+                        var renameResult = RenameFolder(oldFolderPathName, newFolderPathName, folderStorageDevice, out errMsg);
+                        if (renameResult != StorageDeviceErrorCode.None)
                         {
                             // Only a full device stops further renames; other errors are reported
                             // by RenameFolder and the loop goes on.
-                            if (fs == StorageDeviceErrorCode.DeviceIsFull)
+                            if (renameResult == StorageDeviceErrorCode.DeviceIsFull)
                             {
                                 giveUp = true;
                             }
@@ -418,7 +418,7 @@ namespace SyncFolder.Win32Task.Services
 
                         if (!_runSimulated)
                         {
-                            StorageDeviceErrorCode coErrorCode = StorageDeviceErrorCode.None;
+                            StorageDeviceErrorCode syncErrorCode = StorageDeviceErrorCode.None;
                             string errMsg = null;
 
                             ConditionalFileLogger.Log($"Sync folder {absoluteMirrorPathName}");
@@ -429,7 +429,7 @@ namespace SyncFolder.Win32Task.Services
                                 if (f.Error)
                                 {
                                     ConditionalFileLogger.Log($"Can't get directory {absoluteMirrorPathName}, errorCode: {f.ErrorCode}");
-                                    coErrorCode = f.ErrorCode;
+                                    syncErrorCode = f.ErrorCode;
                                     errMsg = f.ErrorMessage;
                                 }
                                 else if (!f.Exists)
@@ -440,7 +440,7 @@ namespace SyncFolder.Win32Task.Services
                                     if (f.Error)
                                     {
                                         ConditionalFileLogger.Log($"Can't create directory {absoluteMirrorPathName}, errorCode: {f.ErrorCode}");
-                                        coErrorCode = f.ErrorCode;
+                                        syncErrorCode = f.ErrorCode;
                                         errMsg = f.ErrorMessage;
                                     }
                                 }
@@ -452,18 +452,18 @@ namespace SyncFolder.Win32Task.Services
                             }
                             catch (Exception ex)
                             {
-                                coErrorCode = Win32Helper.HResultToErrorCode(ex.HResult);
+                                syncErrorCode = Win32Helper.HResultToErrorCode(ex.HResult);
                                 errMsg = ex.Message;
                             }
 
-                            if (coErrorCode != StorageDeviceErrorCode.None)
+                            if (syncErrorCode != StorageDeviceErrorCode.None)
                             {
-                                ConditionalFileLogger.Log("Error " + coErrorCode.ToString() + " when syncing folder '" + absoluteMirrorPathName + "', message: " + errMsg);
+                                ConditionalFileLogger.Log("Error " + syncErrorCode.ToString() + " when syncing folder '" + absoluteMirrorPathName + "', message: " + errMsg);
 
                                 // A full device stops all remaining folders; a sharing violation
                                 // still counts the folder as synced with no error event; any other
                                 // error raises an event and counts as an error.
-                                switch (coErrorCode)
+                                switch (syncErrorCode)
                                 {
 
                                     case StorageDeviceErrorCode.DeviceIsFull:
@@ -767,16 +767,16 @@ namespace SyncFolder.Win32Task.Services
         /// </summary>
         private void DeleteResultFiles(string taskId)
         {
-            string idxFile = _localFolderPath + "\\" + taskId + "-run.txt";
-            string prevFile = _localFolderPath + "\\" + taskId + "-run.idx";
+            string fileResultPathname = _localFolderPath + "\\" + taskId + "-run.txt";
+            string filePositionPathname = _localFolderPath + "\\" + taskId + "-run.idx";
 
-            if (File.Exists(idxFile))
+            if (File.Exists(fileResultPathname))
             {
-                File.Delete(idxFile);
+                File.Delete(fileResultPathname);
             }
-            if (File.Exists(prevFile))
+            if (File.Exists(filePositionPathname))
             {
-                File.Delete(prevFile);
+                File.Delete(filePositionPathname);
             }
         }
     }
