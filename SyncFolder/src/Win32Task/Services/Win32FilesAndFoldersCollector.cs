@@ -86,7 +86,7 @@ namespace SyncFolder.Win32Task.Services
         /// This timer is shared by every scan because it is static. Two scans running at the same
         /// time would share the counter and both callbacks.
         /// </summary>
-        private static System.Timers.Timer sElapsedTime = new(interval: 1000);
+        private static System.Timers.Timer sProgressTimer = new(interval: 1000);
 
         public static bool CollectFilesAndFoldersFromSourceFolder(MirrorCopyOptions task,
                                           IStorageDeviceFolderInfo rootFolderInfo,
@@ -107,8 +107,8 @@ namespace SyncFolder.Win32Task.Services
             // The handler is attached at the start of each scan and detached at the end. If the
             // recursive call throws past its own catch, the handler stays attached, and the next
             // scan would add it a second time.
-            Win32FilesAndFoldersCollector.sElapsedTime.Elapsed += SElapsedTime_Elapsed;
-            Win32FilesAndFoldersCollector.sElapsedTime.Start();
+            Win32FilesAndFoldersCollector.sProgressTimer.Elapsed += SProgressTimer_Elapsed;
+            Win32FilesAndFoldersCollector.sProgressTimer.Start();
             var rootPath = rootFolderInfo.PathName;
             // This is where the relative part of each path starts. It skips the separator after
             // the root so keys have no leading backslash. For "C:\Data" (length 7) the index is 8,
@@ -138,8 +138,8 @@ namespace SyncFolder.Win32Task.Services
                                                       null,
                                                       true);
 
-            Win32FilesAndFoldersCollector.sElapsedTime.Elapsed -= SElapsedTime_Elapsed;
-            Win32FilesAndFoldersCollector.sElapsedTime.Stop();
+            Win32FilesAndFoldersCollector.sProgressTimer.Elapsed -= SProgressTimer_Elapsed;
+            Win32FilesAndFoldersCollector.sProgressTimer.Stop();
             return ok;
         }
 
@@ -175,8 +175,8 @@ namespace SyncFolder.Win32Task.Services
 
             Win32FilesAndFoldersCollector.sFilesCount = 0;
             Win32FilesAndFoldersCollector.sProgressCallback = progressCallback;
-            Win32FilesAndFoldersCollector.sElapsedTime.Elapsed += SElapsedTime_Elapsed;
-            Win32FilesAndFoldersCollector.sElapsedTime.Start();
+            Win32FilesAndFoldersCollector.sProgressTimer.Elapsed += SProgressTimer_Elapsed;
+            Win32FilesAndFoldersCollector.sProgressTimer.Start();
             var rootPath = folderInfo.PathName;
             int relIdx = rootPath.EndsWith("\\") ? rootPath.Length : rootPath.Length + 1;
             // Root-level include lists, hidden and system skipping, and empty-folder rules are not
@@ -207,12 +207,12 @@ namespace SyncFolder.Win32Task.Services
                                                       null,
                                                       true);
 
-            Win32FilesAndFoldersCollector.sElapsedTime.Elapsed -= SElapsedTime_Elapsed;
-            Win32FilesAndFoldersCollector.sElapsedTime.Stop();
+            Win32FilesAndFoldersCollector.sProgressTimer.Elapsed -= SProgressTimer_Elapsed;
+            Win32FilesAndFoldersCollector.sProgressTimer.Stop();
             return ok;
         }
 
-        private static void SElapsedTime_Elapsed(object sender, ElapsedEventArgs e)
+        private static void SProgressTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             sProgressCallback?.Invoke(sFilesCount);
         }
@@ -410,32 +410,30 @@ namespace SyncFolder.Win32Task.Services
                             {
                                 continue;
                             }
-                            string fname = dirInfo.Name.ToLower();
-                            if (fname == "system volume information" ||
-                                fname == "$recycle.bin" ||
-                                fname == "$windows.~bt" ||
-                                fname == "$windows.~ws" ||
-                                fname == "onedrivetemp")
+                            string lowerDirName = dirInfo.Name.ToLower();
+                            if (lowerDirName == "system volume information" ||
+                                lowerDirName == "$recycle.bin" ||
+                                lowerDirName == "$windows.~bt" ||
+                                lowerDirName == "$windows.~ws" ||
+                                lowerDirName == "onedrivetemp")
                                 continue;
                             // The folders named here are skipped only directly under a volume
                             // root, so a folder with one of these names deeper in the tree is
                             // kept.
                             if (dirInfo.IsRootFolder)
                             {
-                                if (fname == "config.msi" ||
-                                    fname == "documents and settings" ||
-                                    fname == "program files" ||
-                                    fname == "program files (x86)" ||
-                                    fname == "programdata" ||
-                                    fname == "recovery")
+                                if (lowerDirName == "config.msi" ||
+                                    lowerDirName == "documents and settings" ||
+                                    lowerDirName == "program files" ||
+                                    lowerDirName == "program files (x86)" ||
+                                    lowerDirName == "programdata" ||
+                                    lowerDirName == "recovery")
                                     continue;
                             }
-                            var modifiedUtcTime = dirInfo.LastWriteTimeUtc;
-                            var createdUtcTime = dirInfo.CreationTimeUtc;
-                            var fileBackupProperties = new FolderBackupProperties
+                            var folderBackupProperties = new FolderBackupProperties
                             {
-                                ModifiedDateTimeUtc = modifiedUtcTime,
-                                CreatedDateTimeUtc = createdUtcTime,
+                                ModifiedDateTimeUtc = dirInfo.LastWriteTimeUtc,
+                                CreatedDateTimeUtc = dirInfo.CreationTimeUtc,
                                 IsLocA = isLocA,
                             };
                             try
@@ -443,7 +441,7 @@ namespace SyncFolder.Win32Task.Services
                                 // The folder is added before its contents are scanned. The child
                                 // call fills in HasChildren and HasFiles on this same object.
                                 foldersDict.Add(relativeDirPath,
-                                                fileBackupProperties);
+                                                folderBackupProperties);
 
                                 var ok = CollectFilesAndFoldersFromFolder(dirInfo,
                                                                           relativePathIdx,
@@ -466,12 +464,12 @@ namespace SyncFolder.Win32Task.Services
                                                                           cancelToken,
                                                                           out errCode,
                                                                           isLocA,
-                                                                          fileBackupProperties,
+                                                                          folderBackupProperties,
                                                                           false);
                                 // HasFiles moves up one level after each child finishes, so a
                                 // folder with files anywhere below it ends up flagged. HasChildren
                                 // does not move up this way.
-                                if (parentFolderBackupProperties != null && fileBackupProperties.HasFiles)
+                                if (parentFolderBackupProperties != null && folderBackupProperties.HasFiles)
                                 {
                                     parentFolderBackupProperties.HasFiles = true;
                                 }
@@ -599,31 +597,31 @@ namespace SyncFolder.Win32Task.Services
             // Keys are matched without regard to case. This is a nested scan, so the cost grows as
             // left count × right count.
             var sourceFiles = leftFilesDict.Where(l => rightFilesDict.Any(r => (String.Compare(l.Key, r.Key, true) == 0)));
-            foreach (var item1 in sourceFiles)
+            foreach (var leftItem in sourceFiles)
             {
-                var item2 = rightFilesDict.FirstOrDefault(r => r.Key.Equals(item1.Key, StringComparison.OrdinalIgnoreCase));
-                if (!item2.Equals(default(KeyValuePair<string, FileBackupProperties>)) && 
-                    !BothFilesAreIdentical(item1, item2, ignoreIfOlderOrOnlyCaseChange, ignoreModifiedDateTime))
+                var rightItem = rightFilesDict.FirstOrDefault(r => r.Key.Equals(leftItem.Key, StringComparison.OrdinalIgnoreCase));
+                if (!rightItem.Equals(default(KeyValuePair<string, FileBackupProperties>)) && 
+                    !BothFilesAreIdentical(leftItem, rightItem, ignoreIfOlderOrOnlyCaseChange, ignoreModifiedDateTime))
                 {
                     // A rename is needed when the keys match only without regard to case. The
                     // right-side name is recorded as the old name.
-                    item1.Value.MustBeRenamed = !item1.Key.Equals(item2.Key);
-                    if (item1.Value.MustBeRenamed)
+                    leftItem.Value.MustBeRenamed = !leftItem.Key.Equals(rightItem.Key);
+                    if (leftItem.Value.MustBeRenamed)
                     {
-                        item1.Value.OldName = Path.GetFileName(item2.Key);
+                        leftItem.Value.OldName = Path.GetFileName(rightItem.Key);
                     }
-                    filesList.Add(new KeyValuePair<string, FileBackupProperties>[] { item1, item2});
+                    filesList.Add(new KeyValuePair<string, FileBackupProperties>[] { leftItem, rightItem});
                 }
             }
 
 
             var sourceDirFolders = leftFoldersDict.Where(l => rightFoldersDict.Any(r => (String.Compare(l.Key, r.Key, true) == 0)));
-            foreach (var item1 in sourceDirFolders)
+            foreach (var leftItem in sourceDirFolders)
             {
-                var item2 = rightFoldersDict.FirstOrDefault(r => r.Key.Equals(item1.Key, StringComparison.OrdinalIgnoreCase));
-                if (!item2.Equals(default(KeyValuePair<string, FolderBackupProperties>)))
+                var rightItem = rightFoldersDict.FirstOrDefault(r => r.Key.Equals(leftItem.Key, StringComparison.OrdinalIgnoreCase));
+                if (!rightItem.Equals(default(KeyValuePair<string, FolderBackupProperties>)))
                 {
-                    foldersList.Add(new KeyValuePair<string, FolderBackupProperties>[] { item1, item2 });
+                    foldersList.Add(new KeyValuePair<string, FolderBackupProperties>[] { leftItem, rightItem });
                 }
             }
         }
