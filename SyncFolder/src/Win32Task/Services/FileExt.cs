@@ -70,12 +70,12 @@ namespace SyncFolder.Win32Task.Services
             errorMsg = "";
             DateTime startTimestamp = DateTime.Now;
 
-            NativeFileMethods.CopyProgressRoutine CopyProgressFunc = null;
+            NativeFileMethods.CopyProgressRoutine copyProgressFunc = null;
             if (progress != null)
             {
                 // No callback is passed when progress is null, so the native copy then runs
                 // without reporting.
-                CopyProgressFunc = new NativeFileMethods.CopyProgressRoutine((totalFileSize, totalBytesTransferred, streamSize, bytesTransferred, dwStreamNumber, dwCallbackReason, hSourceFile, hDestinationFile, lpData) =>
+                copyProgressFunc = new NativeFileMethods.CopyProgressRoutine((totalFileSize, totalBytesTransferred, streamSize, bytesTransferred, dwStreamNumber, dwCallbackReason, hSourceFile, hDestinationFile, lpData) =>
                 {
                     TransferProgress transferProgress = new TransferProgress(startTimestamp, bytesTransferred)
                     {
@@ -115,7 +115,7 @@ namespace SyncFolder.Win32Task.Services
             // In restartable mode, an interrupted copy can be resumed by a later call with the
             // same paths.
             var copyFileFlags = isRestartable ? NativeFileMethods.CopyFileFlags.COPY_FILE_RESTARTABLE : NativeFileMethods.CopyFileFlags.COPY_FILE_NONE;
-            var fileCopyStatus = NativeFileMethods.CopyFileExW(sourceFile, newFile, CopyProgressFunc, IntPtr.Zero, ref pbCancel, copyFileFlags);
+            var fileCopyStatus = NativeFileMethods.CopyFileExW(sourceFile, newFile, copyProgressFunc, IntPtr.Zero, ref pbCancel, copyFileFlags);
 
             // Checked before the status, so a copy stopped by cancellation is reported as
             // Cancelled, not Failed.

@@ -139,8 +139,7 @@ namespace SyncFolder.Win32Task.Services
         {
             try
             {
-                var stream = File.OpenRead(sourceFilePathName);
-                return stream;
+                return File.OpenRead(sourceFilePathName);
             }
             catch (Exception e)
             {

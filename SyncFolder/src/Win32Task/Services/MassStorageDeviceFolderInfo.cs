@@ -216,14 +216,14 @@ namespace SyncFolder.Win32Task.Services
             errCode = StorageDeviceErrorCode.None;
             try
             {
-                var fileInfo = FileExt.DirectoryGetFileNames(PathName, searchPattern, out hResult, out errMsg);
+                var fileNames = FileExt.DirectoryGetFileNames(PathName, searchPattern, out hResult, out errMsg);
 
                 if (hResult == 0)
                 {
                     var invalidChars = Path.GetInvalidPathChars();
                     files = new List<IStorageDeviceFileInfo>();
 
-                    foreach (var fn in fileInfo)
+                    foreach (var fn in fileNames)
                     {
                         if (fn.IndexOfAny(invalidChars) == -1)
                         {
@@ -281,8 +281,8 @@ namespace SyncFolder.Win32Task.Services
                         else
                         {
                             var parentFriendlyPathName = ToFriendlyPathName(PathName);
-                            var fileName = fn.ReplaceChars(invalidChars, "?");
-                            invalidFolderPathNames.Add(parentFriendlyPathName + "\\" + fileName);
+                            var folderName = fn.ReplaceChars(invalidChars, "?");
+                            invalidFolderPathNames.Add(parentFriendlyPathName + "\\" + folderName);
                         }
                     }
 
@@ -314,9 +314,8 @@ namespace SyncFolder.Win32Task.Services
                 attributes = _dirInfo.Attributes;
                 _dirInfo.Attributes = FileAttributes.Normal;
                 _dirInfo.Delete(recursive);
-                String nullCopy = null;
                 errMsg = null;
-                ErrorMessage = nullCopy;
+                ErrorMessage = null;
                 return StorageDeviceErrorCode.None;
             }
             catch (Exception e)
@@ -367,18 +366,18 @@ namespace SyncFolder.Win32Task.Services
             // Only long-path names are changed; a plain share path such as "\\srv\share" stays.
             if (pathName.StartsWith(@"\\?\"))
             {
-                var aux = pathName.Substring(2);
-                if (aux.StartsWith(@"?\"))
+                var dosDevicePath = pathName.Substring(2);
+                if (dosDevicePath.StartsWith(@"?\"))
                 {
-                    aux = aux.Substring(2);
+                    dosDevicePath = dosDevicePath.Substring(2);
                 }
-                if (aux.StartsWith("UNC"))
+                if (dosDevicePath.StartsWith("UNC"))
                 {
-                    return @"\" + aux.Substring(3);
+                    return @"\" + dosDevicePath.Substring(3);
                 }
                 else
                 {
-                    return aux;
+                    return dosDevicePath;
                 }
             }
 
