@@ -29,8 +29,7 @@ namespace SyncFolder.Model {
         // this can only be called after the task was initialized
         public void Clear() {
             // Sets LastStatus as well, so the status from the previous session is not kept.
-            int x = (int)TaskBackupStatus.Unknown;
-            LastStatus = Status = (TaskBackupStatus)x;
+            LastStatus = Status = TaskBackupStatus.Unknown;
 
             // A default DateTime (year 1) means no time was recorded; the next schedule uses
             // MaxValue instead.

@@ -273,8 +273,8 @@ namespace SyncFolder.StorageDevices.OneDrive
             {
                 var rootFolder = _graphClient.Drives[_driveId].Root.GetAsync().GetAwaiter().GetResult();
 
-                var sp = _graphClient.Drives[_driveId].Items[rootFolder.Id].Children;
-                var children = sp.GetAsync(requestConfig => {
+                var childrenRequest = _graphClient.Drives[_driveId].Items[rootFolder.Id].Children;
+                var children = childrenRequest.GetAsync(requestConfig => {
                     // Only folders are requested. Top = 1 caps each page at one item; the page
                     // iterator below follows the next links until all children are collected.
                     requestConfig.QueryParameters.Filter = "folder ne null";
@@ -535,7 +535,7 @@ namespace SyncFolder.StorageDevices.OneDrive
                                     FileSystemInfo = new Microsoft.Graph.Models.FileSystemInfo { CreatedDateTime = createdDateTime.ToUniversalTime(), LastModifiedDateTime = modifiedDateTime.ToUniversalTime() },
                                     Name = Path.GetFileName(destinationFilePathName),
                                 };
-                                var res = _graphClient.Drives[_driveId].Items[itemId].PatchAsync(updateFile).GetAwaiter().GetResult();
+                                _graphClient.Drives[_driveId].Items[itemId].PatchAsync(updateFile).GetAwaiter().GetResult();
                             }
                             catch (ODataError e)
                             {

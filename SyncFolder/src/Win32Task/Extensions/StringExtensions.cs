@@ -75,12 +75,12 @@ namespace SyncFolder.Win32Task.Extensions
         {
             // Empty entries are dropped, so runs of separators collapse into one newVal and
             // separators at the start disappear.
-            var temp = s.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+            var pieces = s.Split(separators, StringSplitOptions.RemoveEmptyEntries);
             // A single piece that ended with a separator keeps one newVal, e.g. "abc," with ","
             // and ";" gives "abc;".
-            return (temp.Length == 1 && s.Length > 0 && s.IndexOfAny(separators, s.Length - 1) != -1)
-                ? temp[0] + newVal
-                : String.Join(newVal, temp);
+            return (pieces.Length == 1 && s.Length > 0 && s.IndexOfAny(separators, s.Length - 1) != -1)
+                ? pieces[0] + newVal
+                : String.Join(newVal, pieces);
         }
     }
 }
