@@ -22,13 +22,6 @@ namespace Windows.Networking
 
 namespace Windows.Networking.Sockets
 {
-    public enum SocketErrorStatus { Unknown = 0 }
-
-    public static class SocketError
-    {
-        public static SocketErrorStatus GetStatus(int hresult) => SocketErrorStatus.Unknown;
-    }
-
     public sealed class StreamSocket : IDisposable
     {
         private readonly TcpClient _client;

@@ -38,7 +38,7 @@ namespace SyncFolder.Win32Task
             // Counts every running process with this name, including this one, so a value of
             // exactly 1 means no other instance is running.
             var procCount = Process.GetProcessesByName("SyncFolder.Win32Task").Length;
-            var firstAppInstance = procCount == 1 ? true : false;
+            var firstAppInstance = procCount == 1;
 
             sBusyCheck = false;
 

@@ -31,23 +31,23 @@ namespace SyncFolder.Win32Task.Helpers
         {
             // The auto-reset event starts signalled, so the first waiter passes and resets it;
             // every other process blocks until Set.
-            using (var accessGUI = new EventWaitHandle(true, EventResetMode.AutoReset, "38124ZentaTor.SyncFolder#win32"))
+            using (var logAccessEvent = new EventWaitHandle(true, EventResetMode.AutoReset, "38124ZentaTor.SyncFolder#win32"))
             {
-                accessGUI.WaitOne();
+                logAccessEvent.WaitOne();
                 sLogger.Open(filePathName, maxSize, maxBackups);
                 // Skipped if Open throws, which leaves the event unsignalled and blocks later
                 // callers.
-                accessGUI.Set();
+                logAccessEvent.Set();
             }
         }
 
         public static void Log(string text)
         {
-            using (var accessGUI = new EventWaitHandle(true, EventResetMode.AutoReset, "38124ZentaTor.SyncFolder#win32"))
+            using (var logAccessEvent = new EventWaitHandle(true, EventResetMode.AutoReset, "38124ZentaTor.SyncFolder#win32"))
             {
-                accessGUI.WaitOne();
+                logAccessEvent.WaitOne();
                 sLogger.Log(text);
-                accessGUI.Set();
+                logAccessEvent.Set();
             }
         }
     }

@@ -62,7 +62,6 @@ namespace SyncFolder.Win32Task.Services
             {
                 // The exception is logged and then swallowed, so a null port is the only sign of
                 // failure.
-                var webErrorStatus = SocketError.GetStatus(exception.GetBaseException().HResult);
                 ConditionalFileLogger.Log($"HostServer - Got exception when starting server, exception: {exception.Message}");
             }
 
