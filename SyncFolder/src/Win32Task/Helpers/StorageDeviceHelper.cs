@@ -130,7 +130,7 @@ namespace SyncFolder.Win32Task.Helpers
                 case MirrorCopyOptions.LocationDriveType.GoogleDrive:
                     GoogleDriveStorageDevice googleDriveDevice = new GoogleDriveStorageDevice("GoogleDrive", authorizedUser);
                     AuthenticateRequestResult googleAuthenticateResult = googleDriveDevice.Open();
-                    // Any Google Drive state other than LoggedIn is reported as
+                    // Any Google Drive state other than Success is reported as
                     // CouldNotAuthenticate.
                     if (googleAuthenticateResult.AuthState == SignInState.Success)
                     {
@@ -184,11 +184,11 @@ namespace SyncFolder.Win32Task.Helpers
                     break;
 
                 case MirrorCopyOptions.LocationDriveType.SFTPServer:
-                    SFTPStorageDevice sFTPStorageDevice = new SFTPStorageDevice("SFTP");
-                    AuthenticateRequestResult sftpAuthResult = sFTPStorageDevice.Initialize(serverName, serverPort, accountName, password, privKeyFilePathName, privKeyPassphrase);
+                    SFTPStorageDevice sftpStorageDevice = new SFTPStorageDevice("SFTP");
+                    AuthenticateRequestResult sftpAuthResult = sftpStorageDevice.Initialize(serverName, serverPort, accountName, password, privKeyFilePathName, privKeyPassphrase);
                     if (sftpAuthResult.AuthState == SignInState.Success)
                     {
-                        result = sFTPStorageDevice;
+                        result = sftpStorageDevice;
                         logoutFromDevice = true;
                     }
                     else

@@ -70,18 +70,18 @@ namespace SyncFolder.Win32Task.Services
 
             StorageDeviceHelper.OpenError openError;
             int openErrorCode;
-            string sftpOpenErrorMessage;
-            bool authFailed;
+            string openErrorMessage;
+            bool logoutFromDevice;
 
             // Both opens share the same out variables; B is opened only when A opened, so on a
             // failure they hold the failed location's results.
             var storageDeviceA = StorageDeviceHelper.OpenStorageDevice(pathA,
                 driveLetterA, driveTypeA, deviceIdA, serverNameA, serverPortA, userNameA, passwordA, null,
-                connectionModeA, tlsProtocolA, privKeyPathNameA, privKeyPassphraseA, out authFailed, 3, out openError, out openErrorCode, out sftpOpenErrorMessage);
+                connectionModeA, tlsProtocolA, privKeyPathNameA, privKeyPassphraseA, out logoutFromDevice, 3, out openError, out openErrorCode, out openErrorMessage);
 
             var storageDeviceB = storageDeviceA == null ? null : StorageDeviceHelper.OpenStorageDevice(pathB,
                 driveLetterB, driveTypeB, deviceIdB, serverNameB, serverPortB, userNameB, passwordB, null,
-                connectionModeB, tlsProtocolB, privKeyPathNameB, privKeyPassphraseB, out authFailed, 3, out openError, out openErrorCode, out sftpOpenErrorMessage);
+                connectionModeB, tlsProtocolB, privKeyPathNameB, privKeyPassphraseB, out logoutFromDevice, 3, out openError, out openErrorCode, out openErrorMessage);
 
             // The error cast relies on OpenError values lining up with ConflictInfoError.
             if (storageDeviceA == null || storageDeviceB == null)

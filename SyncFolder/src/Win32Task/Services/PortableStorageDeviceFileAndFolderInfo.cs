@@ -142,14 +142,14 @@ namespace SyncFolder.Win32Task.Services {
             errCode = PortableStorageDevice.HResultErrorCode(result);
             // If the count call fails, errCode carries the HRESULT mapping and the count decides
             // the result.
-            return foldersCount == 0 ? false : true;
+            return foldersCount != 0;
         }
 
         public bool HasFiles(SearchOption searchOption, out StorageDeviceErrorCode errCode) {
             int result;
             // The flag passed is true for a top-level-only search, so a recursive search passes
             // false.
-            bool hasFiles = _wpdFolder.HasFiles(searchOption == SearchOption.TopDirectoryOnly ? true : false, out result);
+            bool hasFiles = _wpdFolder.HasFiles(searchOption == SearchOption.TopDirectoryOnly, out result);
             errCode = PortableStorageDevice.HResultErrorCode(result);
             return hasFiles;
         }

@@ -116,7 +116,7 @@ namespace SyncFolder.Win32Task.Services
             try
             {
                 // "*" means match everything and skips the regex entirely.
-                bool isPattern = searchPattern.Equals("*") ? false : true;
+                bool isPattern = !searchPattern.Equals("*");
                 if (isPattern)
                 {
                     // This turns a wildcard into a regex. Backslashes and regex metacharacters are
@@ -176,7 +176,7 @@ namespace SyncFolder.Win32Task.Services
             IList<IStorageDeviceFolderInfo> listFolders = null;
             try
             {
-                bool isPattern = searchPattern.Equals("*") ? false : true;
+                bool isPattern = !searchPattern.Equals("*");
                 if (isPattern)
                 {
                     searchPattern = searchPattern.Replace("\\", @"\\").RegexReplace(@"([+|{[()^$#.])", @"\$1").Replace("?", ".").Replace("*", ".*?");

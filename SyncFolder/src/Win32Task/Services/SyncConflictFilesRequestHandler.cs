@@ -63,17 +63,17 @@ namespace SyncFolder.Win32Task.Services
                 }
                 else
                 {
-                    StorageDeviceHelper.OpenError errCode;
+                    StorageDeviceHelper.OpenError openError;
                     int errorCode;
                     string errorMessage;
-                    bool isNewDevice;
+                    bool logoutFromDeviceA;
 
                     IStorageDevice locAStorageDevice = StorageDeviceHelper.OpenStorageDevice(
                         request.PathA, request.DriveLetterA, MirrorCopyOptions.LocationDriveType.LocalOrNetwork, null, request.ServerNameA,
                         request.ServerPortA, request.AccountNameA, request.PasswordA, null,
                         request.FTPConnectionModeA, request.TLSProtocolA, request.PrivKeyFilePathNameA, request.PrivKeyPassphraseA,
-                        out isNewDevice,
-                        3, out errCode, out errorCode, out errorMessage);
+                        out logoutFromDeviceA,
+                        3, out openError, out errorCode, out errorMessage);
                     string locAStorageDevicePathName = PathNameHelper.PathNameToStorageDevicePathName(request.PathA, request.DriveLetterA);
                     string locAShortPathName = PathNameHelper.PathNameToDOSDevicePathName(locAStorageDevicePathName, MirrorCopyOptions.LocationDriveType.LocalOrNetwork);
                     // Location B is only opened when A opened, so a failure on A also leaves B
@@ -84,15 +84,15 @@ namespace SyncFolder.Win32Task.Services
                     }
 
                     IStorageDevice locBStorageDevice = null;
-                    bool isNewDeviceB = false;
+                    bool logoutFromDeviceB = false;
                     if (locAStorageDevice != null)
                     {
                         locBStorageDevice = StorageDeviceHelper.OpenStorageDevice(
                             request.PathB, request.DriveLetterB, MirrorCopyOptions.LocationDriveType.LocalOrNetwork, null, request.ServerNameB,
                             request.ServerPortB, request.AccountNameB, request.PasswordB, null,
                             request.FTPConnectionModeB, request.TLSProtocolB, request.PrivKeyFilePathNameB, request.PrivKeyPassphraseB,
-                            out isNewDeviceB,
-                            3, out errCode, out errorCode, out errorMessage);
+                            out logoutFromDeviceB,
+                            3, out openError, out errorCode, out errorMessage);
                     }
                     string locBStorageDevicePathName = PathNameHelper.PathNameToStorageDevicePathName(request.PathB, request.DriveLetterB);
                     string locBShortPathName = PathNameHelper.PathNameToDOSDevicePathName(locBStorageDevicePathName, MirrorCopyOptions.LocationDriveType.LocalOrNetwork);
@@ -103,24 +103,24 @@ namespace SyncFolder.Win32Task.Services
 
                     if (locAStorageDevice != null && locBStorageDevice != null)
                     {
-                        bool isSchedulerCopyJob;
+                        bool cacheError;
                         Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> locAFiles = new Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties>();
                         Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> locAFolders = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
                         // The return value decides whether the updated lists are written back at
-                        // the end; the isSchedulerCopyJob value is overwritten by the second load
+                        // the end; the cacheError value is overwritten by the second load
                         // and never read.
                         bool storeLocACache = CacheFileHelper.LoadFilesAndFoldersFromCacheFiles(
-                            Program.LocalFolderPath + "\\" + request.TaskId + "-locA", locAFiles, locAFolders, true, out isSchedulerCopyJob);
+                            Program.LocalFolderPath + "\\" + request.TaskId + "-locA", locAFiles, locAFolders, true, out cacheError);
 
                         Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties> locBFiles = new Dictionary<string, Win32FilesAndFoldersCollector.FileBackupProperties>();
                         Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties> locBFolders = new Dictionary<string, Win32FilesAndFoldersCollector.FolderBackupProperties>();
                         bool storeLocBCache = CacheFileHelper.LoadFilesAndFoldersFromCacheFiles(
-                            Program.LocalFolderPath + "\\" + request.TaskId + "-locB", locBFiles, locBFolders, false, out isSchedulerCopyJob);
+                            Program.LocalFolderPath + "\\" + request.TaskId + "-locB", locBFiles, locBFolders, false, out cacheError);
 
                         // Holds the last destination folder that was checked or created, so items
                         // in the same folder skip the lookup. This only helps when items of one
                         // folder come one after another.
-                        var currentDestDir = (string)null;
+                        string currentDestDir = null;
                         int copyItemIndex = 0;
                         // Starts at -1 so the first item always sends a progress message, even at
                         // 0 percent.
@@ -348,7 +348,7 @@ namespace SyncFolder.Win32Task.Services
                     {
                         // The open-error code is cast straight to a SyncResult, so the two enums
                         // must keep matching values.
-                        syncResult = (SyncConflictsRequest.SyncResult)errCode;
+                        syncResult = (SyncConflictsRequest.SyncResult)openError;
                     }
                 }
 
