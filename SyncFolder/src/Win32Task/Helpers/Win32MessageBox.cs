@@ -34,7 +34,7 @@ namespace SyncFolder.Win32Task.Helpers
             // 540 px but the form does not grow.
             this.Size = new System.Drawing.Size(600, 200);            
 
-            Label t = new Label
+            Label titleLabel = new Label
             {
                 Text = title,
                 Font = new Font("Segoe UI Semilight", 18f),
@@ -43,9 +43,9 @@ namespace SyncFolder.Win32Task.Helpers
                 Location = new Point(20, 25),
                 AutoSize = true,
             };
-            Controls.Add(t);
+            Controls.Add(titleLabel);
 
-            Label msg = new Label
+            Label textLabel = new Label
             {
                 Text = text,
                 Font = new Font("Segoe UI", 11f),
@@ -55,7 +55,7 @@ namespace SyncFolder.Win32Task.Helpers
                 MaximumSize = new Size(540, 0),
                 AutoSize = true,
             };
-            Controls.Add(msg);
+            Controls.Add(textLabel);
 
             Button primaryBttn = new Button
             {

@@ -299,7 +299,7 @@ namespace SyncFolder.Win32Task.Services
                         NETRESOURCEStruct nrStruct = (NETRESOURCEStruct)Marshal.PtrToStructure(enumResPtr, typeof(NETRESOURCEStruct));
 
                         // is the resource a container?
-                        if (2 == ((int)nrStruct.dwUsage & 2))
+                        if ((nrStruct.dwUsage & RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER) == RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER)
                         {
                             //get next containers resources ...recurse
                             GetNetworkDrives(nrStruct, ref drives);

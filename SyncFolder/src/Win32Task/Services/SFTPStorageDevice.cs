@@ -74,9 +74,8 @@ namespace SyncFolder.Win32Task.Services
                 {
                     using (var stream = new FileStream(privKeyFilePathName, FileMode.Open, FileAccess.Read))
                     {
-                        PrivateKeyAuthenticationMethod authentication = null;
                         var key = string.IsNullOrEmpty(privKeyPassphrase) ? new PrivateKeyFile(stream) : new PrivateKeyFile(stream, privKeyPassphrase);
-                        authentication = new PrivateKeyAuthenticationMethod(account, key);
+                        var authentication = new PrivateKeyAuthenticationMethod(account, key);
                         var connectionInfo = new ConnectionInfo(host, port, account, authentication);
                         _sftpClient = new SftpClient(connectionInfo);
                     }
@@ -228,8 +227,7 @@ namespace SyncFolder.Win32Task.Services
             var sftpPath = sourceFilePathName.Replace('\\', '/');
             try
             {
-                var stream = _sftpClient.OpenRead(sftpPath);
-                return stream;
+                return _sftpClient.OpenRead(sftpPath);
             }
             catch (Exception e)
             {
