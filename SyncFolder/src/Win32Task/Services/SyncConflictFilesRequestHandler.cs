@@ -203,11 +203,9 @@ namespace SyncFolder.Win32Task.Services
                                             // into that location's cache, keyed by the file's
                                             // parent folder, unless the cache already holds it.
                                             var folderCache = isCopyToB ? locBFolders : locAFolders;
-                                            var folderCacheInfo = folderCache
-                                                .FirstOrDefault(f => f.Key.Equals(Path.GetDirectoryName(item.RelativePathName)));
-                                            if (folderCacheInfo.Equals(default(KeyValuePair<string, Win32FilesAndFoldersCollector.FolderBackupProperties>)))
+                                            string relPath = Path.GetDirectoryName(item.RelativePathName);
+                                            if (!folderCache.ContainsKey(relPath))
                                             {
-                                                string relPath = Path.GetDirectoryName(item.RelativePathName);
                                                 folderCache.Add(relPath, new Win32FilesAndFoldersCollector.FolderBackupProperties()
                                                 {
                                                     ModifiedDateTimeUtc = destinationFolderInfo.LastWriteTimeUtc,
