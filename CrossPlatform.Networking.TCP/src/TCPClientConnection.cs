@@ -356,12 +356,6 @@ namespace CrossPlatform.Networking.TCP
                             // EndSend waits for the chunk here and throws when it failed, which
                             // ends the loop below as a failure.
                             _socket.EndSend(r);
-
-                            if (!r.IsCompleted)
-                            {
-                                success = false;
-                                break;
-                            }
                         }
                         catch (Exception ex)
                         {
